@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Shared.Data.Common;
+
+namespace Shared.Data;
+
+public class BackofficeDbContext(DbContextOptions<BackofficeDbContext> options) : DbContext(options)
+{
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        // every entity of Shared.Data.Entities is mapped by convention; the configurations add keys, relations and seed data
+        foreach (var type in typeof(IEntity).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && typeof(IEntity).IsAssignableFrom(t)))
+            modelBuilder.Entity(type);
+
+        modelBuilder.ApplyConfigurationsFromAssembly(typeof(BackofficeDbContext).Assembly);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Data.Common;
+
+public interface IEntity
+{
+    Guid? Id { get; set; }
+}
