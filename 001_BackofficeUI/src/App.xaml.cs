@@ -1,4 +1,10 @@
 using System.Windows;
+using Backoffice.UI.Services;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Shared.Client.Interfaces;
+using Shared.DI.Infrastructure;
+using Shared.Interfaces;
 
 namespace Backoffice.UI;
 
@@ -7,6 +13,20 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+
+        var configuration = new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json")
+            .Build();
+
+        var services = new ServiceCollection().AddSharedServices(configuration);
+        services.AddSingleton<IMessageDialogManager, MessageDialogManager>();
+        services.AddSingleton<IUIThreadHelper, UIThreadHelper>();
+        foreach (var viewModel in typeof(App).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("VM")))
+            services.AddTransient(viewModel);
+
+        ServiceLocator.ServiceProvider = services.BuildServiceProvider().EnsureDatabase();
+
         new MainWindow().Show();
     }
 }

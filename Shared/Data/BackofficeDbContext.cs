@@ -5,6 +5,12 @@ namespace Shared.Data;
 
 public class BackofficeDbContext(DbContextOptions<BackofficeDbContext> options) : DbContext(options)
 {
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        // SQLite has no decimal type: stored as REAL so that sums, comparisons and ordering run in the database
+        configurationBuilder.Properties<decimal>().HaveConversion<double>();
+    }
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         // every entity of Shared.Data.Entities is mapped by convention; the configurations add keys, relations and seed data

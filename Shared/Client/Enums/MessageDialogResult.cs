@@ -1,0 +1,11 @@
+namespace Shared.Client.Enums;
+
+public enum MessageDialogResult
+{
+    None,
+    OK,
+    Cancel,
+    Yes,
+    No,
+    Ok = OK
+}

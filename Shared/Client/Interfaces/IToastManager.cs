@@ -1,0 +1,6 @@
+namespace Shared.Client.Interfaces;
+
+public interface IToastManager
+{
+    void Show(string message, string title, string? areaName = null);
+}
