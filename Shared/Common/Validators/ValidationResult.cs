@@ -1,0 +1,12 @@
+namespace Shared.Common.Validators;
+
+public class ValidationResult
+{
+    public bool IsValid { get; init; }
+
+    public string? Reason { get; init; }
+
+    public static ValidationResult Valid { get; } = new() { IsValid = true };
+
+    public static ValidationResult Invalid(string reason) => new() { IsValid = false, Reason = reason };
+}
