@@ -1,0 +1,6 @@
+namespace Shared.Wpf.Components;
+
+public class TreeGridElement
+{
+    public object? DataItem { get; set; }
+}
