@@ -7,8 +7,6 @@ namespace Notification.Wpf.Controls;
 
 public class NotificationArea : StackPanel
 {
-    public TimeSpan ExpirationTime { get; set; } = TimeSpan.FromSeconds(5);
-
     public NotificationArea()
     {
         HorizontalAlignment = HorizontalAlignment.Right;
@@ -36,7 +34,7 @@ public class NotificationArea : StackPanel
         };
         Children.Add(toast);
 
-        var timer = new DispatcherTimer { Interval = ExpirationTime };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         timer.Tick += (_, _) =>
         {
             timer.Stop();
