@@ -21,6 +21,7 @@ public partial class App : Application
 
         var services = new ServiceCollection().AddSharedServices(configuration);
         services.AddSingleton<IMessageDialogManager, MessageDialogManager>();
+        services.AddSingleton<IToastManager, ToastManager>();
         services.AddSingleton<IUIThreadHelper, UIThreadHelper>();
         foreach (var viewModel in typeof(App).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("VM")))
             services.AddTransient(viewModel);

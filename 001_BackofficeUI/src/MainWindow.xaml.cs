@@ -1,8 +1,8 @@
-using System.Windows;
+using Shared.Wpf.Components;
 
 namespace Backoffice.UI;
 
-public partial class MainWindow : Window
+public partial class MainWindow : BackofficeWindow
 {
     public MainWindow()
     {
