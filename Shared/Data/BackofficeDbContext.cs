@@ -12,5 +12,9 @@ public class BackofficeDbContext(DbContextOptions<BackofficeDbContext> options) 
             modelBuilder.Entity(type);
 
         modelBuilder.ApplyConfigurationsFromAssembly(typeof(BackofficeDbContext).Assembly);
+
+        // children in a collection navigation belong to their parent
+        foreach (var fk in modelBuilder.Model.GetEntityTypes().SelectMany(t => t.GetForeignKeys()).Where(fk => fk.PrincipalToDependent?.IsCollection == true))
+            fk.DeleteBehavior = DeleteBehavior.Cascade;
     }
 }

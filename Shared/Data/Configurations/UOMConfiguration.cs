@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Shared.Data.Entities;
+
+namespace Shared.Data.Configurations;
+
+public class UOMConfiguration : IEntityTypeConfiguration<UOM>
+{
+    public void Configure(EntityTypeBuilder<UOM> builder) =>
+        builder.HasData(new UOM { Id = UOM.BaseUnitId, Code = "UN", Name = "Unidade", CategoryId = new("00000007-0000-0000-0001-000000000001") });
+}

@@ -1,0 +1,25 @@
+using Shared.Data.Common;
+
+namespace Shared.Data.Entities;
+
+public class DocumentLineAllocation : IEntity
+{
+    public Guid? Id { get; set; }
+    public Guid? DocumentLineId { get; set; }
+    public Guid? DocumentId { get; set; }
+    public Guid? ProductId { get; set; }
+    public Product? Product { get; set; }
+    public Guid? LotId { get; set; }
+    public Lot? Lot { get; set; }
+    public Guid? UOMId { get; set; }
+    public UOM? UOM { get; set; }
+    public decimal Quantity { get; set; }
+    public Guid? OriginLocationId { get; set; }
+    public Location? OriginLocation { get; set; }
+    public Guid? DestinationLocationId { get; set; }
+    public Location? DestinationLocation { get; set; }
+    public Guid? OriginHandlingUnitId { get; set; }
+    public HandlingUnit? OriginHandlingUnit { get; set; }
+    public Guid? DestinationHandlingUnitId { get; set; }
+    public HandlingUnit? DestinationHandlingUnit { get; set; }
+}

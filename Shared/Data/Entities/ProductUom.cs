@@ -1,0 +1,12 @@
+using Shared.Data.Common;
+
+namespace Shared.Data.Entities;
+
+public class ProductUom : IEntity
+{
+    public Guid? Id { get; set; }
+    public Guid? ProductId { get; set; }
+    public Guid? UOMId { get; set; }
+    public UOM? UOM { get; set; }
+    public decimal Quantity { get; set; }
+}

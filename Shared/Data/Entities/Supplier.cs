@@ -1,0 +1,19 @@
+using Shared.Data.Common;
+
+namespace Shared.Data.Entities;
+
+public class Supplier : IEntity
+{
+    public Guid? Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string VatNumber { get; set; } = string.Empty;
+    public string? Address { get; set; }
+    public string? City { get; set; }
+    public string? PostalCode { get; set; }
+    public bool Active { get; set; }
+    public Guid? CountryId { get; set; }
+    public Country? Country { get; set; }
+    public List<SupplierProductType>? SupplierProductTypes { get; set; } = [];
+    public List<SupplierLayingHouse>? SupplierLayingHouses { get; set; } = [];
+}

@@ -1,0 +1,10 @@
+using Shared.Data.Common;
+
+namespace Shared.Data.Entities;
+
+public class Vehicle : IEntity
+{
+    public Guid? Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}

@@ -1,0 +1,8 @@
+namespace Shared.Data.Enums;
+
+public enum CustomerAddressTypeCode
+{
+    Fiscal,
+    Shipping,
+    ShippingAddress = Shipping,
+}

@@ -1,0 +1,8 @@
+namespace Shared.Data.Enums;
+
+public enum PropertyRequirement
+{
+    Hidden,
+    OptionalVisible,
+    Required,
+}

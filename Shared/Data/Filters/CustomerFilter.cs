@@ -1,0 +1,6 @@
+namespace Shared.Data.Filters;
+
+public class CustomerFilter
+{
+    public bool? Active { get; set; }
+}

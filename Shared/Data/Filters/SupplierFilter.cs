@@ -1,0 +1,7 @@
+namespace Shared.Data.Filters;
+
+public class SupplierFilter
+{
+    public bool? Active { get; set; }
+    public List<Guid>? ProductTypeIds { get; set; }
+}

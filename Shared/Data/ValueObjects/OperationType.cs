@@ -1,0 +1,10 @@
+namespace Shared.Data.ValueObjects;
+
+public enum OperationType
+{
+    Incoming,
+    Outgoing,
+    Internal,
+    Hatchery,
+    ProductionIn,
+}
