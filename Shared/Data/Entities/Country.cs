@@ -5,8 +5,6 @@ namespace Shared.Data.Entities;
 public class Country : IEntity
 {
     public Guid? Id { get; set; }
-
     public string Iso2 { get; set; } = string.Empty;
-
     public string Name { get; set; } = string.Empty;
 }
