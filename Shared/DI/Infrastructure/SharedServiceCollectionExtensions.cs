@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Shared.Client.Managers;
 using Shared.Data;
 using Shared.Events;
 using Shared.Events.Interfaces;
@@ -16,6 +17,7 @@ public static class SharedServiceCollectionExtensions
         services.AddLogging();
         services.AddDbContextFactory<BackofficeDbContext>(o => o.UseSqlite(configuration.GetConnectionString("Backoffice")));
         services.AddSingleton<IEntityEventStore, EntityEventStore>();
+        services.AddSingleton<SessionManager>();
 
         foreach (var type in typeof(SharedServiceCollectionExtensions).Assembly.GetTypes()
                      .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericType && t.Name.EndsWith("Service")))

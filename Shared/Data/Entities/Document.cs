@@ -5,6 +5,7 @@ namespace Shared.Data.Entities;
 public class Document : IEntity
 {
     public Guid? Id { get; set; }
+    public int Number { get; set; }
     public string Barcode { get; set; } = string.Empty;
     public DateTime Date { get; set; }
     public DateTime? DispatchDate { get; set; }

@@ -1,0 +1,21 @@
+using Shared.Data.Entities;
+using Shared.Data.Filters;
+
+namespace Shared.Interfaces;
+
+public interface IDocumentService : IEntityService<Document>
+{
+    Task<List<Document>> GetAllAsync(string[]? includes = null, DocumentFilter? filter = null);
+
+    Task<Document?> GetFirstAsync(Guid documentTypeId, Guid seriesId);
+
+    Task<Document?> GetLastAsync(Guid documentTypeId, Guid seriesId);
+
+    Task<Document?> GetNextAsync(Guid documentTypeId, Guid seriesId, Guid currentDocumentId);
+
+    Task<Document?> GetPreviousAsync(Guid documentTypeId, Guid seriesId, Guid currentDocumentId);
+
+    Task<Document> SaveDocumentAsync(Document document);
+
+    Task SetDocumentStatusAsync(Guid documentId, string documentStatusCode);
+}

@@ -1,0 +1,8 @@
+using Shared.Data.Entities;
+
+namespace Shared.Interfaces;
+
+public interface IDocumentTypeDocumentStatusMappingService : IEntityService<DocumentTypeDocumentStatusMapping>
+{
+    Task<List<DocumentTypeDocumentStatusMapping>> GetByDocumentTypeIdAsync(Guid documentTypeId, string[]? includes = null);
+}
