@@ -1,16 +1,12 @@
-using Backoffice.UI.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Shared.Client.Interfaces;
-using Shared.Client.Services;
-using Shared.Common;
 using Shared.Data.Entities;
 using Shared.Data.Filters;
 using Shared.DI.Infrastructure;
 using Shared.Events;
 using Shared.Events.Interfaces;
 using Shared.Interfaces;
-using Shared.Wpf.Helpers;
 using System.Collections.ObjectModel;
 using System.Windows;
 

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Shared.Client.Interfaces;
 using Shared.Data.Entities;
-using Shared.Client.Models;
 using Shared.DI.Infrastructure;
 using Shared.Interfaces;
 using Shared.Client.Enums;
@@ -90,6 +89,7 @@ namespace Backoffice.UI.ViewModels
         
         private void LoadCustomerAddress(CustomerAddress customerShippingAddress)
         {
+            customerShippingAddress.Country = Countries.FirstOrDefault(c => c.Id == (customerShippingAddress.Country?.Id ?? customerShippingAddress.CountryId));
             CustomerAddressModel = new CustomerAddressModel(customerShippingAddress);
             CustomerAddressModel.IsChanged = false;
             CustomerAddressModel.PropertyChanged += CustomerAddressModel_PropertyChanged;

@@ -1,5 +1,3 @@
-using Backoffice.UI.Enums;
-using Backoffice.UI.Interfaces;
 using Backoffice.UI.ViewModels;
 using Shared.Data;
 using Shared.Data.Entities;

@@ -6,9 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Shared.Client.Enums;
-using Shared.Client.Helpers;
 using Shared.Client.Interfaces;
-using Shared.Common;
 using Shared.Common.Models;
 using Shared.Common.Validators;
 using Shared.Data.Common;
@@ -140,6 +138,7 @@ namespace Backoffice.UI.ViewModels
             var includes = new[] { nameof(Customer.Country), nameof(Customer.CustomerAddresses), nameof(Customer.CustomerAddresses) + "." + nameof(CustomerAddress.Country) };
             var customer = await _customerService.FindByIdAsync(customerId, includes)
                 ?? throw new Exception("Cliente não encontrado");
+            customer.Country = Countries.FirstOrDefault(c => c.Id == customer.CountryId);
 
             CustomerModel = new CustomerModel(customer);
         }
@@ -369,6 +368,8 @@ namespace Backoffice.UI.ViewModels
             DuplicateCustomer();
         }
 
+        protected bool CanDuplicate() => CustomerModel.Id.HasValue;
+
         /// <summary>Delete Command.</summary>
         [RelayCommand(CanExecute = nameof(CanDelete))]
         private async Task Delete()
@@ -388,6 +389,8 @@ namespace Backoffice.UI.ViewModels
                 _messageDialogManager.Show($"Erro ao apagar cliente: {ex.Message}", "Apagar Cliente", MessageDialogButton.Ok, MessageDialogIcon.Error);
             }
         }
+
+        protected bool CanDelete() => CustomerModel.Id.HasValue;
 
         /// <summary>First Command.</summary>
 
