@@ -16,7 +16,9 @@ public class DocumentModel : EntityModel<Document>
     public DocumentModel(Document document) : base(document)
     {
         _customer = document.Customer == null ? null : new CustomerModel(document.Customer);
-        _deliveryCustomerAddress = document.DeliveryCustomerAddress == null ? null : new CustomerAddressModel(document.DeliveryCustomerAddress);
+        _deliveryCustomerAddress = document.DeliveryCustomerAddress == null ? null
+            : _customer?.CustomerAddresses.Append(_customer.FiscalAddress).FirstOrDefault(a => a.Id == document.DeliveryCustomerAddressId)
+              ?? new CustomerAddressModel(document.DeliveryCustomerAddress);
         DocumentLines = Children(document.DocumentLines?.Select(l => new DocumentLineModel(l)));
     }
 
