@@ -1,4 +1,3 @@
-using Backoffice.UI.Interfaces;
 using Backoffice.UI.ViewModels;
 using Shared.Data.Entities;
 using Shared.Data.ValueObjects;
@@ -56,7 +55,7 @@ public partial class DocumentLineDetailDialog : BackofficeWindow
 
 		if (sender is not TextBox textBox) return;
 
-		if (e.Key.ToString() == "Tab" || e.Key.ToString() == "Enter")
+		if (e.Key.ToString() == "Tab" || e.Key == Key.Enter)
 		{
 			e.Handled = true;
 
