@@ -1,3 +1,5 @@
+using System.Windows;
+using Backoffice.UI.Views;
 using Shared.Wpf.Components;
 
 namespace Backoffice.UI;
@@ -8,4 +10,10 @@ public partial class MainWindow : BackofficeWindow
     {
         InitializeComponent();
     }
+
+    private void Suppliers_Click(object sender, RoutedEventArgs e) => new SupplierDetailWindow().Show();
+
+    private void Products_Click(object sender, RoutedEventArgs e) => new ProductDetailWindow().Show();
+
+    private void ProductMultiSelect_Click(object sender, RoutedEventArgs e) => new ProductMultiSelectDialog().ShowDialog();
 }

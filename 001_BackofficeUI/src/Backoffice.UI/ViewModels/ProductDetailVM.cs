@@ -301,6 +301,7 @@ public partial class ProductDetailVM : ObservableObject
 
 
         this.ProductModel = model;
+        SetLotType();
         this.ProductModel.IsChanged = false;
     }
 
@@ -380,6 +381,8 @@ public partial class ProductDetailVM : ObservableObject
         {
             product.EggSize = this.EggSizes.FirstOrDefault(x => x.Id == product.EggSizeId);
         }
+        product.ProductType = this.ProductTypes.FirstOrDefault(x => x.Id == product.ProductTypeId);
+        product.UOM = this.Uoms.FirstOrDefault(x => x.Id == product.UOMId);
         if (product.StockTrackingTypeId != null)
         {
             product.StockTrackingType = this.StockTrackingTypes.FirstOrDefault(x => x.Id == product.StockTrackingTypeId);
@@ -540,7 +543,7 @@ public partial class ProductDetailVM : ObservableObject
             return;
         }
         var productSupplier = this.SelectedProductSupplier.GetEntity();
-        var result = this.ShowProductSupplierDetailWindow(productSupplier.Clone());
+        var result = this.ShowProductSupplierDetailWindow(productSupplier.GetClone());
         if (result == null)
         {
             return;
@@ -645,7 +648,7 @@ public partial class ProductDetailVM : ObservableObject
             return;
         }
         var productUom = this.SelectedProductUom.GetEntity();
-        var productUomClone = productUom.Clone();
+        var productUomClone = productUom.GetClone();
         var dialog = new ProductUomDetailDialog(product: this.ProductModel.GetEntity(), productUom: productUomClone);
         var result = dialog.ShowDialog();
 
@@ -708,7 +711,7 @@ public partial class ProductDetailVM : ObservableObject
             return;
         }
         var bOM = this.SelectedBOM.GetEntity();
-        var bOMClone = bOM.Clone();
+        var bOMClone = bOM.GetClone();
         var dialog = new BOMDetailDialog(bOM: bOMClone);
         var result = dialog.ShowDialog();
 
@@ -783,7 +786,7 @@ public partial class ProductDetailVM : ObservableObject
             return;
         }
         var entity = this.SelectedProductPackaging.GetEntity();
-        var entityClone = entity.Clone();
+        var entityClone = entity.GetClone();
         var result = this.ShowProductPackagingDetailDialog(entityClone);
         if (result == null)
         {
@@ -846,7 +849,7 @@ public partial class ProductDetailVM : ObservableObject
         }
 
         var productHandlingUnitTypeMapping = this.SelectedProductHandlingUnitTypeMapping.GetEntity();
-        var productHandlingUnitTypeMappingClone = productHandlingUnitTypeMapping.Clone();
+        var productHandlingUnitTypeMappingClone = productHandlingUnitTypeMapping.GetClone();
         var dialog = new ProductHandlingUnitTypeMappingDetailDialog(productHandlingUnitTypeMapping: productHandlingUnitTypeMappingClone);
         var result = dialog.ShowDialog();
 
@@ -905,7 +908,7 @@ public partial class ProductDetailVM : ObservableObject
             return;
         }
         var packSpecProduct = this.SelectedPackSpecProduct.GetEntity();
-        var packSpecProductClone = packSpecProduct.Clone();
+        var packSpecProductClone = packSpecProduct.GetClone();
         var dialog = new PackSpecProductDetailDialog(packSpecProduct: packSpecProductClone);
         var result = dialog.ShowDialog();
 
@@ -1029,6 +1032,9 @@ public partial class ProductDetailVM : ObservableObject
     #endregion
 
     #region Delete
+    protected bool CanDelete() => ProductModel.Id.HasValue;
+    protected bool CanDuplicate() => ProductModel.Id.HasValue;
+
     [RelayCommand(CanExecute = nameof(CanDelete))]
     private async Task Delete()
     {

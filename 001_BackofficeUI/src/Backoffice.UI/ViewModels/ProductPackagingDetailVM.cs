@@ -10,8 +10,6 @@ using Shared.DI.Infrastructure;
 using Shared.Client.Interfaces;
 using Shared.Interfaces;
 using Shared.Client.Enums;
-using Shared.Common.ExtensionMethods;
-using Shared.Events.Helpers;
 using Shared.Common.Models;
 using Shared.Common.Validators;
 using Shared.Data.Entities;

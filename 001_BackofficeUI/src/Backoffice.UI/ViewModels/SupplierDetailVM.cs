@@ -148,6 +148,7 @@ namespace Backoffice.UI.ViewModels
             supplier.Name += " (copia)";
             supplier.Code = string.Empty;
             supplier.VatNumber = string.Empty;
+            supplier.SupplierLayingHouses?.ForEach(h => h.Id = null);
             SupplierModel = new SupplierModel(supplier);
         }
 
@@ -340,6 +341,8 @@ namespace Backoffice.UI.ViewModels
         }
 
         private bool CanSave() => SupplierModel.IsChanged;
+        private bool CanDelete() => SupplierModel.Id.HasValue;
+        private bool CanDuplicate() => SupplierModel.Id.HasValue;
 
         [RelayCommand]
         public void Cancel() => RequestClose?.Invoke();
