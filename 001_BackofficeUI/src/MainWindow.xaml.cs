@@ -12,4 +12,10 @@ public partial class MainWindow : BackofficeWindow
     }
 
     private void Customers_Click(object sender, RoutedEventArgs e) => new CustomerDetailWindow().Show();
+
+    private void Suppliers_Click(object sender, RoutedEventArgs e) => new SupplierDetailWindow().Show();
+
+    private void Products_Click(object sender, RoutedEventArgs e) => new ProductDetailWindow().Show();
+
+    private void ProductMultiSelect_Click(object sender, RoutedEventArgs e) => new ProductMultiSelectDialog().ShowDialog();
 }
