@@ -18,4 +18,8 @@ public partial class MainWindow : BackofficeWindow
     private void Products_Click(object sender, RoutedEventArgs e) => new ProductDetailWindow().Show();
 
     private void ProductMultiSelect_Click(object sender, RoutedEventArgs e) => new ProductMultiSelectDialog().ShowDialog();
+
+    private void StockLevels_Click(object sender, RoutedEventArgs e) => new StockLevelIndexWindow().Show();
+
+    private void Traceability_Click(object sender, RoutedEventArgs e) => new TraceabilityWindow().Show();
 }

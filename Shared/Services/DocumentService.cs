@@ -107,7 +107,7 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
         return document;
     }
 
-    /// <summary>A new lot takes the lot of its product with the same code when there is one, otherwise it is created under the trade lot of its code.</summary>
+    /// <summary>A new lot takes the lot of its product with the same code when there is one, otherwise it is created, of its product type's lot type, under the trade lot of its code.</summary>
     private async Task SaveLotAsync(BackofficeDbContext context, Lot lot)
     {
         if (lot.Id == null)
@@ -117,6 +117,8 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
             if (lot.Id != null)
                 return;
 
+            lot.LotTypeId = lot.LotType?.Id ?? lot.LotTypeId
+                ?? await context.Set<Product>().Where(p => p.Id == productId).Select(p => p.ProductType!.LotTypeId).FirstOrDefaultAsync();
             var tradeLot = await context.Set<TradeLot>().FirstOrDefaultAsync(t => t.Code == lot.Code);
             if (tradeLot == null)
             {

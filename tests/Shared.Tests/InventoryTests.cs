@@ -57,7 +57,7 @@ public class InventoryTests : IDisposable
         var eggs = await AddProductAsync(_db, "EMB", new Guid("00000004-0000-0000-0000-000000000003"));
         var production = NewDocument("OP", "finished",
             Line(box, new DocumentLineAllocation { Product = box, Quantity = 10, OriginLocationId = Pavilion }),
-            Line(eggs, new DocumentLineAllocation { Product = eggs, Quantity = 6, Lot = new Lot { Code = "T1", Product = eggs, LotTypeId = LotType.FinishedProductId } }));
+            Line(eggs, new DocumentLineAllocation { Product = eggs, Quantity = 6, Lot = new Lot { Code = "T1", Product = eggs } }));
         production.DestinationLocationId = Warehouse;
         production.DocumentLines![0].DocumentLineType = DocumentLineType.DocumentLinePlannedConsumption;
         production.DocumentLines[1].DocumentLineType = DocumentLineType.DocumentLineProduction;

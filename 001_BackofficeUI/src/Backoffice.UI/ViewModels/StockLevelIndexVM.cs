@@ -11,7 +11,6 @@ using Shared.Data.Models;
 using Shared.Data.Filters;
 using Shared.Interfaces;
 using Shared.Client.Wpf.BackofficeWindows;
-using Shared.ImportExport;
 
 namespace Backoffice.UI.ViewModels;
 

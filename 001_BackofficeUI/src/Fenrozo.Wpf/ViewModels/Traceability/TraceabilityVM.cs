@@ -1,15 +1,10 @@
-using Backoffice.UI.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Shared.Client.Extensions;
 using Shared.Client.Interfaces;
 using Shared.Client.Wpf.BackofficeWindows;
 using Shared.Data.Entities;
-using Shared.Data.EventMessages;
 using Shared.Data.Filters;
 using Shared.Data.Models;
-using Shared.Data.Views;
-using Shared.Extensions;
 using Shared.Interfaces;
 using System.Collections.ObjectModel;
 using System.Threading.Channels;
@@ -85,7 +80,7 @@ public partial class TraceabilityVM : ObservableObject
 			OriginLocationName = movement.FromLocation?.Name ?? string.Empty,
 			DestinationLocationName = movement.ToLocation?.Name ?? string.Empty
 		};
-		if (movement.Document.DocumentTypeId == DocumentType.OPId && !movement.Location.IsVirtual)
+		if (movement.Document.DocumentTypeId == DocumentType.OPId && movement.Location.IsVirtual)
 		{
 			var filter = new InventoryFilter()
 			{
