@@ -65,8 +65,9 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
         var lines = document.DocumentLines ?? [];
         await using (var context = await ContextFactory.CreateDbContextAsync())
         {
-            await context.Set<StockMovement>().Where(m => m.DocumentId == document.Id).ExecuteDeleteAsync();
-            if (document.Id == null)
+            if (document.Id != null)
+                await context.Set<StockMovement>().Where(m => m.DocumentId == document.Id).ExecuteDeleteAsync();
+            else
             {
                 document.Number = (await context.Set<Document>().Where(d => d.DocumentTypeId == document.DocumentTypeId && d.SeriesId == document.SeriesId)
                     .MaxAsync(d => (int?)d.Number) ?? 0) + 1;
