@@ -1,4 +1,6 @@
 using System.Windows;
+using Backoffice.Factories;
+using Backoffice.Interfaces;
 using Backoffice.UI.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,6 +25,7 @@ public partial class App : Application
         services.AddSingleton<IMessageDialogManager, MessageDialogManager>();
         services.AddSingleton<IToastManager, ToastManager>();
         services.AddSingleton<IUIThreadHelper, UIThreadHelper>();
+        services.AddSingleton<IWindowFactory, WindowFactory>();
         foreach (var viewModel in typeof(App).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("VM")))
             services.AddTransient(viewModel);
 

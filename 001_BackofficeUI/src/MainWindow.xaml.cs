@@ -1,3 +1,5 @@
+using System.Windows;
+using Backoffice.UI.Views;
 using Shared.Wpf.Components;
 
 namespace Backoffice.UI;
@@ -8,4 +10,12 @@ public partial class MainWindow : BackofficeWindow
     {
         InitializeComponent();
     }
+
+    private void Company_Click(object sender, RoutedEventArgs e) => new CompanyDetailWindow().Show();
+
+    private void Carriers_Click(object sender, RoutedEventArgs e) => new CarrierIndexWindow().Show();
+
+    private void Drivers_Click(object sender, RoutedEventArgs e) => new DriverDetailWindow().Show();
+
+    private void Employees_Click(object sender, RoutedEventArgs e) => new EmployeeDetailWindow().Show();
 }

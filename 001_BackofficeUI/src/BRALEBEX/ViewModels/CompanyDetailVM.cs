@@ -55,7 +55,7 @@ namespace Backoffice.UI.ViewModels
             }
             catch (System.Exception ex)
             {
-                _logger.LogError(ex, "Erro ao inicializar ProductDetailVM");
+                _logger.LogError(ex, "Erro ao inicializar CompanyDetailVM");
                 _messageDialogManager.Show(ex.Message);
                 RequestClose?.Invoke();
             }

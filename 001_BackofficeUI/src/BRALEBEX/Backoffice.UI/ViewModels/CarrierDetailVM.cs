@@ -130,6 +130,8 @@ namespace Backoffice.UI.ViewModels
             {
                 throw new Exception("Transportadora não encontrado");
             }
+            carrier.Country = Countries.FirstOrDefault(c => c.Id == carrier.CountryId);
+            carrier.AddressCountry = Countries.FirstOrDefault(c => c.Id == carrier.AddressCountryId);
 
             CarrierModel = new CarrierModel(carrier);
         }
@@ -279,6 +281,8 @@ namespace Backoffice.UI.ViewModels
         }
 
         private bool CanSave() => CarrierModel.IsChanged;
+        protected bool CanDelete() => CarrierModel.Id.HasValue;
+        protected bool CanDuplicate() => CarrierModel.Id.HasValue;
 
         [RelayCommand]
         public void Cancel() => RequestClose?.Invoke();

@@ -1,6 +1,5 @@
 using Shared.Client.Enums;
 using Shared.Client.Interfaces;
-using Shared.Common;
 using Shared.Common.Models;
 using Shared.Common.Validators;
 using Shared.Data.Entities;
@@ -261,6 +260,8 @@ namespace Backoffice.UI.ViewModels
         {
             return DriverModel.IsChanged;
         }
+        protected bool CanDelete() => DriverModel.Id.HasValue;
+        protected bool CanDuplicate() => DriverModel.Id.HasValue;
 
         [RelayCommand]
         public void Cancel()

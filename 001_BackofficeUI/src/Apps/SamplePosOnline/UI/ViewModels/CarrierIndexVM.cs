@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Shared.Client.Enums;
 using Shared.Client.Interfaces;
-using Shared.Common;
 using Shared.Data.Common;
 using Shared.Data.Entities;
 using Shared.Events;
@@ -91,7 +90,7 @@ public partial class CarrierIndexVM : BaseEntityIndexVM<Carrier>, IEntityIndexVM
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Erro ao carregar dados dos clientes.");
+            _logger.LogError(ex, "Erro ao carregar dados das transportadoras.");
             _messageDialogManager.Show(ex.Message, "Erro ao carregar dados", MessageDialogButton.OK, MessageDialogIcon.Error);
             return;
         }
@@ -156,7 +155,7 @@ public partial class CarrierIndexVM : BaseEntityIndexVM<Carrier>, IEntityIndexVM
         }
 
         // Confirm deletion with the user
-        MessageDialogResult result = _messageDialogManager.Show("Tem a certeza que quer apagar este cliente?", "Confirmação",
+        MessageDialogResult result = _messageDialogManager.Show("Tem a certeza que quer apagar esta transportadora?", "Confirmação",
             MessageDialogButton.OKCancel, MessageDialogIcon.Warning);
 
         if (result != MessageDialogResult.OK)

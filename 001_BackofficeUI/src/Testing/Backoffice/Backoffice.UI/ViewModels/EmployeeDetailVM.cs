@@ -8,7 +8,6 @@ using Shared.Common.Validators;
 using Shared.Data.Entities;
 using Shared.Data.Common;
 using Shared.DI.Infrastructure;
-using Shared.Extensions;
 using Shared.Interfaces;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -323,6 +322,8 @@ namespace Backoffice.UI.ViewModels
         {
             return EmployeeModel.IsChanged;
         }
+        protected bool CanDelete() => EmployeeModel.Id.HasValue;
+        protected bool CanDuplicate() => EmployeeModel.Id.HasValue;
 
         /// <summary>
         /// Cancel

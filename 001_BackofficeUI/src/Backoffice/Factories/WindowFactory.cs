@@ -1,0 +1,5 @@
+using Backoffice.Interfaces;
+
+namespace Backoffice.Factories;
+
+public class WindowFactory : IWindowFactory;
