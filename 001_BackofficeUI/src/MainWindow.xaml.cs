@@ -18,4 +18,12 @@ public partial class MainWindow : BackofficeWindow
     private void Products_Click(object sender, RoutedEventArgs e) => new ProductDetailWindow().Show();
 
     private void ProductMultiSelect_Click(object sender, RoutedEventArgs e) => new ProductMultiSelectDialog().ShowDialog();
+
+    private void Company_Click(object sender, RoutedEventArgs e) => new CompanyDetailWindow().Show();
+
+    private void Carriers_Click(object sender, RoutedEventArgs e) => new CarrierIndexWindow().Show();
+
+    private void Drivers_Click(object sender, RoutedEventArgs e) => new DriverDetailWindow().Show();
+
+    private void Employees_Click(object sender, RoutedEventArgs e) => new EmployeeDetailWindow().Show();
 }
