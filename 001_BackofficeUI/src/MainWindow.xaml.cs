@@ -22,4 +22,12 @@ public partial class MainWindow : BackofficeWindow
     private void StockLevels_Click(object sender, RoutedEventArgs e) => new StockLevelIndexWindow().Show();
 
     private void Traceability_Click(object sender, RoutedEventArgs e) => new TraceabilityWindow().Show();
+
+    private void Company_Click(object sender, RoutedEventArgs e) => new CompanyDetailWindow().Show();
+
+    private void Carriers_Click(object sender, RoutedEventArgs e) => new CarrierIndexWindow().Show();
+
+    private void Drivers_Click(object sender, RoutedEventArgs e) => new DriverDetailWindow().Show();
+
+    private void Employees_Click(object sender, RoutedEventArgs e) => new EmployeeDetailWindow().Show();
 }
