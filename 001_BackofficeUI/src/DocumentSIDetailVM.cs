@@ -66,6 +66,7 @@ namespace Backoffice.UI.ViewModels
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(DuplicateCommand))]
         [NotifyCanExecuteChangedFor(nameof(DeleteCommand))]
+        [NotifyCanExecuteChangedFor(nameof(AttachDocumentCommand))]
         [NotifyPropertyChangedFor(nameof(IsEditMode))]
         [NotifyPropertyChangedFor(nameof(DocumentTitle))]
         private DocumentModel documentModel = new DocumentModel();
@@ -129,6 +130,8 @@ namespace Backoffice.UI.ViewModels
             DocumentModel.Id != null ?
             $"{_siDocumentType?.Description} {DocumentModel.Barcode}" :
             $"Criar {_siDocumentType?.Description}";
+
+        public bool IsEditMode => DocumentModel.Id.HasValue;
 
         public bool ShowConfirmButton =>
             DocumentModel.DocumentStatus?.Code != "closed" && DocumentModel.DocumentStatus?.Code != "canceled" && DocumentModel.DocumentStatus?.Code != "confirmed";
@@ -966,6 +969,8 @@ namespace Backoffice.UI.ViewModels
                 _messageDialogManager.Show("Erro ao cancelar documento: " + ex.Message, "Cancelar Documento", MessageDialogButton.OK, MessageDialogIcon.Warning);
             }
         }
+
+        protected bool CanDuplicate() => DocumentModel.Id.HasValue;
 
         protected bool CanDelete()
         {

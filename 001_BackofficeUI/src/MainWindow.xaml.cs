@@ -30,4 +30,10 @@ public partial class MainWindow : BackofficeWindow
     private void Drivers_Click(object sender, RoutedEventArgs e) => new DriverDetailWindow().Show();
 
     private void Employees_Click(object sender, RoutedEventArgs e) => new EmployeeDetailWindow().Show();
+
+    private void SupplierOrders_Click(object sender, RoutedEventArgs e) => new DocumentRFDetailWindow().Show();
+
+    private void GoodsReceipts_Click(object sender, RoutedEventArgs e) => new DocumentRMDetailWindow().Show();
+
+    private void SupplierEntries_Click(object sender, RoutedEventArgs e) => new DocumentSIDetailWindow().Show();
 }

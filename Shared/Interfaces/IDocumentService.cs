@@ -7,6 +7,10 @@ public interface IDocumentService : IEntityService<Document>
 {
     Task<List<Document>> GetAllAsync(string[]? includes = null, DocumentFilter? filter = null);
 
+    Task<List<Document>> GetOrdersToReceiveAsync(Guid seriesId, Guid supplierId);
+
+    Task<Document> ReturnToSupplierAsync(Guid documentId, Dictionary<Guid, decimal> quantities);
+
     Task<Document?> GetFirstAsync(Guid documentTypeId, Guid seriesId);
 
     Task<Document?> GetLastAsync(Guid documentTypeId, Guid seriesId);

@@ -35,6 +35,56 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
         return await query.OrderBy(d => d.Barcode).ToListAsync();
     }
 
+    /// <summary>The confirmed supplier orders (RF) of the series and supplier, each with its product lines that no document in force has taken yet; orders with none left are left out.</summary>
+    public async Task<List<Document>> GetOrdersToReceiveAsync(Guid seriesId, Guid supplierId)
+    {
+        await using var context = await ContextFactory.CreateDbContextAsync();
+        var inForce = context.Set<Document>().Where(d => d.DocumentStatus!.Code != "canceled").Select(d => d.Id);
+        var taken = await context.Set<DocumentLine>().Where(l => l.OriginDocumentLineId != null && inForce.Contains(l.DocumentId))
+            .Select(l => l.OriginDocumentLineId!.Value).ToListAsync();
+        var orders = await Include(context.Set<Document>(), ["DocumentLines.Product", "DocumentLines.UOM"])
+            .Where(d => d.DocumentType!.Code == "RF" && d.DocumentStatus!.Code == "confirmed" && d.SeriesId == seriesId && d.SupplierId == supplierId)
+            .OrderBy(d => d.Number).ToListAsync();
+        foreach (var order in orders)
+            order.DocumentLines = order.DocumentLines!.Where(l => l.ProductId != null && !taken.Contains(l.Id!.Value)).OrderBy(l => l.LineNumber).ToList();
+        return orders.Where(d => d.DocumentLines!.Count > 0).ToList();
+    }
+
+    /// <summary>
+    /// Records quantities of the document's allocations (by allocation Id) back to its supplier as a finished DF document, which takes them out of
+    /// where they were put in: each from its allocation's destination location and pallet.
+    /// </summary>
+    public async Task<Document> ReturnToSupplierAsync(Guid documentId, Dictionary<Guid, decimal> quantities)
+    {
+        var document = (await FindByIdAsync(documentId, "DocumentLines.DocumentLineAllocations"))!;
+        if (document.DocumentLines!.SelectMany(l => l.DocumentLineAllocations!).Any(a => quantities.GetValueOrDefault(a.Id!.Value) is var q && (q < 0 || q > a.Quantity)))
+            throw new InvalidOperationException("A quantidade a devolver tem de estar entre zero e a quantidade recebida.");
+
+        var lines = document.DocumentLines!.Select(l => new DocumentLine
+        {
+            ProductId = l.ProductId, ProductPackagingId = l.ProductPackagingId, UOMId = l.UOMId,
+            OriginDocumentId = documentId, OriginDocumentLineId = l.Id, OriginDocumentLineNumber = l.LineNumber,
+            DocumentLineAllocations = l.DocumentLineAllocations!.Where(a => quantities.GetValueOrDefault(a.Id!.Value) > 0).Select(a => new DocumentLineAllocation
+            {
+                ProductId = a.ProductId ?? l.ProductId, LotId = a.LotId, UOMId = a.UOMId ?? l.UOMId, Quantity = quantities[a.Id!.Value],
+                OriginLocationId = a.DestinationLocationId ?? document.DestinationLocationId, OriginHandlingUnitId = a.DestinationHandlingUnitId,
+            }).ToList(),
+        }).Where(l => l.DocumentLineAllocations!.Count > 0).ToList();
+        if (lines.Count == 0)
+            throw new InvalidOperationException("Indique as quantidades a devolver.");
+        lines.ForEach(l => l.Quantity = l.DocumentLineAllocations!.Sum(a => a.Quantity));
+
+        await using var context = await ContextFactory.CreateDbContextAsync();
+        return await SaveDocumentAsync(new Document
+        {
+            Date = DateTime.Today,
+            DocumentTypeId = await context.Set<DocumentType>().Where(t => t.Code == "DF").Select(t => t.Id).FirstAsync(),
+            DocumentStatusId = await context.Set<DocumentStatus>().Where(s => s.Code == FinishedCode).Select(s => s.Id).FirstAsync(),
+            SeriesId = document.SeriesId, SupplierId = document.SupplierId, OriginLocationId = document.DestinationLocationId,
+            DocumentLines = lines,
+        });
+    }
+
     public Task<Document?> GetFirstAsync(Guid documentTypeId, Guid seriesId) => StepAsync(documentTypeId, seriesId, null, true);
 
     public Task<Document?> GetLastAsync(Guid documentTypeId, Guid seriesId) => StepAsync(documentTypeId, seriesId, null, false);

@@ -14,8 +14,6 @@ using Shared.Interfaces;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
-using Backoffice.UI.Infrastructure;
-using Backoffice.UI.Validators;
 using Backoffice.UI.Views;
 using Shared.Client.Wpf.BackofficeWindows;
 using System.Text;
@@ -39,6 +37,8 @@ public partial class DocumentRFDetailVM : ObservableValidator
             return $"Criar {_rfDocumentType?.Description}";
         }
     }
+
+    public bool IsEditMode => DocumentModel.Id.HasValue;
 
     public bool IsConfirmButtonVisible => DocumentModel.DocumentStatus?.Code == "open" || DocumentModel.DocumentStatus?.Code == "draft";
 
@@ -69,7 +69,7 @@ public partial class DocumentRFDetailVM : ObservableValidator
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(DuplicateCommand), nameof(DeleteCommand), nameof(SaveCommand), nameof(SaveAndConfirmCommand),
-        nameof(CancelDocumentCommand))]
+        nameof(CancelDocumentCommand), nameof(AddLineCommand))]
     [NotifyPropertyChangedFor(nameof(IsEditMode), nameof(DocumentTitle))]
     private DocumentModel documentModel = new DocumentModel();
     
@@ -614,6 +614,8 @@ public partial class DocumentRFDetailVM : ObservableValidator
             _messageDialogManager.Show("Cancelar Documento", $"Erro ao cancelar documento: {e.Message}", MessageDialogButton.OK, MessageDialogIcon.Error);
         }
     }
+
+    protected bool CanDuplicate() => DocumentModel.Id.HasValue;
 
     protected bool CanDelete()
     {

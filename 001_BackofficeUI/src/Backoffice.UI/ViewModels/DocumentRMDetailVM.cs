@@ -63,6 +63,8 @@ public partial class DocumentRMDetailVM : ObservableObject
         }
     }
 
+    public bool IsEditMode => DocumentModel.Id.HasValue;
+
     public bool ShowConfirmButton
     {
         get
@@ -88,6 +90,7 @@ public partial class DocumentRMDetailVM : ObservableObject
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(DuplicateCommand))]
     [NotifyCanExecuteChangedFor(nameof(DeleteCommand))]
+    [NotifyCanExecuteChangedFor(nameof(AttachDocumentCommand))]
     [NotifyPropertyChangedFor(nameof(IsEditMode))]
     [NotifyPropertyChangedFor(nameof(DocumentTitle))]
     private DocumentModel documentModel = new DocumentModel();
@@ -961,6 +964,8 @@ public partial class DocumentRMDetailVM : ObservableObject
             _messageDialogManager.Show($"Erro ao cancelar documento: {ex.Message}", "Cancelar Documento", MessageDialogButton.OK, MessageDialogIcon.Error);
         }
     }
+
+    protected bool CanDuplicate() => DocumentModel.Id.HasValue;
 
     protected bool CanDelete()
     {
