@@ -2,6 +2,7 @@ using System.Windows;
 using Backoffice.UI.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Reporting.Interfaces;
 using Shared.Client.Interfaces;
 using Shared.DI.Infrastructure;
 using Shared.Interfaces;
@@ -23,6 +24,8 @@ public partial class App : Application
         services.AddSingleton<IMessageDialogManager, MessageDialogManager>();
         services.AddSingleton<IToastManager, ToastManager>();
         services.AddSingleton<IUIThreadHelper, UIThreadHelper>();
+        services.AddSingleton<IPrintingService, PrintingService>();
+        services.AddSingleton<IReportManager, ReportManager>();
         foreach (var viewModel in typeof(App).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("VM")))
             services.AddTransient(viewModel);
 

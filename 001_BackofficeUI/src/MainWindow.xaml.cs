@@ -1,3 +1,5 @@
+using System.Windows;
+using Backoffice.UI.Views;
 using Shared.Wpf.Components;
 
 namespace Backoffice.UI;
@@ -8,4 +10,6 @@ public partial class MainWindow : BackofficeWindow
     {
         InitializeComponent();
     }
+
+    private void Reports_Click(object sender, RoutedEventArgs e) => new ReportIndexWindow().Show();
 }

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 using Backoffice.UI.Views.Dialogs;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -8,7 +9,6 @@ using Reporting.Interfaces;
 using Reporting.Services;
 using Shared.Client.Enums;
 using Shared.Client.Interfaces;
-using Shared.Common.Dtos;
 using Shared.Common.Dtos.Print;
 using Shared.Data.Entities;
 using Shared.DI.Infrastructure;

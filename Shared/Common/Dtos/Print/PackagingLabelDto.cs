@@ -1,0 +1,3 @@
+namespace Shared.Common.Dtos.Print;
+
+public class PackagingLabelDto;
