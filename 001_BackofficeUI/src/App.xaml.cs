@@ -1,4 +1,6 @@
 using System.Windows;
+using Backoffice.Factories;
+using Backoffice.Interfaces;
 using Backoffice.UI.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -24,6 +26,7 @@ public partial class App : Application
         services.AddSingleton<IMessageDialogManager, MessageDialogManager>();
         services.AddSingleton<IToastManager, ToastManager>();
         services.AddSingleton<IUIThreadHelper, UIThreadHelper>();
+        services.AddSingleton<IWindowFactory, WindowFactory>();
         services.AddSingleton<IPrintingService, PrintingService>();
         services.AddSingleton<IReportManager, ReportManager>();
         foreach (var viewModel in typeof(App).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("VM")))

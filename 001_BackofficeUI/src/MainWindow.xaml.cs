@@ -11,5 +11,25 @@ public partial class MainWindow : BackofficeWindow
         InitializeComponent();
     }
 
+    private void Customers_Click(object sender, RoutedEventArgs e) => new CustomerDetailWindow().Show();
+
+    private void Suppliers_Click(object sender, RoutedEventArgs e) => new SupplierDetailWindow().Show();
+
+    private void Products_Click(object sender, RoutedEventArgs e) => new ProductDetailWindow().Show();
+
+    private void ProductMultiSelect_Click(object sender, RoutedEventArgs e) => new ProductMultiSelectDialog().ShowDialog();
+
+    private void StockLevels_Click(object sender, RoutedEventArgs e) => new StockLevelIndexWindow().Show();
+
+    private void Traceability_Click(object sender, RoutedEventArgs e) => new TraceabilityWindow().Show();
+
+    private void Company_Click(object sender, RoutedEventArgs e) => new CompanyDetailWindow().Show();
+
+    private void Carriers_Click(object sender, RoutedEventArgs e) => new CarrierIndexWindow().Show();
+
+    private void Drivers_Click(object sender, RoutedEventArgs e) => new DriverDetailWindow().Show();
+
+    private void Employees_Click(object sender, RoutedEventArgs e) => new EmployeeDetailWindow().Show();
+
     private void Reports_Click(object sender, RoutedEventArgs e) => new ReportIndexWindow().Show();
 }
