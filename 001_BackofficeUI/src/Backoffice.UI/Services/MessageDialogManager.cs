@@ -6,7 +6,7 @@ namespace Backoffice.UI.Services;
 
 public class MessageDialogManager : IMessageDialogManager
 {
-    public MessageDialogResult Show(string message, string caption = "", MessageDialogButton button = MessageDialogButton.OK, MessageDialogIcon icon = MessageDialogIcon.None)
+    public MessageDialogResult Show(string message, string caption, MessageDialogButton button = MessageDialogButton.OK, MessageDialogIcon icon = MessageDialogIcon.None)
     {
         var image = icon switch
         {
