@@ -4,6 +4,7 @@ using Backoffice.Interfaces;
 using Backoffice.UI.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Reporting.Interfaces;
 using Shared.Client.Interfaces;
 using Shared.DI.Infrastructure;
 using Shared.Interfaces;
@@ -26,6 +27,8 @@ public partial class App : Application
         services.AddSingleton<IToastManager, ToastManager>();
         services.AddSingleton<IUIThreadHelper, UIThreadHelper>();
         services.AddSingleton<IWindowFactory, WindowFactory>();
+        services.AddSingleton<IPrintingService, PrintingService>();
+        services.AddSingleton<IReportManager, ReportManager>();
         foreach (var viewModel in typeof(App).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("VM")))
             services.AddTransient(viewModel);
 

@@ -36,4 +36,6 @@ public partial class MainWindow : BackofficeWindow
     private void GoodsReceipts_Click(object sender, RoutedEventArgs e) => new DocumentRMDetailWindow().Show();
 
     private void SupplierEntries_Click(object sender, RoutedEventArgs e) => new DocumentSIDetailWindow().Show();
+
+    private void Reports_Click(object sender, RoutedEventArgs e) => new ReportIndexWindow().Show();
 }
