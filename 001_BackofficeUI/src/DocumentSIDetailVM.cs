@@ -366,6 +366,7 @@ namespace Backoffice.UI.ViewModels
             };
 
             IsClosed = false;
+            SourceDocuments.Clear(); HandlingUnits.Clear();
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
 

@@ -326,6 +326,7 @@ public partial class DocumentRMDetailVM : ObservableObject
         DocumentModel = newDocumentModel;
         DocumentModel.IsChanged = false;
         IsClosed = false;
+        SourceDocuments.Clear(); HandlingUnits.Clear();
 
         RefreshVisibilities();
     }
