@@ -1,3 +1,4 @@
+using Shared.Data.Common;
 using Shared.Data.Entities;
 using Shared.Data.Filters;
 
@@ -6,6 +7,8 @@ namespace Shared.Interfaces;
 public interface IDocumentService : IEntityService<Document>
 {
     Task<List<Document>> GetAllAsync(string[]? includes = null, DocumentFilter? filter = null);
+
+    Task<PaginatedResult<Document>> GetPaginatedByTypeAsync(string documentTypeCode, int page, int pageSize, string? searchQuery, List<OrderCriterion<Document>> orderCriteria, string[]? includes = null);
 
     Task<Document?> GetFirstAsync(Guid documentTypeId, Guid seriesId);
 

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Shared.Data;
+using Shared.Data.Common;
 using Shared.Data.Entities;
 using Shared.Data.Enums;
 using Shared.Data.Filters;
@@ -33,6 +34,13 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
         if (filter?.Ids is { } ids)
             query = query.Where(d => ids.Contains(d.Id!.Value));
         return await query.OrderBy(d => d.Barcode).ToListAsync();
+    }
+
+    public async Task<PaginatedResult<Document>> GetPaginatedByTypeAsync(string documentTypeCode, int page, int pageSize, string? searchQuery, List<OrderCriterion<Document>> orderCriteria, string[]? includes = null)
+    {
+        await using var context = await ContextFactory.CreateDbContextAsync();
+        var query = Search(Include(context.Set<Document>(), includes), searchQuery).Where(d => d.DocumentType!.Code == documentTypeCode);
+        return await PaginateAsync(Order(query, orderCriteria), page, pageSize);
     }
 
     public Task<Document?> GetFirstAsync(Guid documentTypeId, Guid seriesId) => StepAsync(documentTypeId, seriesId, null, true);

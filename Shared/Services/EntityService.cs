@@ -74,8 +74,11 @@ public class EntityService<T>(IDbContextFactory<BackofficeDbContext> contextFact
     public virtual async Task<PaginatedResult<T>> GetPaginated2Async(int page, int pageSize, string? searchQuery, List<OrderCriterion<T>> orderCriteria, string[]? includes = null)
     {
         await using var context = await ContextFactory.CreateDbContextAsync();
-        var query = Search(Include(context.Set<T>(), includes), searchQuery);
+        return await PaginateAsync(Order(Search(Include(context.Set<T>(), includes), searchQuery), orderCriteria), page, pageSize);
+    }
 
+    protected static IQueryable<T> Order(IQueryable<T> query, List<OrderCriterion<T>> orderCriteria)
+    {
         IOrderedQueryable<T>? ordered = null;
         foreach (var criterion in orderCriteria)
         {
@@ -84,8 +87,7 @@ public class EntityService<T>(IDbContextFactory<BackofficeDbContext> contextFact
                 ? (descending ? query.OrderByDescending(criterion.KeySelector) : query.OrderBy(criterion.KeySelector))
                 : (descending ? ordered.ThenByDescending(criterion.KeySelector) : ordered.ThenBy(criterion.KeySelector));
         }
-
-        return await PaginateAsync(ordered ?? query, page, pageSize);
+        return ordered ?? query;
     }
 
     /// <summary>Keeps the records whose search fields contain the text, case-insensitively.</summary>
