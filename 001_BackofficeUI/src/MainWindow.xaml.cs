@@ -32,4 +32,8 @@ public partial class MainWindow : BackofficeWindow
     private void Employees_Click(object sender, RoutedEventArgs e) => new EmployeeDetailWindow().Show();
 
     private void Reports_Click(object sender, RoutedEventArgs e) => new ReportIndexWindow().Show();
+
+    private void CustomerOrders_Click(object sender, RoutedEventArgs e) => new DocumentECIndexWindow().Show();
+
+    private void Shipments_Click(object sender, RoutedEventArgs e) => new DocumentEXIndexWindow().Show();
 }

@@ -8,6 +8,8 @@ public interface IDocumentService : IEntityService<Document>
 {
     Task<List<Document>> GetAllAsync(string[]? includes = null, DocumentFilter? filter = null);
 
+    Task<List<Document>> GetOrdersToShipAsync(Guid seriesId, Guid customerId);
+
     Task<PaginatedResult<Document>> GetPaginatedByTypeAsync(string documentTypeCode, int page, int pageSize, string? searchQuery, List<OrderCriterion<Document>> orderCriteria, string[]? includes = null);
 
     Task<Document?> GetFirstAsync(Guid documentTypeId, Guid seriesId);

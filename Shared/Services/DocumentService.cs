@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Shared.Data;
 using Shared.Data.Common;
@@ -34,6 +35,23 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
         if (filter?.Ids is { } ids)
             query = query.Where(d => ids.Contains(d.Id!.Value));
         return await query.OrderBy(d => d.Barcode).ToListAsync();
+    }
+
+    /// <summary>The confirmed customer orders (EC) of the series and customer, each with its product lines that no document in force has taken yet; orders with none left are left out.</summary>
+    public Task<List<Document>> GetOrdersToShipAsync(Guid seriesId, Guid customerId) => GetOpenOrdersAsync("EC", seriesId, d => d.CustomerId == customerId);
+
+    private async Task<List<Document>> GetOpenOrdersAsync(string typeCode, Guid seriesId, Expression<Func<Document, bool>> party)
+    {
+        await using var context = await ContextFactory.CreateDbContextAsync();
+        var inForce = context.Set<Document>().Where(d => d.DocumentStatus!.Code != "canceled").Select(d => d.Id);
+        var taken = await context.Set<DocumentLine>().Where(l => l.OriginDocumentLineId != null && inForce.Contains(l.DocumentId))
+            .Select(l => l.OriginDocumentLineId!.Value).ToListAsync();
+        var orders = await Include(context.Set<Document>(), ["DocumentLines.Product", "DocumentLines.UOM"]).Where(party)
+            .Where(d => d.DocumentType!.Code == typeCode && d.DocumentStatus!.Code == "confirmed" && d.SeriesId == seriesId)
+            .OrderBy(d => d.Number).ToListAsync();
+        foreach (var order in orders)
+            order.DocumentLines = order.DocumentLines!.Where(l => l.ProductId != null && !taken.Contains(l.Id!.Value)).OrderBy(l => l.LineNumber).ToList();
+        return orders.Where(d => d.DocumentLines!.Count > 0).ToList();
     }
 
     public async Task<PaginatedResult<Document>> GetPaginatedByTypeAsync(string documentTypeCode, int page, int pageSize, string? searchQuery, List<OrderCriterion<Document>> orderCriteria, string[]? includes = null)

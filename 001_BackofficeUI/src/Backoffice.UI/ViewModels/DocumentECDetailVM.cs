@@ -1,4 +1,3 @@
-using Backoffice.UI.Util;
 using Backoffice.UI.Views;
 using CloneExtensions;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -8,8 +7,6 @@ using Shared.Client.Interfaces;
 using Shared.Client.Managers;
 using Shared.Client.Wpf.BackofficeWindows;
 using Shared.Common;
-using Shared.Common.Attributes;
-using Shared.Common.Enums;
 using Shared.Common.Models;
 using Shared.Common.Validators;
 using Shared.Data.Entities;
@@ -18,7 +15,6 @@ using Shared.DI.Infrastructure;
 using Shared.Events.Interfaces;
 using Shared.Interfaces;
 using Shared.Util;
-using Shared.Wpf.Util;
 using System.Collections.ObjectModel;
 using System.Text;
 
@@ -72,6 +68,8 @@ namespace Backoffice.UI.ViewModels
         [ObservableProperty] private bool isClosed;
 
         [ObservableProperty] private bool allowEdit;
+
+        public bool IsEditMode => DocumentModel.Id.HasValue;
 
         public bool IsPromisedDeliveryDateEnabled => DocumentModel.DocumentStatus?.Code != "finished";
 
@@ -475,7 +473,7 @@ namespace Backoffice.UI.ViewModels
         [RelayCommand(CanExecute = nameof(CanSave))]
         public async Task Save(DocumentStatus? newDocumentStatus = null)
         {
-            var document = DocumentModel.GetEntity().Clone<Document>();
+            var document = DocumentModel.GetEntity().GetClone();
 
             document.DocumentLines = document.DocumentLines!.Where(dl => dl.Product is not null).ToList();
 
@@ -562,6 +560,8 @@ namespace Backoffice.UI.ViewModels
         {
             DuplicateDocument();
         }
+
+        protected bool CanDuplicate() => DocumentModel.Id.HasValue;
 
         [RelayCommand(CanExecute = nameof(CanDelete))]
         async Task Delete()

@@ -78,6 +78,10 @@ namespace Backoffice.UI.ViewModels
         public List<Series> series = new List<Series>();
         [ObservableProperty]
         public List<Carrier> carriers = new List<Carrier>();
+        [ObservableProperty]
+        private List<Driver> drivers = [];
+        [ObservableProperty]
+        private List<Vehicle> vehicles = [];
         private readonly DocumentValidator _documentValidator = new();
         [ObservableProperty]
         private string sourceDocumentString = string.Empty;
@@ -92,6 +96,8 @@ namespace Backoffice.UI.ViewModels
         public string DocumentTitle => DocumentModel.Id.HasValue
                         ? $"{_exDocumentType?.Description} {DocumentModel.Barcode}"
                         : $"Criar {_exDocumentType?.Description}";
+
+        public bool IsEditMode => DocumentModel.Id.HasValue;
 
         public bool IsConfirmButtonVisible => (DocumentModel.DocumentStatus?.Code == "open"
                  || DocumentModel.DocumentStatus?.Code == "draft");
@@ -174,6 +180,8 @@ namespace Backoffice.UI.ViewModels
                 RefreshSeries(),
                 RefreshUOMs()
                 );
+            Drivers = await ServiceLocator.GetRequiredService<IDriverService>().GetAllAsync();
+            Vehicles = await ServiceLocator.GetRequiredService<IVehicleService>().GetAllAsync();
         }
         
         protected async Task RefreshDocumentStatuses()
@@ -375,6 +383,9 @@ namespace Backoffice.UI.ViewModels
             {
                 document.Series = Series.FirstOrDefault(c => c.Id == document.Series.Id);
             }
+            document.OriginLocation = OriginLocations.FirstOrDefault(l => l.Id == document.OriginLocationId) ?? document.OriginLocation;
+            document.Driver = Drivers.FirstOrDefault(d => d.Id == document.DriverId);
+            document.Vehicle = Vehicles.FirstOrDefault(v => v.Id == document.VehicleId);
             DocumentModel = new DocumentModel(document);
             if (DocumentModel.DocumentStatus != null)
             {//foi necessario este codigo porque os documentstatus podem vir de outros document types, logo nao estarao na lista
@@ -423,6 +434,8 @@ namespace Backoffice.UI.ViewModels
 
         private void DocumentModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
+            if (e.PropertyName == nameof(DocumentModel.IsChanged))
+                SaveCommand.NotifyCanExecuteChanged();
             if (e.PropertyName == nameof(DocumentModel.Customer))
             {
                 OriginDocumentSearchCommand.NotifyCanExecuteChanged();
@@ -974,6 +987,8 @@ namespace Backoffice.UI.ViewModels
         {
             DuplicateDocument();
         }
+
+        protected bool CanDuplicate() => DocumentModel.Id.HasValue;
 
         [RelayCommand(CanExecute = nameof(CanDelete))]
         private async Task Delete()
