@@ -1,3 +1,4 @@
+using Shared.Data.Common;
 using Shared.Data.Entities;
 using Shared.Data.Filters;
 
@@ -7,9 +8,13 @@ public interface IDocumentService : IEntityService<Document>
 {
     Task<List<Document>> GetAllAsync(string[]? includes = null, DocumentFilter? filter = null);
 
+    Task<List<Document>> GetOrdersToShipAsync(Guid seriesId, Guid customerId);
+
     Task<List<Document>> GetOrdersToReceiveAsync(Guid seriesId, Guid supplierId);
 
     Task<Document> ReturnToSupplierAsync(Guid documentId, Dictionary<Guid, decimal> quantities);
+
+    Task<PaginatedResult<Document>> GetPaginatedByTypeAsync(string documentTypeCode, int page, int pageSize, string? searchQuery, List<OrderCriterion<Document>> orderCriteria, string[]? includes = null);
 
     Task<Document?> GetFirstAsync(Guid documentTypeId, Guid seriesId);
 

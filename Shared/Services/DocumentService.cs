@@ -1,5 +1,7 @@
+using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Shared.Data;
+using Shared.Data.Common;
 using Shared.Data.Entities;
 using Shared.Data.Enums;
 using Shared.Data.Filters;
@@ -35,15 +37,20 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
         return await query.OrderBy(d => d.Barcode).ToListAsync();
     }
 
-    /// <summary>The confirmed supplier orders (RF) of the series and supplier, each with its product lines that no document in force has taken yet; orders with none left are left out.</summary>
-    public async Task<List<Document>> GetOrdersToReceiveAsync(Guid seriesId, Guid supplierId)
+    /// <summary>The confirmed customer orders (EC) of the series and customer, each with its product lines that no document in force has taken yet; orders with none left are left out.</summary>
+    public Task<List<Document>> GetOrdersToShipAsync(Guid seriesId, Guid customerId) => GetOpenOrdersAsync("EC", seriesId, d => d.CustomerId == customerId);
+
+    /// <summary>The confirmed supplier orders (RF) of the series and supplier, each with its product lines that no document in force has taken yet.</summary>
+    public Task<List<Document>> GetOrdersToReceiveAsync(Guid seriesId, Guid supplierId) => GetOpenOrdersAsync("RF", seriesId, d => d.SupplierId == supplierId);
+
+    private async Task<List<Document>> GetOpenOrdersAsync(string typeCode, Guid seriesId, Expression<Func<Document, bool>> party)
     {
         await using var context = await ContextFactory.CreateDbContextAsync();
         var inForce = context.Set<Document>().Where(d => d.DocumentStatus!.Code != "canceled").Select(d => d.Id);
         var taken = await context.Set<DocumentLine>().Where(l => l.OriginDocumentLineId != null && inForce.Contains(l.DocumentId))
             .Select(l => l.OriginDocumentLineId!.Value).ToListAsync();
-        var orders = await Include(context.Set<Document>(), ["DocumentLines.Product", "DocumentLines.UOM"])
-            .Where(d => d.DocumentType!.Code == "RF" && d.DocumentStatus!.Code == "confirmed" && d.SeriesId == seriesId && d.SupplierId == supplierId)
+        var orders = await Include(context.Set<Document>(), ["DocumentLines.Product", "DocumentLines.UOM"]).Where(party)
+            .Where(d => d.DocumentType!.Code == typeCode && d.DocumentStatus!.Code == "confirmed" && d.SeriesId == seriesId)
             .OrderBy(d => d.Number).ToListAsync();
         foreach (var order in orders)
             order.DocumentLines = order.DocumentLines!.Where(l => l.ProductId != null && !taken.Contains(l.Id!.Value)).OrderBy(l => l.LineNumber).ToList();
@@ -83,6 +90,13 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
             SeriesId = document.SeriesId, SupplierId = document.SupplierId, OriginLocationId = document.DestinationLocationId,
             DocumentLines = lines,
         });
+    }
+
+    public async Task<PaginatedResult<Document>> GetPaginatedByTypeAsync(string documentTypeCode, int page, int pageSize, string? searchQuery, List<OrderCriterion<Document>> orderCriteria, string[]? includes = null)
+    {
+        await using var context = await ContextFactory.CreateDbContextAsync();
+        var query = Search(Include(context.Set<Document>(), includes), searchQuery).Where(d => d.DocumentType!.Code == documentTypeCode);
+        return await PaginateAsync(Order(query, orderCriteria), page, pageSize);
     }
 
     public Task<Document?> GetFirstAsync(Guid documentTypeId, Guid seriesId) => StepAsync(documentTypeId, seriesId, null, true);
