@@ -35,6 +35,8 @@ public partial class MainWindow : BackofficeWindow
 
     private void GoodsReceipts_Click(object sender, RoutedEventArgs e) => new DocumentRMDetailWindow().Show();
 
+    private void SupplierReturns_Click(object sender, RoutedEventArgs e) => new DocumentDFIndexWindow().Show();
+
     private void SupplierEntries_Click(object sender, RoutedEventArgs e) => new DocumentSIDetailWindow().Show();
 
     private void Reports_Click(object sender, RoutedEventArgs e) => new ReportIndexWindow().Show();
