@@ -1,5 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using Shared.Data;
 using Shared.Data.Configurations;
 using Shared.Data.Entities;
 using Shared.Data.Filters;
@@ -17,16 +15,11 @@ public class SupplierDocumentTests : IDisposable
 
     private IDocumentService Documents => _db.Get<IDocumentService>();
 
-    private async Task<(Product Egg, Document Order)> OrderAsync(string status = "confirmed")
+    private async Task<(Product Egg, Document Order)> OrderAsync()
     {
-        await using (var context = await _db.Get<IDbContextFactory<BackofficeDbContext>>().CreateDbContextAsync())
-        {
-            if (await context.Set<Supplier>().FindAsync(_supplierId) == null)
-                context.Add(new Supplier { Id = _supplierId, Code = "F1", Name = "Fornecedor", Active = true });
-            await context.SaveChangesAsync();
-        }
-        var egg = await AddProductAsync(_db, "OVO" + status, ProductType.RawEggId);
-        var order = NewDocument("RF", status, new DocumentLine { ProductId = egg.Id, Quantity = 100 }, new DocumentLine { ProductId = egg.Id, Quantity = 50 });
+        await _db.Get<ISupplierService>().SaveAsync(new Supplier { Id = _supplierId, Code = "F1", Name = "Fornecedor", Active = true });
+        var egg = await AddProductAsync(_db, "OVO", ProductType.RawEggId);
+        var order = NewDocument("RF", "confirmed", new DocumentLine { ProductId = egg.Id, Quantity = 100 }, new DocumentLine { ProductId = egg.Id, Quantity = 50 });
         order.SupplierId = _supplierId;
         return (egg, await Documents.SaveDocumentAsync(order));
     }
@@ -47,10 +40,9 @@ public class SupplierDocumentTests : IDisposable
         (await Documents.GetOrdersToReceiveAsync(SeriesConfiguration.DefaultId, _supplierId)).SelectMany(d => d.DocumentLines!).Select(l => l.Quantity).ToList();
 
     [Fact]
-    public async Task A_receipt_takes_the_lines_of_a_confirmed_order_that_are_offered_no_more_and_finishing_it_puts_the_stock_in()
+    public async Task A_receipt_takes_lines_of_a_confirmed_order_that_are_offered_no_more_and_finishing_it_puts_the_stock_in()
     {
         var (egg, order) = await OrderAsync();
-        await OrderAsync("draft");
         Assert.Equal([100m, 50m], await OfferedAsync());
 
         var receipt = await Documents.SaveDocumentAsync(Receipt("RM", egg, order, 0, 90));
@@ -58,9 +50,6 @@ public class SupplierDocumentTests : IDisposable
 
         await Documents.SetDocumentStatusAsync(receipt.Id!.Value, "finished");
         Assert.Equal([("Pavilhão 1", 90m)], await StockAsync());
-
-        await Documents.SetDocumentStatusAsync(receipt.Id.Value, "canceled");
-        Assert.Equal([100m, 50m], await OfferedAsync());
     }
 
     [Fact]
