@@ -30,4 +30,10 @@ public partial class MainWindow : BackofficeWindow
     private void Drivers_Click(object sender, RoutedEventArgs e) => new DriverDetailWindow().Show();
 
     private void Employees_Click(object sender, RoutedEventArgs e) => new EmployeeDetailWindow().Show();
+
+    private void DocumentsMS_Click(object sender, RoutedEventArgs e) => new DocumentMSDetailWindow().Show();
+
+    private void DocumentsOP_Click(object sender, RoutedEventArgs e) => new DocumentOPDetailWindow().Show();
+
+    private void Production_Click(object sender, RoutedEventArgs e) => new ProductionWindow().Show();
 }

@@ -358,12 +358,14 @@ namespace Backoffice.UI.ViewModels
                 DocumentStatus = GetInitialDocumentStatus(),
                 Series = this.Series.FirstOrDefault(s=>s.Id == _terminalSeries.Id),
                 ProductionDate = DateTime.Now,
+                OriginLocation = OriginLocations.FirstOrDefault(),
                 DestinationLocation = DestinationLocations.FirstOrDefault(),
             };
 
             IsClosed = false;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
+            _ = RefreshDestinationLocations();
         }
 
         public async Task LoadDocumentAsync(Guid documentId)
@@ -381,6 +383,7 @@ namespace Backoffice.UI.ViewModels
 
             DocumentModel = new DocumentModel(document);
             DocumentModel.Series = this.Series.FirstOrDefault(s=>s.Id == DocumentModel.SeriesId);
+            DocumentModel.OriginLocation = OriginLocations.FirstOrDefault(l => l.Id == DocumentModel.OriginLocationId) ?? DocumentModel.OriginLocation;
             
             if(DocumentModel.DocumentStatus != null)
             {
@@ -417,6 +420,7 @@ namespace Backoffice.UI.ViewModels
             }
 
             this.ProductLine = productLine == null ? null : new DocumentLineModel(productLine);
+            ProductionQuantity = ProductLine?.Quantity ?? 1;
             
             DocumentTypeDocumentStatusMapping m = _documentTypeDocumentStatusMappings.
                 First(m => m.DocumentTypeId == _opDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
@@ -435,6 +439,7 @@ namespace Backoffice.UI.ViewModels
                 case (nameof(DocumentModel.Product)):
                     DocumentModel.BOM = DocumentModel.Product?.BOMs?.FirstOrDefault();
                     DocumentModel.ProductPackaging = DocumentModel.Product?.ProductPackagings?.FirstOrDefault();
+                    _ = RefreshBOMLines();
                     break;
 
                 case (nameof(DocumentModel.OriginLocation)):
@@ -480,6 +485,7 @@ namespace Backoffice.UI.ViewModels
                 return false;
             }
 
+            await LoadProduct(SelectedComponentLine, productCode.Id!.Value);
             return true;
         }
 
@@ -499,6 +505,14 @@ namespace Backoffice.UI.ViewModels
                 return true;
             }
 
+            if (SelectedByproductLine.ProductReference == SelectedByproductLine.Product?.Reference)
+                return true;
+
+            Product? byproduct = await _productService.FindByReferenceAsync(SelectedByproductLine.ProductReference!);
+            if (byproduct == null)
+                return false;
+
+            await LoadProduct(SelectedByproductLine, byproduct.Id!.Value);
             return true;
         }
 
@@ -517,6 +531,39 @@ namespace Backoffice.UI.ViewModels
 
                 UOM = documentLine.UOM,
             });
+        }
+
+        /// <summary>The planned consumptions of the product's BOM for the production quantity, and the production line in a new lot.</summary>
+        async Task RefreshBOMLines()
+        {
+            foreach (DocumentLineModel line in ComponentLines.Where(l => l.DocumentLineType == DocumentLineType.DocumentLinePlannedConsumption).ToList())
+                ComponentLines.Remove(line);
+            ProductLine = null;
+            if (DocumentModel.BOM?.Id == null)
+                return;
+
+            BOM bom = (await _bomService.FindByIdAsync(DocumentModel.BOM.Id.Value, "Lines.Product.ProductType.LotType", "Lines.Product.StockTrackingType", "Lines.Product.UOM", "Lines.UOM"))!;
+            Product product = (await _productService.FindByIdAsync(DocumentModel.Product!.Id!.Value, "UOM", "ProductType", "StockTrackingType"))!;
+            foreach (BOMLine bomLine in bom.Lines!)
+                ComponentLines.Add(NewLine(DocumentLineType.DocumentLinePlannedConsumption, bomLine.Product!, bomLine.UOM ?? bomLine.Product!.UOM, bomLine.Quantity * ProductionQuantity, null));
+
+            ProductLine = NewLine(DocumentLineType.DocumentLineProduction, product, product.UOM, ProductionQuantity, new Lot
+            {
+                Code = $"{DocumentModel.ProductionDate:yyyyMMdd}", LotTypeId = _productionLotType.Id, ProductId = product.Id, SeriesId = DocumentModel.SeriesId, ProductionDate = DocumentModel.ProductionDate,
+            });
+        }
+
+        static DocumentLineModel NewLine(DocumentLineType type, Product product, UOM? uom, decimal quantity, Lot? lot)
+        {
+            DocumentLineModel line = new() { DocumentLineType = type, Product = product, UOM = uom, Quantity = quantity };
+            line.DocumentLineAllocations.Add(new DocumentLineAllocationModel { Product = product, UOM = uom, Quantity = quantity, Lot = lot });
+            return line;
+        }
+
+        partial void OnProductionQuantityChanged(decimal value)
+        {
+            if (ProductLine?.Quantity != value)
+                _ = RefreshBOMLines();
         }
 
         public async Task<bool> OnEndOfLine()
@@ -572,7 +619,8 @@ namespace Backoffice.UI.ViewModels
                 return;
             }
 
-            int index = ComponentLines.IndexOf(selectedLineModel);
+            ObservableCollection<DocumentLineModel> lines = ComponentLines.Contains(selectedLineModel) ? ComponentLines : ByproductLines;
+            int index = lines.IndexOf(selectedLineModel);
             if (index < 0)
             {
                 return;
@@ -581,14 +629,14 @@ namespace Backoffice.UI.ViewModels
             DocumentLineModel updatedLine = new DocumentLineModel(window.Result);
             updatedLine.Quantity = updatedLine.DocumentLineAllocations.Sum(dla => dla.Quantity);
 
-            ComponentLines.RemoveAt(index);
-            ComponentLines.Insert(index, updatedLine);
+            lines.RemoveAt(index);
+            lines.Insert(index, updatedLine);
         }
 
         [RelayCommand]
         public async Task AddComponentLine()
         {
-            DocumentLineModel newDocumentLine = new();
+            DocumentLineModel newDocumentLine = new() { DocumentLineType = DocumentLineType.DocumentLineInternalUse };
             if (SelectedComponentLine == null)
             {
                 ComponentLines.Add(newDocumentLine);
@@ -710,8 +758,8 @@ namespace Backoffice.UI.ViewModels
                 return;
             }
 
-            document.DocumentLines = ComponentLines.Select(l => l.GetEntity())
-                                                .Concat(ByproductLines.Select(l => l.GetEntity())).ToList();
+            document.DocumentLines = ComponentLines.Concat(ByproductLines).Append(ProductLine).OfType<DocumentLineModel>()
+                                                .Select(l => l.GetEntity()).Where(l => l.Product != null).ToList();
 
             string message = document.Id.HasValue ? "Registo Atualizado!" : "Registo Criado!";
 

@@ -17,7 +17,6 @@ using Shared.Common.Models;
 using Shared.Common.Validators;
 using Shared.Data;
 using Shared.Data.Common;
-using Shared.Data.DTOs;
 using Shared.Data.Entities;
 using Shared.Data.Enums;
 using Shared.Data.Filters;
@@ -381,12 +380,14 @@ public partial class DocumentMSDetailVM : ObservableObject
             Date = DateTime.Today,
             DocumentType = _msDocumentType,
             DocumentStatus = GetInitialDocumentStatus(),
-            Series = Series.FirstOrDefault(s => s.Id == _terminalSeries.Id)
+            Series = Series.FirstOrDefault(s => s.Id == _terminalSeries.Id),
+            OriginLocation = OriginLocations.FirstOrDefault()
         };
 
         IsClosed = false;
 
         DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
+        _ = RefreshDestinationLocations();
 
         RefreshVisibilities();
     }
@@ -636,7 +637,7 @@ public partial class DocumentMSDetailVM : ObservableObject
         var selectedLine = selectedLineModel.GetEntity().GetClone();
         var existingHandlingUnits = HandlingUnits.ToList();
 
-        var confirmDialog = new DocumentLineDetailDialog(_msDocumentType!.OperationType, IsClosed, DocumentModel.Series!, selectedLine, HandlingUnits.ToList(), null, DocumentModel.OriginLocation!.EggProducerCode, DocumentModel.OriginLocation, true);
+        var confirmDialog = new DocumentLineDetailDialog(_msDocumentType!.OperationType, IsClosed, DocumentModel.Series!, selectedLine, existingHandlingUnits, null, DocumentModel.OriginLocation!.EggProducerCode, DocumentModel.OriginLocation, true);
         var result = confirmDialog.ShowDialog();
 
         if (result != true || confirmDialog.Result == default)
@@ -828,6 +829,8 @@ public partial class DocumentMSDetailVM : ObservableObject
     {
         DuplicateDocument();
     }
+
+    protected bool CanDuplicate() => DocumentModel.Id.HasValue;
 
     [RelayCommand(CanExecute = nameof(CanDelete))]
     private async Task Delete()
