@@ -36,4 +36,10 @@ public partial class MainWindow : BackofficeWindow
     private void CustomerOrders_Click(object sender, RoutedEventArgs e) => new DocumentECIndexWindow().Show();
 
     private void Shipments_Click(object sender, RoutedEventArgs e) => new DocumentEXIndexWindow().Show();
+
+    private void DocumentsMS_Click(object sender, RoutedEventArgs e) => new DocumentMSDetailWindow().Show();
+
+    private void DocumentsOP_Click(object sender, RoutedEventArgs e) => new DocumentOPDetailWindow().Show();
+
+    private void Production_Click(object sender, RoutedEventArgs e) => new ProductionWindow().Show();
 }
