@@ -4,6 +4,7 @@ using Backoffice.Interfaces;
 using Backoffice.UI.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using ReportDesigner;
 using Reporting.Interfaces;
 using Shared.Client.Interfaces;
 using Shared.DI.Infrastructure;

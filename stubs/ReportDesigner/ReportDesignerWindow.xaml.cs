@@ -4,7 +4,7 @@ using System.Windows;
 using Shared.Data.Entities;
 using Shared.Wpf.Components;
 
-namespace Backoffice.UI.Views;
+namespace ReportDesigner;
 
 public partial class ReportDesignerWindow : BackofficeWindow
 {

@@ -1,15 +1,15 @@
 // Stand-in for the report designer and renderer, host programs that are not rebuilt here: a report is plain text with {Field} placeholders,
 // designed in ReportDesignerWindow and printed as that text, filled with each data row's fields, one page per row.
 using System.Collections;
+using System.Printing;
 using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Backoffice.UI.Views;
 using Reporting.Interfaces;
 using Shared.Data.Entities;
 
-namespace Backoffice.UI.Services;
+namespace ReportDesigner;
 
 public class ReportManager : IReportManager
 {
@@ -21,7 +21,7 @@ public class ReportManager : IReportManager
 
     public Task Print(ReportFile reportFile, Dictionary<string, IEnumerable> data, string printerName, int copies)
     {
-        var dialog = new PrintDialog { PrintQueue = PrintingService.GetPrintQueues().First(q => q.FullName == printerName) };
+        var dialog = new PrintDialog { PrintQueue = new LocalPrintServer().GetPrintQueues([EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections]).First(q => q.FullName == printerName) };
         var document = new FlowDocument { FontFamily = new FontFamily("Consolas"), PageWidth = dialog.PrintableAreaWidth, PageHeight = dialog.PrintableAreaHeight, ColumnWidth = double.PositiveInfinity };
         foreach (var row in data.Values.SelectMany(rows => rows.Cast<object>()))
             for (var copy = 0; copy < copies; copy++)
