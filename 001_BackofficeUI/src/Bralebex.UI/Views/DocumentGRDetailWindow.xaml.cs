@@ -1,10 +1,6 @@
-using Backoffice.UI.Interfaces;
 using Backoffice.UI.ViewModels;
 using Shared.DI.Infrastructure;
 using Shared.Events;
-using Shared.Events.Enums;
-using Shared.Events.Eventos.Detracao;
-using Shared.Wpf.Classes;
 using Shared.Wpf.Components;
 using System.Windows;
 using System.Windows.Controls;
@@ -37,7 +33,7 @@ public partial class DocumentGRDetailWindow : BackofficeWindow
 
 		if (sender is not TextBox textBox) return;
 
-		if (e.Key.ToString() == "Tab" || e.Key.ToString() == "Enter")
+		if (e.Key.ToString() == "Tab" || e.Key == Key.Enter)
 		{
 			e.Handled = true;
 

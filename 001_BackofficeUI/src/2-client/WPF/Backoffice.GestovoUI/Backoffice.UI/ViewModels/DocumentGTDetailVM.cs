@@ -103,6 +103,10 @@ namespace Backoffice.UI.ViewModels
 
         #region Shortcuts
 
+        protected virtual string DocumentTypeCode => "GT";
+
+        public bool IsEditMode => DocumentModel.Id is { };
+
         public bool CanChangePavillion => !DocumentModel.DocumentLines.Any(dl => dl is { Quantity: > 0, ProductReference.Length: > 0 });
 
 
@@ -179,7 +183,7 @@ namespace Backoffice.UI.ViewModels
         {
             // Get reference data
             var documentTypes = await _documentTypeService.GetAllAsync();
-            _gtDocumentType = documentTypes.First(t => t.Code == "GT");
+            _gtDocumentType = documentTypes.First(t => t.Code == DocumentTypeCode);
             _documentTypeDocumentStatusMappings = await _documentTypeDocumentStatusMappingService.GetAllAsync();
             var handlingUnitTypes = await _handlingUnitTypeService.GetAllAsync();
             _palletHandlingUnitType = handlingUnitTypes.First(hut => hut.Code == HandlingUnitType.PalletCode);
@@ -455,6 +459,7 @@ namespace Backoffice.UI.ViewModels
             IsClosed = false;
            
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
+            DocumentModel.OriginLocation = OriginLocations.FirstOrDefault();
         }
 
         private void DuplicateDocument()
@@ -787,6 +792,8 @@ namespace Backoffice.UI.ViewModels
                 _messageDialogManager.Show($"Erro ao cancelar documento: {ex.Message}", "Cancelar Documento", MessageDialogButton.Ok, MessageDialogIcon.Error);
             }
         }
+
+        protected bool CanDuplicate() => DocumentModel.Id.HasValue;
 
         protected bool CanDelete()
         {
