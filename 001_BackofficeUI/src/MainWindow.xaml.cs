@@ -36,4 +36,8 @@ public partial class MainWindow : BackofficeWindow
     private void CustomerOrders_Click(object sender, RoutedEventArgs e) => new DocumentECIndexWindow().Show();
 
     private void Shipments_Click(object sender, RoutedEventArgs e) => new DocumentEXIndexWindow().Show();
+
+    private void TransportGuides_Click(object sender, RoutedEventArgs e) => new DocumentGTIndexWindow().Show();
+
+    private void DeliveryGuides_Click(object sender, RoutedEventArgs e) => new DocumentGRIndexWindow().Show();
 }
