@@ -42,4 +42,8 @@ public partial class MainWindow : BackofficeWindow
     private void DocumentsOP_Click(object sender, RoutedEventArgs e) => new DocumentOPDetailWindow().Show();
 
     private void Production_Click(object sender, RoutedEventArgs e) => new ProductionWindow().Show();
+
+    private void TransportGuides_Click(object sender, RoutedEventArgs e) => new DocumentGTIndexWindow().Show();
+
+    private void DeliveryGuides_Click(object sender, RoutedEventArgs e) => new DocumentGRIndexWindow().Show();
 }
