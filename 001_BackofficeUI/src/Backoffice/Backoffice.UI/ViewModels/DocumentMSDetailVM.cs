@@ -95,7 +95,7 @@ public partial class DocumentMSDetailVM : ObservableObject
     public Window? Window { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsEditMode), nameof(DocumentTitle))]
+    [NotifyPropertyChangedFor(nameof(IsEditMode), nameof(DocumentTitle), nameof(CanChangePavillion))]
     [NotifyCanExecuteChangedFor(nameof(DuplicateCommand), nameof(DeleteCommand))]
     private DocumentModel documentModel = new DocumentModel();
 
