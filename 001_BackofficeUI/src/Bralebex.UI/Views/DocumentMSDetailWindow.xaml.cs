@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using Backoffice.UI.ViewModels;
 using Shared.Wpf.Components;
@@ -18,17 +17,7 @@ public partial class DocumentMSDetailWindow : BackofficeWindow
         DataContext = _viewModel;
     }
 
-    private async void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
-    {
-        if (sender is not TextBox textBox || (e.Key != Key.Tab && e.Key != Key.Enter))
-            return;
-
-        e.Handled = true;
-        if (await _viewModel.OnReferenceLostFocus())
-            textBox.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
-        else
-            textBox.SelectAll();
-    }
+    private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e) => ReferenceCell.OnPreviewKeyDown(sender, e, _viewModel.OnReferenceLostFocus);
 
     private void Quantity_LostFocus(object sender, RoutedEventArgs e) => _viewModel.QuantityLostFocusCommand.Execute(null);
 

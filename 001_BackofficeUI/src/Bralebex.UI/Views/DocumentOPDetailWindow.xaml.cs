@@ -1,4 +1,3 @@
-using System.Windows.Controls;
 using System.Windows.Input;
 using Backoffice.UI.ViewModels;
 using Shared.Wpf.Components;
@@ -17,21 +16,9 @@ public partial class DocumentOPDetailWindow : BackofficeWindow
         DataContext = _viewModel;
     }
 
-    private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e) => OnReferenceKey(sender, e, _viewModel.OnReferenceLostFocus);
+    private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e) => ReferenceCell.OnPreviewKeyDown(sender, e, _viewModel.OnReferenceLostFocus);
 
-    private void Byproduct_PreviewKeyDown(object sender, KeyEventArgs e) => OnReferenceKey(sender, e, _viewModel.OnByproductReferenceLostFocus);
-
-    private static async void OnReferenceKey(object sender, KeyEventArgs e, Func<Task<bool>> lookup)
-    {
-        if (sender is not TextBox textBox || (e.Key != Key.Tab && e.Key != Key.Enter))
-            return;
-
-        e.Handled = true;
-        if (await lookup())
-            textBox.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
-        else
-            textBox.SelectAll();
-    }
+    private void Byproduct_PreviewKeyDown(object sender, KeyEventArgs e) => ReferenceCell.OnPreviewKeyDown(sender, e, _viewModel.OnByproductReferenceLostFocus);
 
     private Task<bool> DataGrid_EndOfLineReachedAsync() => _viewModel.OnEndOfLine();
 }
