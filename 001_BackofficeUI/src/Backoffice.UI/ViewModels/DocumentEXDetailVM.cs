@@ -63,6 +63,7 @@ namespace Backoffice.UI.ViewModels
         [NotifyCanExecuteChangedFor(nameof(CancelDocumentCommand))]
         [NotifyCanExecuteChangedFor(nameof(PrintDocumentCommand))]
         [NotifyCanExecuteChangedFor(nameof(PrintPalletLabelsCommand))]
+        [NotifyCanExecuteChangedFor(nameof(OriginDocumentSearchCommand))]
         [NotifyPropertyChangedFor(nameof(IsEditMode))]
         [NotifyPropertyChangedFor(nameof(DocumentTitle))]
         private DocumentModel documentModel = new DocumentModel();
