@@ -47,7 +47,7 @@ public partial class MainWindow : BackofficeWindow
 
     private void DocumentsMS_Click(object sender, RoutedEventArgs e) => new DocumentMSDetailWindow().Show();
 
-    private void DocumentsOP_Click(object sender, RoutedEventArgs e) => new DocumentOPDetailWindow().Show();
+    private void DocumentsOP_Click(object sender, RoutedEventArgs e) => new DocumentOPIndexWindow().Show();
 
     private void Production_Click(object sender, RoutedEventArgs e) => new ProductionWindow().Show();
 

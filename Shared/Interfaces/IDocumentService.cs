@@ -12,6 +12,8 @@ public interface IDocumentService : IEntityService<Document>
 
     Task<List<Document>> GetOrdersToReceiveAsync(Guid seriesId, Guid supplierId);
 
+    Task<Dictionary<Guid, decimal>> GetReturnableQuantitiesAsync(Guid documentId);
+
     Task<Document> ReturnToSupplierAsync(Guid documentId, Dictionary<Guid, decimal> quantities);
 
     Task<PaginatedResult<Document>> GetPaginatedByTypeAsync(string documentTypeCode, int page, int pageSize, string? searchQuery, List<OrderCriterion<Document>> orderCriteria, string[]? includes = null);

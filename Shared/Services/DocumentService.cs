@@ -57,6 +57,18 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
         return orders.Where(d => d.DocumentLines!.Count > 0).ToList();
     }
 
+    /// <summary>What is left to return of each allocation of the document (by allocation Id): what it received less what DF documents in force already returned of its line, lot and pallet.</summary>
+    public async Task<Dictionary<Guid, decimal>> GetReturnableQuantitiesAsync(Guid documentId)
+    {
+        var document = (await FindByIdAsync(documentId, "DocumentLines.DocumentLineAllocations"))!;
+        await using var context = await ContextFactory.CreateDbContextAsync();
+        var inForce = context.Set<Document>().Where(d => d.DocumentType!.Code == "DF" && d.DocumentStatus!.Code != "canceled").Select(d => d.Id);
+        var returned = await context.Set<DocumentLine>().Where(l => l.OriginDocumentId == documentId && inForce.Contains(l.DocumentId))
+            .SelectMany(l => l.DocumentLineAllocations!, (l, a) => new { l.OriginDocumentLineId, a.LotId, a.OriginHandlingUnitId, a.Quantity }).ToListAsync();
+        return document.DocumentLines!.SelectMany(l => l.DocumentLineAllocations!, (l, a) => (l, a)).ToDictionary(x => x.a.Id!.Value, x => x.a.Quantity
+            - returned.Where(r => r.OriginDocumentLineId == x.l.Id && r.LotId == x.a.LotId && r.OriginHandlingUnitId == x.a.DestinationHandlingUnitId).Sum(r => r.Quantity));
+    }
+
     /// <summary>
     /// Records quantities of the document's allocations (by allocation Id) back to its supplier as a finished DF document, which takes them out of
     /// where they were put in: each from its allocation's destination location and pallet.
@@ -64,8 +76,9 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
     public async Task<Document> ReturnToSupplierAsync(Guid documentId, Dictionary<Guid, decimal> quantities)
     {
         var document = (await FindByIdAsync(documentId, "DocumentLines.DocumentLineAllocations"))!;
-        if (document.DocumentLines!.SelectMany(l => l.DocumentLineAllocations!).Any(a => quantities.GetValueOrDefault(a.Id!.Value) is var q && (q < 0 || q > a.Quantity)))
-            throw new InvalidOperationException("A quantidade a devolver tem de estar entre zero e a quantidade recebida.");
+        var returnable = await GetReturnableQuantitiesAsync(documentId);
+        if (returnable.Any(r => quantities.GetValueOrDefault(r.Key) is var q && (q < 0 || q > r.Value)))
+            throw new InvalidOperationException("A quantidade a devolver tem de estar entre zero e o que falta devolver do recebido.");
 
         var lines = document.DocumentLines!.Select(l => new DocumentLine
         {

@@ -68,17 +68,19 @@ public class SupplierDocumentTests : IDisposable
     }
 
     [Theory]
-    [InlineData(91)]
+    [InlineData(76)]
     [InlineData(-1)]
     [InlineData(0)]
-    public async Task A_return_needs_quantities_within_those_received(decimal quantity)
+    public async Task A_return_needs_quantities_within_those_received_less_those_already_returned(decimal quantity)
     {
         var (egg, order) = await OrderAsync();
         var receipt = await Documents.SaveDocumentAsync(Receipt("RM", egg, order, 0, 90));
+        var allocationId = receipt.DocumentLines![0].DocumentLineAllocations![0].Id!.Value;
+        await Documents.ReturnToSupplierAsync(receipt.Id!.Value, new() { [allocationId] = 15 });
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            Documents.ReturnToSupplierAsync(receipt.Id!.Value, new() { [receipt.DocumentLines![0].DocumentLineAllocations![0].Id!.Value] = quantity }));
-        Assert.Equal(2, (await Documents.GetAllAsync()).Count);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Documents.ReturnToSupplierAsync(receipt.Id!.Value, new() { [allocationId] = quantity }));
+        Assert.Equal(3, (await Documents.GetAllAsync()).Count);
+        Assert.Equal(75m, (await Documents.GetReturnableQuantitiesAsync(receipt.Id!.Value))[allocationId]);
     }
 
     [Fact]

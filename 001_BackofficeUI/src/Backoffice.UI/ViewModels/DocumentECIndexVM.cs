@@ -1,15 +1,15 @@
 using System.Windows;
 using Backoffice.UI.Views;
 using Shared.Client.Interfaces;
+using Shared.Data.Entities;
 using Shared.Events.Interfaces;
-using Shared.ImportExport.Services;
 using Shared.Interfaces;
 
 namespace Backoffice.UI.ViewModels;
 
 public class DocumentECIndexVM(IDocumentService documentService, IUIThreadHelper uiThreadHelper, IEntityEventStore entityEventStore,
-    ExportService exportService, ImportService importService, IMessageDialogManager messageDialogManager)
-    : DocumentIndexVM("EC", documentService, uiThreadHelper, entityEventStore, exportService, importService, messageDialogManager)
+    IMessageDialogManager messageDialogManager)
+    : DocumentIndexVM("EC", nameof(Document.Customer), documentService, uiThreadHelper, entityEventStore, messageDialogManager)
 {
     public Window? Window { get; set; }
 

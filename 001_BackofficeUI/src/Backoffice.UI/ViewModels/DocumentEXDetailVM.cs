@@ -79,10 +79,6 @@ namespace Backoffice.UI.ViewModels
         public List<Series> series = new List<Series>();
         [ObservableProperty]
         public List<Carrier> carriers = new List<Carrier>();
-        [ObservableProperty]
-        private List<Driver> drivers = [];
-        [ObservableProperty]
-        private List<Vehicle> vehicles = [];
         private readonly DocumentValidator _documentValidator = new();
         [ObservableProperty]
         private string sourceDocumentString = string.Empty;
@@ -181,8 +177,6 @@ namespace Backoffice.UI.ViewModels
                 RefreshSeries(),
                 RefreshUOMs()
                 );
-            Drivers = await ServiceLocator.GetRequiredService<IDriverService>().GetAllAsync();
-            Vehicles = await ServiceLocator.GetRequiredService<IVehicleService>().GetAllAsync();
         }
         
         protected async Task RefreshDocumentStatuses()
@@ -385,8 +379,6 @@ namespace Backoffice.UI.ViewModels
                 document.Series = Series.FirstOrDefault(c => c.Id == document.Series.Id);
             }
             document.OriginLocation = OriginLocations.FirstOrDefault(l => l.Id == document.OriginLocationId) ?? document.OriginLocation;
-            document.Driver = Drivers.FirstOrDefault(d => d.Id == document.DriverId);
-            document.Vehicle = Vehicles.FirstOrDefault(v => v.Id == document.VehicleId);
             DocumentModel = new DocumentModel(document);
             if (DocumentModel.DocumentStatus != null)
             {//foi necessario este codigo porque os documentstatus podem vir de outros document types, logo nao estarao na lista

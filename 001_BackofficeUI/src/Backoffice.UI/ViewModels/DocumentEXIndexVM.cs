@@ -1,15 +1,15 @@
 using System.Windows;
 using Backoffice.UI.Views;
 using Shared.Client.Interfaces;
+using Shared.Data.Entities;
 using Shared.Events.Interfaces;
-using Shared.ImportExport.Services;
 using Shared.Interfaces;
 
 namespace Backoffice.UI.ViewModels;
 
 public class DocumentEXIndexVM(IDocumentService documentService, IUIThreadHelper uiThreadHelper, IEntityEventStore entityEventStore,
-    ExportService exportService, ImportService importService, IMessageDialogManager messageDialogManager)
-    : DocumentIndexVM("EX", documentService, uiThreadHelper, entityEventStore, exportService, importService, messageDialogManager)
+    IMessageDialogManager messageDialogManager)
+    : DocumentIndexVM("EX", nameof(Document.Customer), documentService, uiThreadHelper, entityEventStore, messageDialogManager)
 {
     protected override Window CreateDetailWindow(Guid? documentId) => new DocumentEXDetailWindow(documentId);
 }

@@ -2,14 +2,13 @@ using System.Windows;
 using Backoffice.UI.Views;
 using Shared.Client.Interfaces;
 using Shared.Events.Interfaces;
-using Shared.ImportExport.Services;
 using Shared.Interfaces;
 
 namespace Backoffice.UI.ViewModels;
 
 public class DocumentGTIndexVM(IDocumentService documentService, IUIThreadHelper uiThreadHelper, IEntityEventStore entityEventStore,
-    ExportService exportService, ImportService importService, IMessageDialogManager messageDialogManager)
-    : DocumentIndexVM("GT", documentService, uiThreadHelper, entityEventStore, exportService, importService, messageDialogManager)
+    IMessageDialogManager messageDialogManager)
+    : DocumentIndexVM("GT", null, documentService, uiThreadHelper, entityEventStore, messageDialogManager)
 {
     protected override Window CreateDetailWindow(Guid? documentId) => new DocumentGTDetailWindow(documentId);
 }

@@ -10,19 +10,19 @@ using Shared.Data.Common;
 using Shared.Data.Entities;
 using Shared.Events;
 using Shared.Events.Interfaces;
-using Shared.ImportExport.Services;
 using Shared.Interfaces;
 using Shared.Wpf.Common;
 
 namespace Backoffice.UI.ViewModels;
 
 /// <summary>The index of the documents of one type: paging, search, sort, new and open in the type's detail window, refresh on change.</summary>
-public abstract partial class DocumentIndexVM : BaseEntityIndexVM<Document>, IEntityIndexVM<Document>
+public abstract partial class DocumentIndexVM : ObservableObject, IEntityIndexVM<Document>
 {
-    private static readonly string[] Includes = [nameof(Document.Customer), nameof(Document.DocumentStatus)];
+    private readonly string[] _includes;
     private readonly string _documentTypeCode;
     private readonly IDocumentService _documentService;
     private readonly IUIThreadHelper _uiThreadHelper;
+    private readonly IMessageDialogManager _messageDialogManager;
     private List<OrderCriterion<Document>> _orderCriteria = [new(d => d.Date, SortDirection.Descending), new(d => d.Barcode, SortDirection.Descending)];
 
     public ObservableCollection<Document> Items { get; } = [];
@@ -31,7 +31,6 @@ public abstract partial class DocumentIndexVM : BaseEntityIndexVM<Document>, IEn
     [
         new TextDataGridColumnModel { Header = "Documento", Width = "120", Binding = "Barcode", IsSortable = true },
         new TextDataGridColumnModel { Header = "Data", Width = "140", Binding = "Date", IsSortable = true },
-        new TextDataGridColumnModel { Header = "Cliente", Width = "*", Binding = "Customer.Name" },
         new TextDataGridColumnModel { Header = "Estado", Width = "120", Binding = "DocumentStatus.Description" },
     ];
 
@@ -52,13 +51,17 @@ public abstract partial class DocumentIndexVM : BaseEntityIndexVM<Document>, IEn
     [NotifyCanExecuteChangedFor(nameof(EditCommand))]
     private Document? selectedItem;
 
-    protected DocumentIndexVM(string documentTypeCode, IDocumentService documentService, IUIThreadHelper uiThreadHelper, IEntityEventStore entityEventStore,
-        ExportService exportService, ImportService importService, IMessageDialogManager messageDialogManager)
-        : base(entityEventStore, exportService, importService, messageDialogManager)
+    /// <param name="party">The document's party shown in the list (Customer or Supplier), or null for none.</param>
+    protected DocumentIndexVM(string documentTypeCode, string? party, IDocumentService documentService, IUIThreadHelper uiThreadHelper, IEntityEventStore entityEventStore,
+        IMessageDialogManager messageDialogManager)
     {
         _documentTypeCode = documentTypeCode;
         _documentService = documentService;
         _uiThreadHelper = uiThreadHelper;
+        _messageDialogManager = messageDialogManager;
+        _includes = party is null ? [nameof(Document.DocumentStatus)] : [party, nameof(Document.DocumentStatus)];
+        if (party is not null)
+            ColumnDefinitions.Insert(2, new TextDataGridColumnModel { Header = party == nameof(Document.Supplier) ? "Fornecedor" : "Cliente", Width = "*", Binding = party + ".Name" });
         entityEventStore.RegisterHandler<EntitiesChangedEvent<Document>>(e => _ = LoadDataAsync());
         _ = LoadDataAsync();
     }
@@ -70,7 +73,7 @@ public abstract partial class DocumentIndexVM : BaseEntityIndexVM<Document>, IEn
     {
         try
         {
-            var result = await _documentService.GetPaginatedByTypeAsync(_documentTypeCode, page ?? CurrentPage, PageSize, SearchQuery, _orderCriteria, Includes);
+            var result = await _documentService.GetPaginatedByTypeAsync(_documentTypeCode, page ?? CurrentPage, PageSize, SearchQuery, _orderCriteria, _includes);
             _uiThreadHelper.RunOnUIThread(() =>
             {
                 Items.Clear();
@@ -82,7 +85,7 @@ public abstract partial class DocumentIndexVM : BaseEntityIndexVM<Document>, IEn
         }
         catch (Exception ex)
         {
-            MessageDialogManager.Show(ex.Message, "Erro ao carregar dados", MessageDialogButton.OK, MessageDialogIcon.Error);
+            _messageDialogManager.Show(ex.Message, "Erro ao carregar dados", MessageDialogButton.OK, MessageDialogIcon.Error);
         }
     }
 

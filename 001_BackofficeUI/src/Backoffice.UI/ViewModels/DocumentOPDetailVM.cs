@@ -442,6 +442,10 @@ namespace Backoffice.UI.ViewModels
                     _ = RefreshBOMLines();
                     break;
 
+                case (nameof(DocumentModel.ProductionDate)):
+                    _ = RefreshBOMLines();
+                    break;
+
                 case (nameof(DocumentModel.OriginLocation)):
                     RefreshDestinationLocations();
                     break;

@@ -307,7 +307,7 @@ public partial class DocumentRMDetailVM : ObservableObject
             DocumentModel.DocumentStatus?.Code != "quality_control" &&
             DocumentModel.DocumentStatus?.Code != "finished";
 
-        IsReturnButtonVisible = DocumentModel.DocumentStatus?.Code == "finished";
+        IsReturnButtonVisible = DocumentModel.DocumentStatus?.Code == "finished" && DocumentModel.DocumentType?.Code == "RM";
     }
     private void RefreshProductPackaginColumnVisibility()
     {

@@ -14,8 +14,16 @@ public partial class DocumentRMReturnVM(IDocumentService documentService, IMessa
 
     public string Title => $"Devolução a fornecedor de {document.Barcode}";
 
-    public List<ReturnLine> Lines { get; } =
-        document.DocumentLines!.SelectMany(l => l.DocumentLineAllocations!.Where(a => a.Id != null).Select(a => new ReturnLine(l, a))).ToList();
+    [ObservableProperty]
+    private List<ReturnLine> lines = [];
+
+    /// <summary>The document's allocations, each with what is left to return of it.</summary>
+    public async Task LoadAsync()
+    {
+        var returnable = await documentService.GetReturnableQuantitiesAsync(document.Id!.Value);
+        Lines = document.DocumentLines!.SelectMany(l => l.DocumentLineAllocations!.Where(a => a.Id != null)
+            .Select(a => new ReturnLine(l, a, returnable.GetValueOrDefault(a.Id!.Value)))).ToList();
+    }
 
     [RelayCommand]
     private async Task Save()
@@ -35,11 +43,13 @@ public partial class DocumentRMReturnVM(IDocumentService documentService, IMessa
     [RelayCommand]
     private void Cancel() => RequestClose?.Invoke();
 
-    public class ReturnLine(DocumentLine line, DocumentLineAllocation allocation)
+    public class ReturnLine(DocumentLine line, DocumentLineAllocation allocation, decimal returnable)
     {
         public DocumentLine Line => line;
 
         public DocumentLineAllocation Allocation => allocation;
+
+        public decimal Returnable => returnable;
 
         public decimal Quantity { get; set; }
     }

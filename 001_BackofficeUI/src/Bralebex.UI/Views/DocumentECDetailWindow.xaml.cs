@@ -27,6 +27,8 @@ public partial class DocumentECDetailWindow : BackofficeWindow
 	}
 
 
+	private Task<bool> DataGrid_EndOfLineReachedAsync() => Task.FromResult(_viewModel.OnEndOfLine());
+
 	private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
 	{
 		if (sender == null) return;

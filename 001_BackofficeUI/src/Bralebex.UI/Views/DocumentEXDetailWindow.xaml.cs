@@ -29,6 +29,8 @@ public partial class DocumentEXDetailWindow : BackofficeWindow
 
 	private void Quantity_LostFocus(object sender, RoutedEventArgs e) => _viewModel.QuantityLostFocusCommand.Execute(null);
 
+	private Task<bool> DataGrid_EndOfLineReachedAsync() => _viewModel.OnEndOfLine();
+
 	private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
 	{
 		if (sender == null) return;

@@ -27,6 +27,8 @@ public partial class DocumentGRDetailWindow : BackofficeWindow
 		Close();
 	}
 
+	private void Quantity_LostFocus(object sender, RoutedEventArgs e) => _viewModel.QuantityLostFocusCommand.Execute(null);
+
 	private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
 	{
 		if (sender == null) return;

@@ -25,6 +25,8 @@ public partial class DocumentGTDetailWindow : BackofficeWindow
 		Close();
 	}
 
+	private void Quantity_LostFocus(object sender, RoutedEventArgs e) => _viewModel.QuantityLostFocusCommand.Execute(null);
+
 	private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
 	{
 		if (sender == null) return;

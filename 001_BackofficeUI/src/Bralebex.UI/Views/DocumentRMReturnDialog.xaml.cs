@@ -14,5 +14,6 @@ public partial class DocumentRMReturnDialog : BackofficeWindow
         var vm = ActivatorUtilities.CreateInstance<DocumentRMReturnVM>(ServiceLocator.ServiceProvider, document);
         vm.RequestClose += Close;
         DataContext = vm;
+        _ = vm.LoadAsync();
     }
 }

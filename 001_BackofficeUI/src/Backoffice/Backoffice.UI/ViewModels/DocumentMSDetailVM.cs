@@ -385,6 +385,7 @@ public partial class DocumentMSDetailVM : ObservableObject
         };
 
         IsClosed = false;
+        HandlingUnits.Clear();
 
         DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
         _ = RefreshDestinationLocations();

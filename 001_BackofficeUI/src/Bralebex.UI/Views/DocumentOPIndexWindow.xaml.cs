@@ -1,0 +1,14 @@
+using Backoffice.UI.ViewModels;
+using Shared.DI.Infrastructure;
+using Shared.Wpf.Components;
+
+namespace Backoffice.UI.Views;
+
+public partial class DocumentOPIndexWindow : BackofficeWindow
+{
+	public DocumentOPIndexWindow()
+	{
+		InitializeComponent();
+		DataContext = ServiceLocator.GetRequiredService<DocumentOPIndexVM>();
+	}
+}
