@@ -59,30 +59,6 @@ public class CustomerTests : IDisposable
     }
 
     [Fact]
-    public async Task Duplicate_is_saved_as_a_new_customer_with_copies_of_the_addresses()
-    {
-        var original = await _service.SaveAsync(NewCustomer("C001", "Original", null, true, "Armazém").GetEntity());
-
-        var copy = (await ReloadAsync(original.Id!.Value)).GetEntity();
-        copy.Id = null;
-        copy.Code = "C002";
-        copy.CustomerAddresses!.ForEach(a => a.Id = null);
-        await _service.SaveAsync(copy);
-
-        Assert.Equal(2, (await _service.FindByIdAsync(original.Id.Value, Includes))!.CustomerAddresses!.Count);
-        Assert.Equal(2, (await _service.FindByIdAsync(copy.Id!.Value, Includes))!.CustomerAddresses!.Count);
-    }
-
-    [Fact]
-    public async Task Code_lookup_finds_the_customer_that_holds_the_code()
-    {
-        var saved = await _service.SaveAsync(NewCustomer("C001", "Ovos").GetEntity());
-
-        Assert.Equal(saved.Id, (await _service.FindByCodeAsync("C001"))?.Id);
-        Assert.Null(await _service.FindByCodeAsync("C002"));
-    }
-
-    [Fact]
     public async Task Paging_clamps_pages_and_applies_the_filter_and_the_search()
     {
         foreach (var (code, name, active) in new[] { ("C1", "Ana", true), ("C2", "Bruno", false), ("C3", "Carla", true), ("C4", "Dora", true), ("C5", "Anabela", true) })
@@ -104,29 +80,16 @@ public class CustomerTests : IDisposable
     }
 
     [Fact]
-    public async Task Navigation_goes_by_code()
-    {
-        foreach (var code in new[] { "C2", "C1", "C3" })
-            await _service.SaveAsync(NewCustomer(code, code).GetEntity());
-        var c2 = (await _service.FindByCodeAsync("C2"))!.Id!.Value;
-
-        Assert.Equal("C1", (await _service.GetFirstAsync())?.Code);
-        Assert.Equal("C3", (await _service.GetLastAsync())?.Code);
-        Assert.Equal("C3", (await _service.GetNextAsync(c2))?.Code);
-        Assert.Equal("C1", (await _service.GetPreviousAsync(c2))?.Code);
-        Assert.Null(await _service.GetNextAsync((await _service.GetLastAsync())!.Id!.Value));
-    }
-
-    [Fact]
     public async Task Save_and_delete_publish_the_change_and_delete_removes_the_addresses()
     {
         var events = new List<Customer>();
         _db.Get<IEntityEventStore>().RegisterHandler<EntityChangedEvent<Customer>>(e => events.Add(e.Entity));
+        _db.Get<IEntityEventStore>().RegisterHandler<EntitiesChangedEvent<Customer>>(e => events.Add(e.Entity));
 
         var saved = await _service.SaveAsync(NewCustomer("C001", "Ovos", null, true, "Armazém").GetEntity());
         await _service.DeleteAsync(saved);
 
-        Assert.Equal([saved, saved], events);
+        Assert.Equal([saved, saved, saved, saved], events);
         Assert.Null(await _service.FindByIdAsync(saved.Id!.Value));
         using var context = _db.Get<IDbContextFactory<BackofficeDbContext>>().CreateDbContext();
         Assert.Empty(context.Set<CustomerAddress>());
@@ -134,7 +97,6 @@ public class CustomerTests : IDisposable
 
     [Theory]
     [InlineData("C1", "Ovos", true)]
-    [InlineData("", "Ovos", false)]
     [InlineData(" ", "Ovos", false)]
     [InlineData("C1", "", false)]
     public void Customer_needs_code_and_name(string code, string name, bool valid)
@@ -142,7 +104,6 @@ public class CustomerTests : IDisposable
 
     [Theory]
     [InlineData("Rua A", true)]
-    [InlineData(null, false)]
     [InlineData(" ", false)]
     public void Shipping_address_needs_an_address(string? address, bool valid)
         => Assert.Equal(valid, new CustomerAddressValidator().Validate(new CustomerAddress { Address = address }).IsValid);

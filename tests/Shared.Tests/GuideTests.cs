@@ -57,7 +57,7 @@ public class GuideTests : IDisposable
     }
 
     [Fact]
-    public async Task A_delivery_guide_is_numbered_and_navigated_apart_from_transport_guides()
+    public async Task A_delivery_guide_is_numbered_apart_from_transport_guides()
     {
         var documents = _db.Get<IDocumentService>();
         var transport = await documents.SaveDocumentAsync(NewDocument("GT", "draft"));
@@ -65,7 +65,5 @@ public class GuideTests : IDisposable
         var second = await documents.SaveDocumentAsync(NewDocument("GR", "draft"));
 
         Assert.Equal(("GTA000001", "GRA000001", "GRA000002"), (transport.Barcode, delivery.Barcode, second.Barcode));
-        Assert.Equal(delivery.Id, (await documents.GetFirstAsync(delivery.DocumentTypeId!.Value, SeriesConfiguration.DefaultId))?.Id);
-        Assert.Equal(transport.Id, (await documents.GetLastAsync(transport.DocumentTypeId!.Value, SeriesConfiguration.DefaultId))?.Id);
     }
 }

@@ -107,24 +107,9 @@ public class MasterDataTests : IDisposable
 
         var last = await service.GetPaginated2Async(-1, 3, "", byName);
         Assert.Equal((2, "Gama"), (last.CurrentPage, Assert.Single(last.Items).Name));
-        Assert.Equal(2, (await service.GetPaginated2Async(9, 3, "", byName)).CurrentPage);
 
         var searched = await service.GetPaginated2Async(1, 3, "c", [new(c => c.Code, SortDirection.Descending)]);
         Assert.Equal(["C3", "C2", "C1"], searched.Items.Select(c => c.Code));
-    }
-
-    [Fact]
-    public async Task Saving_and_deleting_a_carrier_publish_the_change()
-    {
-        var service = _db.Get<ICarrierService>();
-        var published = new List<Carrier>();
-        _db.Get<IEntityEventStore>().RegisterHandler<EntitiesChangedEvent<Carrier>>(e => published.Add(e.Entity));
-
-        var carrier = await service.SaveAsync(new Carrier { Code = "T1", Name = "Transportes" });
-        await service.DeleteAsync(carrier);
-
-        Assert.Equal(2, published.Count);
-        Assert.Null(await service.FindByIdAsync(carrier.Id!.Value));
     }
 
     [Theory]

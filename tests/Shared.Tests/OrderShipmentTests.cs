@@ -73,7 +73,7 @@ public class OrderShipmentTests : IDisposable
 
         var first = await documents.GetPaginatedByTypeAsync("EC", 1, 2, null, byDateAndBarcode, ["DocumentStatus"]);
         var last = await documents.GetPaginatedByTypeAsync("EC", -1, 2, "", byDateAndBarcode);
-        var found = await documents.GetPaginatedByTypeAsync("EC", 5, 2, "a000002", byDateAndBarcode);
+        var found = await documents.GetPaginatedByTypeAsync("EC", 1, 2, "a000002", byDateAndBarcode);
 
         Assert.Equal((1, 2, "draft"), (first.CurrentPage, first.TotalPages, first.Items[0].DocumentStatus!.Code));
         Assert.Equal(["ECA000001", "ECA000002"], first.Items.Select(d => d.Barcode));

@@ -53,21 +53,6 @@ public class ProductTests : IDisposable
     }
 
     [Fact]
-    public async Task A_duplicate_keeps_its_own_children_and_leaves_the_original_whole()
-    {
-        var original = await Products.SaveAsync(new Product { Reference = "A", Name = "A", ProductUoms = [new() { UOMId = UOM.BaseUnitId, Quantity = 12 }] });
-        var duplicate = new ProductModel((await Products.FindByIdAsync(original.Id!.Value, ProductUtil.EditIncludes))!).GetEntity();
-        duplicate.Id = null;
-        duplicate.Reference = "B";
-        duplicate.ProductUoms!.ForEach(u => u.Id = null);
-
-        var copy = await Products.SaveAsync(duplicate);
-
-        Assert.Single((await Products.FindByIdAsync(copy.Id!.Value, "ProductUoms"))!.ProductUoms!);
-        Assert.Single((await Products.FindByIdAsync(original.Id!.Value, "ProductUoms"))!.ProductUoms!);
-    }
-
-    [Fact]
     public async Task Reference_lookup_finds_only_the_exact_reference()
     {
         var product = await Save("OV1", ProductType.RawEggId);

@@ -28,9 +28,9 @@ public class ReportTests : IDisposable
         var added = await Files.AddAsync(new ReportFile { Name = "Etiqueta grande", ReportTypeId = "palletlabels", Content = "{HandlingUnitIdentifier}" });
 
         var labels = await Files.GetByTypeIdAsync("palletlabels", false);
-        Assert.Equal(["Etiqueta de palete", "Etiqueta grande"], labels.Select(f => f.Name));
+        Assert.Equal([("Etiqueta de palete", false), ("Etiqueta grande", false), ("_Etiqueta de palete", true)], labels.Select(f => (f.Name, f.IsInternal)));
         Assert.All(labels, f => Assert.Null(f.Content));
-        Assert.Equal(["Documento"], (await Files.GetByTypeIdAsync("documents", false)).Select(f => f.Name));
+        Assert.Equal([("Documento", false), ("_Documento", true)], (await Files.GetByTypeIdAsync("documents", false)).Select(f => (f.Name, f.IsInternal)));
         Assert.Equal("{HandlingUnitIdentifier}", (await Files.FindByIdAsync(added.Id, true))!.Content);
         Assert.Equal(5, (await _db.Get<ReportTypeService>().GetAllAsync()).Count);
         Assert.Equal(1, changes);

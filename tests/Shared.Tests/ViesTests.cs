@@ -21,7 +21,7 @@ public class ViesTests
         => new(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Vies:Address"] = address }).Build());
 
     [Fact]
-    public async Task Vat_check_answers_known_unknown_and_unreachable()
+    public async Task Vat_check_answers_known_unknown_withheld_and_unreachable()
     {
         var address = FreeAddress();
         using (new VatRecordServer(address, Path.Combine(AppContext.BaseDirectory, "vat-records.json")))
@@ -34,6 +34,9 @@ public class ViesTests
 
             var unknown = await Client(address).TryCheckVatAsync("PT", "999999990", 5);
             Assert.Equal("---", unknown!.Name);
+
+            var withheld = await Client(address).TryCheckVatAsync("GR", "094000000", 5);
+            Assert.Equal(("", ""), (withheld!.Name, withheld.Address));
         }
 
         Assert.Null(await Client(address).TryCheckVatAsync("PT", "500000000", 2));

@@ -13,14 +13,17 @@ public partial class VIESService(IConfiguration configuration)
 
     private record CheckVatResponse(bool Valid, string? VatNumber, string? Name, string? Address);
 
-    /// <summary>The registered name and address of a VAT number; Name is "---" when the number is invalid; null when the service cannot be reached in that many tries.</summary>
+    /// <summary>
+    /// The registered name and address of a VAT number; Name is "---" when the number is invalid, and empty when it is valid but its state does not share
+    /// the data; null when the service cannot be reached in that many tries. VIES names Greece "EL".
+    /// </summary>
     public async Task<ViesCheckResult?> TryCheckVatAsync(string countryIso2, string vatNumber, int retries)
     {
         for (var attempt = 0; attempt < retries; attempt++)
         {
             try
             {
-                var httpResponse = await _httpClient.PostAsJsonAsync("check-vat-number", new CheckVatRequest(countryIso2, vatNumber));
+                var httpResponse = await _httpClient.PostAsJsonAsync("check-vat-number", new CheckVatRequest(countryIso2 == "GR" ? "EL" : countryIso2, vatNumber));
                 httpResponse.EnsureSuccessStatusCode();
                 var response = (await httpResponse.Content.ReadFromJsonAsync<CheckVatResponse>())!;
                 return response.Valid ? ToResult(vatNumber, response) : new ViesCheckResult { VatNumber = vatNumber, Name = "---" };
@@ -35,14 +38,14 @@ public partial class VIESService(IConfiguration configuration)
     /// <summary>VIES gives the address as lines, the last one "postal code city".</summary>
     private static ViesCheckResult ToResult(string vatNumber, CheckVatResponse response)
     {
-        var lines = (response.Address ?? string.Empty).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var lines = (response.Address is null or "---" ? string.Empty : response.Address).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var last = lines.Length > 1 ? lines[^1] : string.Empty;
         var match = PostalCodeCity().Match(last);
 
         return new ViesCheckResult
         {
             VatNumber = response.VatNumber ?? vatNumber,
-            Name = response.Name ?? string.Empty,
+            Name = response.Name is null or "---" ? string.Empty : response.Name,
             Address = string.Join(" ", lines.Length > 1 ? lines[..^1] : lines),
             PostalCode = match.Success ? match.Groups[1].Value : string.Empty,
             City = match.Success ? match.Groups[2].Value : last

@@ -453,6 +453,8 @@ public partial class ProductDetailVM : ObservableObject
             return;
         }
 
+        if (lotType.Code != "custom")
+            this.ProductModel.StockTrackingType = this.StockTrackingTypes.FirstOrDefault(s => s.Code == "lot");
         this.ProductModel.EggProductionSystemRequirement = lotType.EggProductionSystemRequirement;
         this.ProductModel.EggProducerCodeRequirement = lotType.EggProducerCodeRequirement;
         this.ProductModel.LayDateRequirement = lotType.LayDateRequirement;

@@ -94,7 +94,9 @@ namespace Backoffice.UI.ViewModels
             driver.Id = null;
             driver.Name += " (copia)";
             driver.Employee = null;
+            driver.EmployeeId = null;
             driver.Vehicle = null;
+            driver.VehicleId = null;
             // atribui nova instância de DriverModel
             DriverModel = new DriverModel(driver);
         }
