@@ -59,11 +59,13 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
 
     /// <summary>What is left to return of each allocation of the document (by allocation Id): what it received less what DF documents in force already returned of its line, lot and pallet.</summary>
     public async Task<Dictionary<Guid, decimal>> GetReturnableQuantitiesAsync(Guid documentId)
+        => await ReturnableAsync((await FindByIdAsync(documentId, "DocumentLines.DocumentLineAllocations"))!);
+
+    private async Task<Dictionary<Guid, decimal>> ReturnableAsync(Document document)
     {
-        var document = (await FindByIdAsync(documentId, "DocumentLines.DocumentLineAllocations"))!;
         await using var context = await ContextFactory.CreateDbContextAsync();
         var inForce = context.Set<Document>().Where(d => d.DocumentType!.Code == "DF" && d.DocumentStatus!.Code != "canceled").Select(d => d.Id);
-        var returned = await context.Set<DocumentLine>().Where(l => l.OriginDocumentId == documentId && inForce.Contains(l.DocumentId))
+        var returned = await context.Set<DocumentLine>().Where(l => l.OriginDocumentId == document.Id && inForce.Contains(l.DocumentId))
             .SelectMany(l => l.DocumentLineAllocations!, (l, a) => new { l.OriginDocumentLineId, a.LotId, a.OriginHandlingUnitId, a.Quantity }).ToListAsync();
         return document.DocumentLines!.SelectMany(l => l.DocumentLineAllocations!, (l, a) => (l, a)).ToDictionary(x => x.a.Id!.Value, x => x.a.Quantity
             - returned.Where(r => r.OriginDocumentLineId == x.l.Id && r.LotId == x.a.LotId && r.OriginHandlingUnitId == x.a.DestinationHandlingUnitId).Sum(r => r.Quantity));
@@ -76,7 +78,7 @@ public class DocumentService(IDbContextFactory<BackofficeDbContext> contextFacto
     public async Task<Document> ReturnToSupplierAsync(Guid documentId, Dictionary<Guid, decimal> quantities)
     {
         var document = (await FindByIdAsync(documentId, "DocumentLines.DocumentLineAllocations"))!;
-        var returnable = await GetReturnableQuantitiesAsync(documentId);
+        var returnable = await ReturnableAsync(document);
         if (returnable.Any(r => quantities.GetValueOrDefault(r.Key) is var q && (q < 0 || q > r.Value)))
             throw new InvalidOperationException("A quantidade a devolver tem de estar entre zero e o que falta devolver do recebido.");
 
