@@ -12,6 +12,12 @@ public class EntityEventStore : IEntityEventStore
             _handlers.Add((typeof(TEvent), handler));
     }
 
+    public void UnregisterHandler<TEvent>(Action<TEvent> handler)
+    {
+        lock (_handlers)
+            _handlers.RemoveAll(h => h.Handler.Equals(handler));
+    }
+
     public void Publish<TEvent>(TEvent evt)
     {
         List<Action<TEvent>> handlers;

@@ -4,5 +4,7 @@ public interface IEntityEventStore
 {
     void RegisterHandler<TEvent>(Action<TEvent> handler);
 
+    void UnregisterHandler<TEvent>(Action<TEvent> handler);
+
     void Publish<TEvent>(TEvent evt);
 }
