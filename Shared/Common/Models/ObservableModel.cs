@@ -31,7 +31,7 @@ public abstract partial class ObservableModel : ObservableObject, IDisposable
     /// <summary>A collection of child models whose changes mark this model as changed.</summary>
     protected ObservableCollection<TModel> Children<TModel>(IEnumerable<TModel>? items) where TModel : ObservableModel
     {
-        var collection = new ObservableCollection<TModel>(items ?? []);
+        var collection = new ChildCollection<TModel>(items ?? []);
         foreach (var item in collection)
             item.PropertyChanged += Child_PropertyChanged;
         collection.CollectionChanged += Children_CollectionChanged;
@@ -53,6 +53,16 @@ public abstract partial class ObservableModel : ObservableObject, IDisposable
         if (e.PropertyName != nameof(IsChanged) || ((ObservableModel)sender!).IsChanged)
             IsChanged = true;
         ChildPropertyChanged?.Invoke(sender, e);
+    }
+
+    /// <summary>Clearing removes the children one by one, so each removed child is let go as on a Remove.</summary>
+    private sealed class ChildCollection<TModel>(IEnumerable<TModel> items) : ObservableCollection<TModel>(items)
+    {
+        protected override void ClearItems()
+        {
+            while (Count > 0)
+                RemoveAt(Count - 1);
+        }
     }
 
     public virtual void Dispose()
