@@ -90,10 +90,10 @@ public partial class DocumentRFDetailVM : ObservableValidator
     private bool allowEdit;
 
     [ObservableProperty]
-    public List<UOM> uoms = [];
+    public ObservableCollection<UOM> uoms = [];
 
     [ObservableProperty]
-    public List<Series> series = [];
+    public ObservableCollection<Series> series = [];
 
     public DocumentRFDetailVM(Guid? documentId = null)
     {
@@ -288,9 +288,9 @@ public partial class DocumentRFDetailVM : ObservableValidator
         DocumentModel = documentModel;
 
         var documentTypeDocumentStatusMapping =
-            _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _rfDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-        IsClosed = documentTypeDocumentStatusMapping.IsFinal;
-        AllowEdit = documentTypeDocumentStatusMapping.AllowEdit;
+            _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _rfDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+        IsClosed = documentTypeDocumentStatusMapping?.IsFinal ?? true;
+        AllowEdit = documentTypeDocumentStatusMapping?.AllowEdit ?? false;
 
         OnPropertyChanged(nameof(IsConfirmButtonVisible));
         OnPropertyChanged(nameof(IsCancelDocumentButtonVisible));
@@ -611,7 +611,7 @@ public partial class DocumentRFDetailVM : ObservableValidator
         }
         catch (Exception e)
         {
-            _messageDialogManager.Show("Cancelar Documento", $"Erro ao cancelar documento: {e.Message}", MessageDialogButton.OK, MessageDialogIcon.Error);
+            _messageDialogManager.Show($"Erro ao cancelar documento: {e.Message}", "Cancelar Documento", MessageDialogButton.OK, MessageDialogIcon.Error);
         }
     }
 

@@ -48,6 +48,7 @@ namespace Backoffice.UI.ViewModels
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(IsEditMode))]
         [NotifyPropertyChangedFor(nameof(DocumentTitle))]
+        [NotifyPropertyChangedFor(nameof(IsPromisedDeliveryDateEnabled))]
         [NotifyCanExecuteChangedFor(nameof(DuplicateCommand))]
         [NotifyCanExecuteChangedFor(nameof(DeleteCommand))]
         [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
@@ -61,9 +62,9 @@ namespace Backoffice.UI.ViewModels
 
         [ObservableProperty][NotifyCanExecuteChangedFor(nameof(RemoveLineCommand))] public DocumentLineModel? selectedLine;
 
-        [ObservableProperty] public List<UOM> uoms = [];
+        [ObservableProperty] public ObservableCollection<UOM> uoms = [];
 
-        [ObservableProperty] public List<Series> series = [];
+        [ObservableProperty] public ObservableCollection<Series> series = [];
 
         [ObservableProperty] private bool isClosed;
 
@@ -268,9 +269,9 @@ namespace Backoffice.UI.ViewModels
 
             DocumentModel = documentModel;
 
-            var ecDocumentStatusMapping = _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _ecDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-            IsClosed = ecDocumentStatusMapping.IsFinal;
-            AllowEdit = ecDocumentStatusMapping.AllowEdit;
+            var ecDocumentStatusMapping = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _ecDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+            IsClosed = ecDocumentStatusMapping?.IsFinal ?? true;
+            AllowEdit = ecDocumentStatusMapping?.AllowEdit ?? false;
 
             OnPropertyChanged(nameof(IsConfirmButtonVisible));
             OnPropertyChanged(nameof(IsCancelDocumentButtonVisible));

@@ -74,11 +74,11 @@ namespace Backoffice.UI.ViewModels
         [ObservableProperty]
         public ObservableCollection<Location> originLocations = new ObservableCollection<Location>();
         [ObservableProperty]
-        public List<UOM> uoms = new List<UOM>();
+        public ObservableCollection<UOM> uoms = new ObservableCollection<UOM>();
         [ObservableProperty]
-        public List<Series> series = new List<Series>();
+        public ObservableCollection<Series> series = new ObservableCollection<Series>();
         [ObservableProperty]
-        public List<Carrier> carriers = new List<Carrier>();
+        public ObservableCollection<Carrier> carriers = new ObservableCollection<Carrier>();
         private readonly DocumentValidator _documentValidator = new();
         [ObservableProperty]
         private string sourceDocumentString = string.Empty;
@@ -338,6 +338,7 @@ namespace Backoffice.UI.ViewModels
                 ?? OriginLocations.FirstOrDefault(),
             };
             IsClosed = false;
+            HandlingUnits.Clear();
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
             RefreshVisibilities();
         }
@@ -416,9 +417,9 @@ namespace Backoffice.UI.ViewModels
                 SourceDocuments.Add(d);
             }
 
-            var documentStatusMapping = _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _exDocumentType?.Id
+            var documentStatusMapping = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _exDocumentType?.Id
                 && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-            IsClosed = documentStatusMapping.IsFinal;
+            IsClosed = documentStatusMapping?.IsFinal ?? true;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
             RefreshProductPackaginColumnVisibility();
@@ -588,7 +589,6 @@ namespace Backoffice.UI.ViewModels
             document = await _documentService.FindByIdAsync(document.Id!.Value, includes);
             if (document == null || document.DocumentLines == null)
                 return;
-            OriginDocumentClear();
 
 
             var originDocumentLines = document.DocumentLines

@@ -20,6 +20,7 @@ public partial class DocumentGRDetailWindow : BackofficeWindow
 		DataContext = _viewModel;
 		_viewModel.RequestClose += ViewModel_RequestClose;
 		dataGrid.EndOfLineReachedAsync += DataGrid_EndOfLineReachedAsync;
+		Closed += (_, _) => _viewModel.UnregisterHandlers();
 	}
 
 	private void ViewModel_RequestClose()

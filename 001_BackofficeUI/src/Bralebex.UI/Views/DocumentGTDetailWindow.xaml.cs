@@ -18,6 +18,7 @@ public partial class DocumentGTDetailWindow : BackofficeWindow
 		_viewModel = new DocumentGTDetailVM(documentId);
 		DataContext = _viewModel;
 		_viewModel.RequestClose += ViewModel_RequestClose;
+		Closed += (_, _) => _viewModel.UnregisterHandlers();
 	}
 
 	private void ViewModel_RequestClose()

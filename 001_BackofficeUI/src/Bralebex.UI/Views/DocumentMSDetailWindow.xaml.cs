@@ -15,6 +15,7 @@ public partial class DocumentMSDetailWindow : BackofficeWindow
         _viewModel = new DocumentMSDetailVM(documentId) { Window = this };
         _viewModel.RequestClose += Close;
         DataContext = _viewModel;
+        Closed += (_, _) => _viewModel.UnregisterHandlers();
     }
 
     private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e) => ReferenceCell.OnPreviewKeyDown(sender, e, _viewModel.OnReferenceLostFocus);

@@ -88,6 +88,8 @@ public partial class DocumentMSDetailVM : ObservableObject
 
     private Series? _terminalSeries;
 
+    private readonly Action<EntityUpdatedEvent<Product>> _productUpdatedHandler;
+
     #endregion
 
     #region Properties
@@ -112,10 +114,10 @@ public partial class DocumentMSDetailVM : ObservableObject
     public ObservableCollection<Location> destinationLocations = new ObservableCollection<Location>();
 
     [ObservableProperty]
-    public List<UOM> uoms = new List<UOM>();
+    public ObservableCollection<UOM> uoms = new ObservableCollection<UOM>();
 
     [ObservableProperty]
-    public List<Series> series = new List<Series>();
+    public ObservableCollection<Series> series = new ObservableCollection<Series>();
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(RemoveLineCommand))]
@@ -163,10 +165,11 @@ public partial class DocumentMSDetailVM : ObservableObject
         _uiThreadHelper = ServiceLocator.GetRequiredService<IUIThreadHelper>();
         _uomService = ServiceLocator.GetRequiredService<IUOMService>();
 
-        _entityEventStore.RegisterHandler<EntityUpdatedEvent<Product>>(evt =>
+        _productUpdatedHandler = evt =>
         {
             RefreshLines();
-        });
+        };
+        _entityEventStore.RegisterHandler(_productUpdatedHandler);
 
         InitializeAsync(documentId);
     }
@@ -189,6 +192,11 @@ public partial class DocumentMSDetailVM : ObservableObject
             _messageDialogManager.Show(ex.Message, "Erro interno", MessageDialogButton.OK, MessageDialogIcon.Error);
             RequestClose?.Invoke();
         }
+    }
+
+    public void UnregisterHandlers()
+    {
+        _entityEventStore.UnregisterHandler(_productUpdatedHandler);
     }
 
     protected async Task RefreshData()
@@ -258,14 +266,22 @@ public partial class DocumentMSDetailVM : ObservableObject
 
     protected async Task RefreshLines()
     {
-        await _uiThreadHelper.RunOnUIThreadAsync(async () =>
+        try
         {
-            foreach (var documentLine in DocumentModel.DocumentLines)
+            await _uiThreadHelper.RunOnUIThreadAsync(async () =>
             {
-                if (documentLine.Product is not null)
-                    documentLine.Product = await _productService.FindByIdAsync(documentLine.Product.Id!.Value);
-            }
-        });
+                foreach (var documentLine in DocumentModel.DocumentLines)
+                {
+                    if (documentLine.Product is not null)
+                        documentLine.Product = await _productService.FindByIdAsync(documentLine.Product.Id!.Value);
+                }
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, nameof(DocumentMSDetailVM) + "." + nameof(RefreshLines));
+            _messageDialogManager.Show($"Erro ao atualizar as linhas: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+        }
     }
 
     protected async Task RefreshSeries()
@@ -329,36 +345,44 @@ public partial class DocumentMSDetailVM : ObservableObject
 
     protected async Task RefreshDestinationLocations()
     {
-        await _uiThreadHelper.RunOnUIThreadAsync(async () =>
+        try
         {
-            DestinationLocations.Clear();
-
-            if (DocumentModel!.OriginLocation is null)
-                return;
-
-            var destinationLocations = (await _locationService.GetAllAsync(new LocationFilter { HasStock = true, ParentId = (DocumentModel.OriginLocation.ParentId is not null) ? DocumentModel.OriginLocation.ParentId.Value : DocumentModel.OriginLocation.Id!.Value }, null, false))
-                                        .Where(l => l.Id != DocumentModel.OriginLocation.Id)
-                                        .ToList();
-
-            Guid? selectedDestinationLocationId = null;
-            if (DocumentModel.DestinationLocation is not null)
-                selectedDestinationLocationId = DocumentModel.DestinationLocation.Id;
-
-            DocumentModel.DestinationLocation = null;
-            DestinationLocations.Clear();
-            foreach (var l in destinationLocations)
-                DestinationLocations.Add(l);
-
-            if (selectedDestinationLocationId != null)
+            await _uiThreadHelper.RunOnUIThreadAsync(async () =>
             {
-                DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(p => p.Id == selectedDestinationLocationId);
-            }
+                DestinationLocations.Clear();
 
-            if (DocumentModel.DestinationLocation == null && DestinationLocations.Count() > 0)
-            {
-                DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault();
-            }
-        });
+                if (DocumentModel!.OriginLocation is null)
+                    return;
+
+                var destinationLocations = (await _locationService.GetAllAsync(new LocationFilter { HasStock = true, ParentId = (DocumentModel.OriginLocation.ParentId is not null) ? DocumentModel.OriginLocation.ParentId.Value : DocumentModel.OriginLocation.Id!.Value }, null, false))
+                                            .Where(l => l.Id != DocumentModel.OriginLocation.Id)
+                                            .ToList();
+
+                Guid? selectedDestinationLocationId = null;
+                if (DocumentModel.DestinationLocation is not null)
+                    selectedDestinationLocationId = DocumentModel.DestinationLocation.Id;
+
+                DocumentModel.DestinationLocation = null;
+                DestinationLocations.Clear();
+                foreach (var l in destinationLocations)
+                    DestinationLocations.Add(l);
+
+                if (selectedDestinationLocationId != null)
+                {
+                    DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(p => p.Id == selectedDestinationLocationId);
+                }
+
+                if (DocumentModel.DestinationLocation == null && DestinationLocations.Count() > 0)
+                {
+                    DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault();
+                }
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, nameof(DocumentMSDetailVM) + "." + nameof(RefreshDestinationLocations));
+            _messageDialogManager.Show($"Erro ao carregar as localizações de destino: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+        }
     }
 
     private DocumentStatus GetInitialDocumentStatus()
@@ -384,6 +408,7 @@ public partial class DocumentMSDetailVM : ObservableObject
             OriginLocation = OriginLocations.FirstOrDefault()
         };
 
+        IsEditMode = false;
         IsClosed = false;
         HandlingUnits.Clear();
 
@@ -406,6 +431,7 @@ public partial class DocumentMSDetailVM : ObservableObject
         DocumentModel.Date = DateTime.Today;
         DocumentModel.DocumentStatus = GetInitialDocumentStatus();
 
+        IsEditMode = false;
         IsClosed = false;
 
         DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
@@ -497,8 +523,8 @@ public partial class DocumentMSDetailVM : ObservableObject
             HandlingUnits.Add(hu);
         }
 
-        var finalDocumentStatusMapping = _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _msDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-        IsClosed = finalDocumentStatusMapping.IsFinal;
+        var finalDocumentStatusMapping = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _msDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+        IsClosed = finalDocumentStatusMapping?.IsFinal ?? true;
 
         DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
 

@@ -61,6 +61,8 @@ namespace Backoffice.UI.ViewModels
         private List<LotType> _lotTypes = new List<LotType>();
         private List<DocumentTypeDocumentStatusMapping> _documentTypeDocumentStatusMappings = new List<DocumentTypeDocumentStatusMapping>();
 
+        private readonly Action<EntityUpdatedEvent<Product>> _productUpdatedHandler;
+
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(DuplicateCommand))]
         [NotifyCanExecuteChangedFor(nameof(DeleteCommand))]
@@ -91,9 +93,9 @@ namespace Backoffice.UI.ViewModels
 
         [ObservableProperty] public ObservableCollection<Location> destinationLocations = new ObservableCollection<Location>();
 
-        [ObservableProperty] public List<UOM> uoms = new List<UOM>();
+        [ObservableProperty] public ObservableCollection<UOM> uoms = new ObservableCollection<UOM>();
 
-        [ObservableProperty] public List<Series> series = new List<Series>();
+        [ObservableProperty] public ObservableCollection<Series> series = new ObservableCollection<Series>();
 
         private ObservableCollection<Document> SourceDocuments = new ObservableCollection<Document>();
 
@@ -145,11 +147,12 @@ namespace Backoffice.UI.ViewModels
             _uomService = ServiceLocator.GetRequiredService<IUOMService>();
             _vehicleService = ServiceLocator.GetRequiredService<IVehicleService>();
 
-            _entityEventStore.RegisterHandler<EntityUpdatedEvent<Product>>((evt) =>
+            _productUpdatedHandler = (evt) =>
             {
                 RefreshLines();
                 return;
-            });
+            };
+            _entityEventStore.RegisterHandler(_productUpdatedHandler);
 
             _ = InitializeAsync(documentId);
         }
@@ -176,6 +179,11 @@ namespace Backoffice.UI.ViewModels
             }
         }
 
+
+        public void UnregisterHandlers()
+        {
+            _entityEventStore.UnregisterHandler(_productUpdatedHandler);
+        }
 
         #region Refresh Data
 
@@ -246,17 +254,24 @@ namespace Backoffice.UI.ViewModels
 
         protected async Task RefreshLines()
         {
-            await _uiThreadHelper.RunOnUIThreadAsync(async () =>
+            try
             {
-                foreach (var line in DocumentModel.DocumentLines)
+                await _uiThreadHelper.RunOnUIThreadAsync(async () =>
                 {
-                    // Until methods are extended to recognized ProductReference and Product id, we must make this bridging method
-                    if (line.Product != null)
+                    foreach (var line in DocumentModel.DocumentLines)
                     {
-                        line.Product = await _productService.FindByIdAsync(line.Product.Id!.Value);
+                        // Until methods are extended to recognized ProductReference and Product id, we must make this bridging method
+                        if (line.Product != null)
+                        {
+                            line.Product = await _productService.FindByIdAsync(line.Product.Id!.Value);
+                        }
                     }
-                }
-            });
+                });
+            }
+            catch (Exception ex)
+            {
+                _messageDialogManager.Show($"Erro ao atualizar as linhas: {ex.Message}", "Erro", MessageDialogButton.Ok, MessageDialogIcon.Error);
+            }
         }
 
         protected async Task RefreshSeries()
@@ -298,7 +313,7 @@ namespace Backoffice.UI.ViewModels
                 var allUoms = await _uomService.GetAllAsync();
 
                 Uoms.Clear();
-                Uoms.AddRange(allUoms);
+                foreach (var uom in allUoms) Uoms.Add(uom);
             });
         }
 
@@ -393,43 +408,50 @@ namespace Backoffice.UI.ViewModels
 
         protected async Task RefreshDestinationLocations()
         {
-            await _uiThreadHelper.RunOnUIThreadAsync(async () =>
+            try
             {
-                DestinationLocations.Clear();
-
-                if (DocumentModel.OriginLocation == null)
-                    return;
-
-                var buildingId = DocumentModel.OriginLocation.ParentId ?? DocumentModel.OriginLocation.Id;
-
-                // Fetch all Locations
-                var allLocations = (await _locationService.GetAllAsync(new LocationFilter { HasStock = true })).Where(l => l.ParentId != buildingId).ToList();
-
-                // Get the current selected warehouse ID (if any) before modifying the list
-                Guid? selectedWarehouseId = null;
-                if (DocumentModel.DestinationLocation is { })
+                await _uiThreadHelper.RunOnUIThreadAsync(async () =>
                 {
-                    selectedWarehouseId = DocumentModel.DestinationLocation.Id;
-                }
+                    DestinationLocations.Clear();
 
-                DocumentModel.DestinationLocation = null;
-                DestinationLocations.Clear();
-                foreach (var warehouse in allLocations)
-                {
-                    DestinationLocations.Add(warehouse);
-                }
+                    if (DocumentModel.OriginLocation == null)
+                        return;
 
-                // Restore the selection if there was one
-                if (selectedWarehouseId.HasValue)
-                {
-                    DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(w => w.Id == selectedWarehouseId);
-                }
+                    var buildingId = DocumentModel.OriginLocation.ParentId ?? DocumentModel.OriginLocation.Id;
 
-                if (DocumentModel.DestinationLocation is null && DestinationLocations.Count() > 0)
-                {
-                    DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(); 
-                }
-            });
+                    // Fetch all Locations
+                    var allLocations = (await _locationService.GetAllAsync(new LocationFilter { HasStock = true })).Where(l => l.ParentId != buildingId).ToList();
+
+                    // Get the current selected warehouse ID (if any) before modifying the list
+                    Guid? selectedWarehouseId = null;
+                    if (DocumentModel.DestinationLocation is { })
+                    {
+                        selectedWarehouseId = DocumentModel.DestinationLocation.Id;
+                    }
+
+                    DocumentModel.DestinationLocation = null;
+                    DestinationLocations.Clear();
+                    foreach (var warehouse in allLocations)
+                    {
+                        DestinationLocations.Add(warehouse);
+                    }
+
+                    // Restore the selection if there was one
+                    if (selectedWarehouseId.HasValue)
+                    {
+                        DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(w => w.Id == selectedWarehouseId);
+                    }
+
+                    if (DocumentModel.DestinationLocation is null && DestinationLocations.Count() > 0)
+                    {
+                        DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(); 
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                _messageDialogManager.Show($"Erro ao carregar as localizações de destino: {ex.Message}", "Erro", MessageDialogButton.Ok, MessageDialogIcon.Error);
+            }
         }
 
         #endregion
@@ -457,6 +479,7 @@ namespace Backoffice.UI.ViewModels
             };
 
             IsClosed = false;
+            HandlingUnits.Clear();
            
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
             DocumentModel.OriginLocation = OriginLocations.FirstOrDefault();
@@ -542,8 +565,8 @@ namespace Backoffice.UI.ViewModels
             await RefreshDestinationLocations();
             DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(l => l.Id == DocumentModel.DestinationLocationId);
 
-            var m = _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _gtDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-            IsClosed = m.IsFinal;
+            var m = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _gtDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+            IsClosed = m?.IsFinal ?? true;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
         }
