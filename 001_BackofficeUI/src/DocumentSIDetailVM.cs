@@ -46,6 +46,7 @@ namespace Backoffice.UI.ViewModels
         private readonly ITerminalService _terminalService;
         private readonly IUIThreadHelper _uiThreadHelper;
         private readonly IUOMService _uomService;
+        private readonly Action<EntityUpdatedEvent<Product>> _productUpdatedHandler;
 
         private DocumentType _siDocumentType;
         private HandlingUnitType _palletHandlingUnitType;
@@ -171,14 +172,20 @@ namespace Backoffice.UI.ViewModels
 
             #region Register to events
 
-            _entityEventStore.RegisterHandler<EntityUpdatedEvent<Product>>(evt =>
+            _productUpdatedHandler = evt =>
             {
                 RefreshLines();
-            });
+            };
+            _entityEventStore.RegisterHandler<EntityUpdatedEvent<Product>>(_productUpdatedHandler);
 
             #endregion Register to events
 
             InitializeAsync(documentId);
+        }
+
+        public void UnregisterHandlers()
+        {
+            _entityEventStore.UnregisterHandler(_productUpdatedHandler);
         }
 
         private void SourceDocuments_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)

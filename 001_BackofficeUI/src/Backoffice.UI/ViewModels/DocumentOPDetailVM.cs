@@ -45,6 +45,8 @@ namespace Backoffice.UI.ViewModels
         private readonly ITerminalService _terminalService;
         private readonly IUIThreadHelper _uiThreadHelper;
         private readonly IUOMService _uomService;
+        private readonly Action<EntityUpdatedEvent<Product>> _productUpdatedHandler;
+        private int _bomRefresh;
 
         public event Action? RequestClose = null;
 
@@ -120,9 +122,15 @@ namespace Backoffice.UI.ViewModels
             _uiThreadHelper = ServiceLocator.GetRequiredService<IUIThreadHelper>();
             _uomService = ServiceLocator.GetRequiredService<IUOMService>();
 
-            _entityEventStore.RegisterHandler<EntityUpdatedEvent<Product>>(evt => RefreshLines());
+            _productUpdatedHandler = evt => RefreshLines();
+            _entityEventStore.RegisterHandler<EntityUpdatedEvent<Product>>(_productUpdatedHandler);
 
             InitializeAsync(documentId);
+        }
+
+        public void UnregisterHandlers()
+        {
+            _entityEventStore.UnregisterHandler(_productUpdatedHandler);
         }
 
         async Task InitializeAsync(Guid? documentId)
@@ -540,21 +548,33 @@ namespace Backoffice.UI.ViewModels
         /// <summary>The planned consumptions of the product's BOM for the production quantity, and the production line in a new lot.</summary>
         async Task RefreshBOMLines()
         {
-            foreach (DocumentLineModel line in ComponentLines.Where(l => l.DocumentLineType == DocumentLineType.DocumentLinePlannedConsumption).ToList())
-                ComponentLines.Remove(line);
-            ProductLine = null;
-            if (DocumentModel.BOM?.Id == null)
-                return;
-
-            BOM bom = (await _bomService.FindByIdAsync(DocumentModel.BOM.Id.Value, "Lines.Product.ProductType.LotType", "Lines.Product.StockTrackingType", "Lines.Product.UOM", "Lines.UOM"))!;
-            Product product = (await _productService.FindByIdAsync(DocumentModel.Product!.Id!.Value, "UOM", "ProductType", "StockTrackingType"))!;
-            foreach (BOMLine bomLine in bom.Lines!)
-                ComponentLines.Add(NewLine(DocumentLineType.DocumentLinePlannedConsumption, bomLine.Product!, bomLine.UOM ?? bomLine.Product!.UOM, bomLine.Quantity * ProductionQuantity, null));
-
-            ProductLine = NewLine(DocumentLineType.DocumentLineProduction, product, product.UOM, ProductionQuantity, new Lot
+            int refresh = ++_bomRefresh;
+            try
             {
-                Code = $"{DocumentModel.ProductionDate:yyyyMMdd}", LotTypeId = _productionLotType.Id, ProductId = product.Id, SeriesId = DocumentModel.SeriesId, ProductionDate = DocumentModel.ProductionDate,
-            });
+                foreach (DocumentLineModel line in ComponentLines.Where(l => l.DocumentLineType == DocumentLineType.DocumentLinePlannedConsumption).ToList())
+                    ComponentLines.Remove(line);
+                ProductLine = null;
+                if (DocumentModel.BOM?.Id == null)
+                    return;
+
+                BOM bom = (await _bomService.FindByIdAsync(DocumentModel.BOM.Id.Value, "Lines.Product.ProductType.LotType", "Lines.Product.StockTrackingType", "Lines.Product.UOM", "Lines.UOM"))!;
+                Product product = (await _productService.FindByIdAsync(DocumentModel.Product!.Id!.Value, "UOM", "ProductType", "StockTrackingType"))!;
+                if (refresh != _bomRefresh)
+                    return;
+
+                foreach (BOMLine bomLine in bom.Lines!)
+                    ComponentLines.Add(NewLine(DocumentLineType.DocumentLinePlannedConsumption, bomLine.Product!, bomLine.UOM ?? bomLine.Product!.UOM, bomLine.Quantity * ProductionQuantity, null));
+
+                ProductLine = NewLine(DocumentLineType.DocumentLineProduction, product, product.UOM, ProductionQuantity, new Lot
+                {
+                    Code = $"{DocumentModel.ProductionDate:yyyyMMdd}", LotTypeId = _productionLotType.Id, ProductId = product.Id, SeriesId = DocumentModel.SeriesId, ProductionDate = DocumentModel.ProductionDate,
+                });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "DocumentOPDetailVM.RefreshBOMLines");
+                _messageDialogManager.Show(ex.Message, "Erro interno");
+            }
         }
 
         static DocumentLineModel NewLine(DocumentLineType type, Product product, UOM? uom, decimal quantity, Lot? lot)
@@ -737,7 +757,7 @@ namespace Backoffice.UI.ViewModels
         public async Task Save(DocumentStatus? newDocumentStatus = null)
         {
             //Every allocation of the document lines goes to the document's DestinationLocation
-            foreach (DocumentLineModel componentLine in DocumentModel.DocumentLines)
+            foreach (DocumentLineModel componentLine in ComponentLines.Concat(ByproductLines).Append(ProductLine).OfType<DocumentLineModel>())
             {
                 foreach (DocumentLineAllocationModel documentLineAllocation in componentLine.DocumentLineAllocations)
                 {

@@ -43,6 +43,7 @@ public partial class DocumentRMDetailVM : ObservableObject
     private readonly IToastManager _toastManager;
     private readonly IUIThreadHelper _uiThreadHelper;
     private readonly IUOMService _uomService;
+    private readonly Action<EntityUpdatedEvent<Product>> _productUpdatedHandler;
 
     private DocumentType _rmDocumentType;
     private HandlingUnitType _palletHandlingUnitType;
@@ -136,13 +137,19 @@ public partial class DocumentRMDetailVM : ObservableObject
         _uiThreadHelper = ServiceLocator.GetRequiredService<IUIThreadHelper>();
         SourceDocuments.CollectionChanged += SourceDocuments_CollectionChanged;
 
-        _entityEventStore.RegisterHandler<EntityUpdatedEvent<Product>>((EntityUpdatedEvent<Product> evt) =>
+        _productUpdatedHandler = (EntityUpdatedEvent<Product> evt) =>
         {
             RefreshLines();
-        });
+        };
+        _entityEventStore.RegisterHandler<EntityUpdatedEvent<Product>>(_productUpdatedHandler);
 
 
         InitializeAsync(documentId);
+    }
+
+    public void UnregisterHandlers()
+    {
+        _entityEventStore.UnregisterHandler(_productUpdatedHandler);
     }
 
     private void SourceDocuments_CollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)

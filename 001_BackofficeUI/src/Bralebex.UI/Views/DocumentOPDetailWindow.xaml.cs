@@ -13,6 +13,7 @@ public partial class DocumentOPDetailWindow : BackofficeWindow
         InitializeComponent();
         _viewModel = new DocumentOPDetailVM(documentId);
         _viewModel.RequestClose += Close;
+        Closed += (_, _) => _viewModel.UnregisterHandlers();
         DataContext = _viewModel;
     }
 

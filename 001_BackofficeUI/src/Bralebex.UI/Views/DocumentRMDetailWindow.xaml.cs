@@ -13,6 +13,7 @@ public partial class DocumentRMDetailWindow : BackofficeWindow
         InitializeComponent();
         _viewModel = new DocumentRMDetailVM(documentId) { Window = this };
         _viewModel.RequestClose += Close;
+        Closed += (_, _) => _viewModel.UnregisterHandlers();
         DataContext = _viewModel;
     }
 

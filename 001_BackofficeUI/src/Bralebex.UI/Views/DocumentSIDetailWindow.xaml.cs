@@ -14,6 +14,7 @@ public partial class DocumentSIDetailWindow : BackofficeWindow
         InitializeComponent();
         _viewModel = new DocumentSIDetailVM(documentId) { Window = this };
         _viewModel.RequestClose += Close;
+        Closed += (_, _) => _viewModel.UnregisterHandlers();
         DataContext = _viewModel;
     }
 

@@ -322,6 +322,8 @@ namespace Backoffice.UI.ViewModels
 
             HandlingUnits.Add(handlingUnit);
             SelectedDocumentLineAllocation.DestinationHandlingUnit = handlingUnit;
+            PackDocumentLineAllocationCommand.NotifyCanExecuteChanged();
+            UnpackDocumentLineAllocationCommand.NotifyCanExecuteChanged();
         }
 
         public bool CanPackDocumentLineAllocation()
@@ -338,6 +340,8 @@ namespace Backoffice.UI.ViewModels
             if (SelectedDocumentLineAllocation == null) return;
 
             SelectedDocumentLineAllocation.DestinationHandlingUnit = null;
+            PackDocumentLineAllocationCommand.NotifyCanExecuteChanged();
+            UnpackDocumentLineAllocationCommand.NotifyCanExecuteChanged();
         }
 
         public bool CanUnpackDocumentLineAllocation()
