@@ -23,6 +23,8 @@ public abstract partial class DocumentIndexVM : ObservableObject, IEntityIndexVM
     private readonly IDocumentService _documentService;
     private readonly IUIThreadHelper _uiThreadHelper;
     private readonly IMessageDialogManager _messageDialogManager;
+    private readonly IEntityEventStore _entityEventStore;
+    private readonly Action<EntitiesChangedEvent<Document>> _documentsChangedHandler;
     private List<OrderCriterion<Document>> _orderCriteria = [new(d => d.Date, SortDirection.Descending), new(d => d.Barcode, SortDirection.Descending)];
 
     public ObservableCollection<Document> Items { get; } = [];
@@ -59,12 +61,16 @@ public abstract partial class DocumentIndexVM : ObservableObject, IEntityIndexVM
         _documentService = documentService;
         _uiThreadHelper = uiThreadHelper;
         _messageDialogManager = messageDialogManager;
+        _entityEventStore = entityEventStore;
         _includes = party is null ? [nameof(Document.DocumentStatus)] : [party, nameof(Document.DocumentStatus)];
         if (party is not null)
             ColumnDefinitions.Insert(2, new TextDataGridColumnModel { Header = party == nameof(Document.Supplier) ? "Fornecedor" : "Cliente", Width = "*", Binding = party + ".Name" });
-        entityEventStore.RegisterHandler<EntitiesChangedEvent<Document>>(e => _ = LoadDataAsync());
+        _documentsChangedHandler = e => _ = LoadDataAsync();
+        entityEventStore.RegisterHandler(_documentsChangedHandler);
         _ = LoadDataAsync();
     }
+
+    public void UnregisterHandlers() => _entityEventStore.UnregisterHandler(_documentsChangedHandler);
 
     /// <summary>The detail window of the type, on a new document (null) or on the given one.</summary>
     protected abstract Window CreateDetailWindow(Guid? documentId);

@@ -6,6 +6,8 @@ using System.Windows;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Shared.Client.Enums;
+using Shared.Client.Interfaces;
 using Shared.Data.Entities;
 using Shared.Data.Models;
 using Shared.Data.Filters;
@@ -18,6 +20,8 @@ public partial class StockLevelIndexVM : ObservableObject
 {
     private readonly IInventoryService _inventoryService;
     private readonly ILocationService _locationService;
+    private readonly IMessageDialogManager _messageDialogManager;
+    private int _stockLevelsRefresh;
 
     public ObservableCollection<Location> Locations { get; set; } = [];
     public ObservableCollection<StockLevel> StockLevels { get; } = [];
@@ -34,18 +38,26 @@ public partial class StockLevelIndexVM : ObservableObject
     [ObservableProperty]
     public partial StockLevel? SelectedItem { get; set; }
 
-    public StockLevelIndexVM(IInventoryService inventoryService, ILocationService locationService)
+    public StockLevelIndexVM(IInventoryService inventoryService, ILocationService locationService, IMessageDialogManager messageDialogManager)
     {
         _inventoryService = inventoryService;
         _locationService = locationService;
+        _messageDialogManager = messageDialogManager;
         InitializeAsync();
     }
 
 
     private async Task InitializeAsync()
     {
-        await RefreshData();
-        await RefreshStockLevels();
+        try
+        {
+            await RefreshData();
+            await RefreshStockLevels();
+        }
+        catch (Exception ex)
+        {
+            _messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+        }
     }
 
     protected async Task RefreshData()
@@ -100,12 +112,14 @@ public partial class StockLevelIndexVM : ObservableObject
 
     private async Task RefreshStockLevels()
     {
+        var refresh = ++_stockLevelsRefresh;
         var results = await _inventoryService.GetStockLevelsAsync(filter: new InventoryFilter
         {
             LocationId = SelectedLocation?.Id,
             ProductId = SelectedProduct?.Id,
             LotCode = LotCode,
         });
+        if (refresh != _stockLevelsRefresh) return;
 
         StockLevels.Clear();
         foreach (var result in results)

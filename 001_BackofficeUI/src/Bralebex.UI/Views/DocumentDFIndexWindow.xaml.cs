@@ -8,7 +8,9 @@ public partial class DocumentDFIndexWindow : BackofficeWindow
 	public DocumentDFIndexWindow()
 	{
 		InitializeComponent();
-		DataContext = ServiceLocator.GetRequiredService<DocumentDFIndexVM>();
+		var vm = ServiceLocator.GetRequiredService<DocumentDFIndexVM>();
+		Closed += (_, _) => vm.UnregisterHandlers();
+		DataContext = vm;
 	}
 
 }

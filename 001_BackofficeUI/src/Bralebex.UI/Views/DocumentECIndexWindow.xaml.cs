@@ -11,6 +11,7 @@ public partial class DocumentECIndexWindow : BackofficeWindow
 		InitializeComponent();
 		DocumentECIndexVM vm=ServiceLocator.GetRequiredService<DocumentECIndexVM>();
 		vm.Window = this;
+		Closed += (_, _) => vm.UnregisterHandlers();
 		DataContext = vm;
 	}
 

@@ -9,6 +9,8 @@ public partial class DocumentEXIndexWindow : BackofficeWindow
 	public DocumentEXIndexWindow()
 	{
 		InitializeComponent();
-		DataContext = ServiceLocator.GetRequiredService<DocumentEXIndexVM>();
+		var vm = ServiceLocator.GetRequiredService<DocumentEXIndexVM>();
+		Closed += (_, _) => vm.UnregisterHandlers();
+		DataContext = vm;
 	}
 }

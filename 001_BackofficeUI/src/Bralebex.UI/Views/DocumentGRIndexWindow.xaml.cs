@@ -8,6 +8,8 @@ public partial class DocumentGRIndexWindow : BackofficeWindow
 	public DocumentGRIndexWindow()
 	{
 		InitializeComponent();
-		DataContext = ServiceLocator.GetRequiredService<DocumentGRIndexVM>();
+		var vm = ServiceLocator.GetRequiredService<DocumentGRIndexVM>();
+		Closed += (_, _) => vm.UnregisterHandlers();
+		DataContext = vm;
 	}
 }

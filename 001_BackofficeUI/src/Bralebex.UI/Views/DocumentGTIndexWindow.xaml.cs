@@ -9,6 +9,8 @@ public partial class DocumentGTIndexWindow : BackofficeWindow
 	public DocumentGTIndexWindow()
 	{
 		InitializeComponent();
-		DataContext = ServiceLocator.GetRequiredService<DocumentGTIndexVM>();
+		var vm = ServiceLocator.GetRequiredService<DocumentGTIndexVM>();
+		Closed += (_, _) => vm.UnregisterHandlers();
+		DataContext = vm;
 	}
 }

@@ -9,6 +9,8 @@ public partial class DocumentOPIndexWindow : BackofficeWindow
 	public DocumentOPIndexWindow()
 	{
 		InitializeComponent();
-		DataContext = ServiceLocator.GetRequiredService<DocumentOPIndexVM>();
+		var vm = ServiceLocator.GetRequiredService<DocumentOPIndexVM>();
+		Closed += (_, _) => vm.UnregisterHandlers();
+		DataContext = vm;
 	}
 }

@@ -10,6 +10,7 @@ public partial class ReportIndexWindow : BackofficeWindow
         InitializeComponent();
         var viewModel = new ReportIndexVM { Window = this };
         viewModel.RequestClose += Close;
+        Closed += (_, _) => viewModel.UnregisterHandlers();
         DataContext = viewModel;
     }
 }

@@ -4,6 +4,8 @@ using System.Windows;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Shared.Client.Enums;
+using Shared.Client.Interfaces;
 using Shared.Data.Models;
 using Shared.Data.Entities;
 using Shared.Data.Filters;
@@ -16,6 +18,7 @@ public partial class StockLevelSearchVM : ObservableObject
     private readonly IInventoryService _inventoryService;
     private readonly ILocationService _locationService;
     private readonly InventoryFilter _filter;
+    private readonly IMessageDialogManager _messageDialogManager;
 
     public ObservableCollection<StockLevel> StockLevels { get; } = [];
 
@@ -28,17 +31,25 @@ public partial class StockLevelSearchVM : ObservableObject
 
     public event Action<bool, StockLevel?>? RequestClose;
 
-    public StockLevelSearchVM(IInventoryService inventoryService, ILocationService locationService, InventoryFilter filter)
+    public StockLevelSearchVM(IInventoryService inventoryService, ILocationService locationService, InventoryFilter filter, IMessageDialogManager messageDialogManager)
     {
         _inventoryService = inventoryService;
         _locationService = locationService;
         _filter = filter;
+        _messageDialogManager = messageDialogManager;
         LoadDataAsync();
     }
 
     private async Task LoadDataAsync()
     {
-        await RefreshStockLevels();
+        try
+        {
+            await RefreshStockLevels();
+        }
+        catch (Exception ex)
+        {
+            _messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+        }
     }
 
     private async Task RefreshStockLevels()

@@ -39,13 +39,13 @@ public class BadgeDataGridColumnModel : DataGridColumnModel
             Width = ConvertToDataGridLength(Width),
             CanUserSort = IsSortable,
             SortMemberPath = SortMemberPath,
-            CellTemplate = CreateCellTemplate()
+            CellTemplate = CreateCellTemplate(binding)
         };
 
         return column;
     }
 
-    private DataTemplate CreateCellTemplate()
+    private DataTemplate CreateCellTemplate(Binding binding)
     {
         var borderFactory = new FrameworkElementFactory(typeof(Border));
         borderFactory.SetValue(Border.PaddingProperty, Padding);
@@ -66,7 +66,7 @@ public class BadgeDataGridColumnModel : DataGridColumnModel
         }
 
         var textFactory = new FrameworkElementFactory(typeof(TextBlock));
-        textFactory.SetBinding(TextBlock.TextProperty, new Binding(Binding));
+        textFactory.SetBinding(TextBlock.TextProperty, binding);
         textFactory.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Center);
         textFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         textFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);

@@ -160,6 +160,8 @@ public class NumericTextBox : TextBox
 
         if (t is not null)
         {
+            t = Nullable.GetUnderlyingType(t) ?? t;
+
             if (t == typeof(int) && int.TryParse(current, CultureInfo.InvariantCulture, out var i))
                 return i.ToString(CultureInfo.InvariantCulture);
 
@@ -168,6 +170,15 @@ public class NumericTextBox : TextBox
 
             if (t == typeof(decimal) && decimal.TryParse(current, CultureInfo.InvariantCulture, out var m))
                 return m.ToString(CultureInfo.InvariantCulture);
+
+            if (t == typeof(long) && long.TryParse(current, CultureInfo.InvariantCulture, out var l))
+                return l.ToString(CultureInfo.InvariantCulture);
+
+            if (t == typeof(float) && float.TryParse(current, CultureInfo.InvariantCulture, out var f))
+                return f.ToString(CultureInfo.InvariantCulture);
+
+            if (t == typeof(short) && short.TryParse(current, CultureInfo.InvariantCulture, out var s))
+                return s.ToString(CultureInfo.InvariantCulture);
         }
 
         return "0";

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Shared.Client.Enums;
 using Shared.Client.Interfaces;
 using Shared.Client.Wpf.BackofficeWindows;
 using Shared.Data.Entities;
@@ -65,7 +66,14 @@ public partial class TraceabilityVM : ObservableObject
 
 	private async Task InitializeAsync()
 	{
-		await RefreshLots();
+		try
+		{
+			await RefreshLots();
+		}
+		catch (Exception ex)
+		{
+			_messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+		}
 	}
 
 	private async Task<TraceabilityLot> SomethingRecursive(StockMovement movement)

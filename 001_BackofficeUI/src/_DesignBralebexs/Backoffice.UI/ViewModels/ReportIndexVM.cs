@@ -26,6 +26,7 @@ public partial class ReportIndexVM : ObservableObject
   private readonly ReportTypeService   _reportTypeService;
   private readonly IReportManager      _reportManager;
   private readonly IUIThreadHelper     _uiThreadHelper;
+  private readonly Action<EntityChangedEvent<ReportFile>> _reportFileChangedHandler;
 
   public Window                       Window            { get; set; }
   public event Action?                RequestClose;
@@ -52,21 +53,31 @@ public partial class ReportIndexVM : ObservableObject
     _reportManager        = ServiceLocator.GetRequiredService<IReportManager>();
     _uiThreadHelper       = ServiceLocator.GetRequiredService<IUIThreadHelper>();
 
-    _entityEventStore.RegisterHandler<EntityChangedEvent<ReportFile>>(_ =>
+    _reportFileChangedHandler = _ =>
     {
       RefreshReportFiles();
       return;
-    });
+    };
+    _entityEventStore.RegisterHandler(_reportFileChangedHandler);
 
     InititalizeAsync();
   }
 
+  public void UnregisterHandlers() => _entityEventStore.UnregisterHandler(_reportFileChangedHandler);
+
   private async Task InititalizeAsync()
   {
-    await RefreshDataAsync();
+    try
+    {
+      await RefreshDataAsync();
 
-    if (ReportTypes.Any())
-      SelectedReportType = ReportTypes.First();
+      if (ReportTypes.Any())
+        SelectedReportType = ReportTypes.First();
+    }
+    catch (Exception ex)
+    {
+      _messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+    }
   }
 
   private async Task RefreshDataAsync()
@@ -93,32 +104,39 @@ public partial class ReportIndexVM : ObservableObject
 
   public async Task RefreshReportFiles()
   {
-    if (SelectedReportType == null)
-      return;
-
-    var all = await _reportFileService.GetAllAsync(false);
-
-    var reportFiles = all;
-
-    _uiThreadHelper.RunOnUIThread(() =>
+    try
     {
-      var selectedReporFileId = SelectedReportFile?.Id;
-
-      ReportFiles.Clear();
-
       if (SelectedReportType == null)
         return;
 
-      foreach (var file in reportFiles
-        .Where(r => r.ReportTypeId == SelectedReportType.Id)
-        .OrderBy(r => !r.IsInternal ? 1 : 0)
-        .ThenBy(r => r.Name).ToList())
-        ReportFiles.Add(file);
+      var all = await _reportFileService.GetAllAsync(false);
 
-      SelectedReportFile = selectedReporFileId != null ?
-        ReportFiles.FirstOrDefault(r => r.Id == selectedReporFileId) ?? ReportFiles.FirstOrDefault() :
-        ReportFiles.FirstOrDefault();
-    });
+      var reportFiles = all;
+
+      _uiThreadHelper.RunOnUIThread(() =>
+      {
+        var selectedReporFileId = SelectedReportFile?.Id;
+
+        ReportFiles.Clear();
+
+        if (SelectedReportType == null)
+          return;
+
+        foreach (var file in reportFiles
+          .Where(r => r.ReportTypeId == SelectedReportType.Id)
+          .OrderBy(r => !r.IsInternal ? 1 : 0)
+          .ThenBy(r => r.Name).ToList())
+          ReportFiles.Add(file);
+
+        SelectedReportFile = selectedReporFileId != null ?
+          ReportFiles.FirstOrDefault(r => r.Id == selectedReporFileId) ?? ReportFiles.FirstOrDefault() :
+          ReportFiles.FirstOrDefault();
+      });
+    }
+    catch (Exception ex)
+    {
+      _messageDialogManager.Show($"Erro ao carregar relatórios: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+    }
   }
 
   async partial void OnSelectedReportTypeChanged(ReportType? oldValue, ReportType? newValue)

@@ -1,5 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Shared.Client.Enums;
+using Shared.Client.Interfaces;
 using Shared.Client.Services;
 using Shared.Common;
 using Shared.Data.Entities;
@@ -21,6 +23,7 @@ namespace Backoffice.UI.Views.Dialogs
         private readonly Reporting.Interfaces.IPrintingService _printingService;
         private readonly Reporting.Interfaces.IReportFileService _reportFileService;
         private readonly IUIThreadHelper _uiThreadHelper;
+        private readonly IMessageDialogManager _messageDialogManager;
 
         private readonly Guid _documentId;
 
@@ -53,6 +56,7 @@ namespace Backoffice.UI.Views.Dialogs
             _printingService = ServiceLocator.GetRequiredService<Reporting.Interfaces.IPrintingService>();
             _reportFileService = ServiceLocator.GetRequiredService<Reporting.Interfaces.IReportFileService>();
             _uiThreadHelper = ServiceLocator.GetRequiredService<IUIThreadHelper>();
+            _messageDialogManager = ServiceLocator.GetRequiredService<IMessageDialogManager>();
 
             _documentId = documentId;
 
@@ -103,11 +107,18 @@ namespace Backoffice.UI.Views.Dialogs
 
         protected async Task LoadDataAsync()
         {
-            await RefreshDataAsync();
-
-            foreach (var item in HandlingUnits)
+            try
             {
-                item.IsSelected = true;
+                await RefreshDataAsync();
+
+                foreach (var item in HandlingUnits)
+                {
+                    item.IsSelected = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                _messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
             }
         }
 
