@@ -82,13 +82,13 @@ namespace Backoffice.UI.ViewModels
         private ObservableCollection<DocumentStatus> _documentStatuses = new ObservableCollection<DocumentStatus>();
 
         [ObservableProperty]
-        public List<Location> locations = new List<Location>();
+        public ObservableCollection<Location> locations = new ObservableCollection<Location>();
 
         [ObservableProperty]
-        public List<UOM> uoms = new List<UOM>();
+        public ObservableCollection<UOM> uoms = new ObservableCollection<UOM>();
 
         [ObservableProperty]
-        public List<Series> series = new List<Series>();
+        public ObservableCollection<Series> series = new ObservableCollection<Series>();
 
         /// <summary>
         /// Linha selecionada no formulário
@@ -487,8 +487,8 @@ namespace Backoffice.UI.ViewModels
                 SourceDocuments.Add(sourceDocument);
             }
 
-            var closedState = _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _siDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-            IsClosed = closedState.IsFinal;
+            var closedState = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _siDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+            IsClosed = closedState?.IsFinal ?? true;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
 

@@ -79,9 +79,9 @@ namespace Backoffice.UI.ViewModels
         private LotType _productionLotType;
 
         [ObservableProperty]
-        public List<UOM> uoms = new();
+        public ObservableCollection<UOM> uoms = new();
         [ObservableProperty]
-        public List<Series> series = new();
+        public ObservableCollection<Series> series = new();
 
         [ObservableProperty]
         public ObservableCollection<DocumentLineModel> componentLines = new();
@@ -430,10 +430,10 @@ namespace Backoffice.UI.ViewModels
             this.ProductLine = productLine == null ? null : new DocumentLineModel(productLine);
             ProductionQuantity = ProductLine?.Quantity ?? 1;
             
-            DocumentTypeDocumentStatusMapping m = _documentTypeDocumentStatusMappings.
-                First(m => m.DocumentTypeId == _opDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+            DocumentTypeDocumentStatusMapping? m = _documentTypeDocumentStatusMappings.
+                FirstOrDefault(m => m.DocumentTypeId == _opDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
 
-            IsClosed = m.IsFinal;
+            IsClosed = m?.IsFinal ?? true;
 
             await this.RefreshDestinationLocations();
 

@@ -98,9 +98,9 @@ public partial class DocumentRMDetailVM : ObservableObject
 
     [ObservableProperty] private ObservableCollection<HandlingUnit> handlingUnits = new();
     [ObservableProperty] private ObservableCollection<DocumentStatus> documentStatuses = new();
-    [ObservableProperty] public List<Location> locations = new();
-    [ObservableProperty] public List<UOM> uoms = new();
-    [ObservableProperty] public List<Series> series = new();
+    [ObservableProperty] public ObservableCollection<Location> locations = new();
+    [ObservableProperty] public ObservableCollection<UOM> uoms = new();
+    [ObservableProperty] public ObservableCollection<Series> series = new();
 
     [ObservableProperty] 
     private string sourceDocumentString = string.Empty;
@@ -417,10 +417,10 @@ public partial class DocumentRMDetailVM : ObservableObject
         newDocumentModel.IsChanged = false;
         DocumentModel = newDocumentModel;
         DocumentModel.IsChanged = false;
-        var documentStatusMapping = _documentTypeDocumentStatusMappings.First(m =>
+        var documentStatusMapping = _documentTypeDocumentStatusMappings.FirstOrDefault(m =>
                                         m.DocumentTypeId == _rmDocumentType?.Id &&
                                         m.DocumentStatusId == DocumentModel.DocumentStatusId);
-        IsClosed = documentStatusMapping.IsFinal;
+        IsClosed = documentStatusMapping?.IsFinal ?? true;
         RefreshProductPackaginColumnVisibility();
         RefreshVisibilities();
     }

@@ -266,22 +266,14 @@ public partial class DocumentMSDetailVM : ObservableObject
 
     protected async Task RefreshLines()
     {
-        try
+        await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         {
-            await _uiThreadHelper.RunOnUIThreadAsync(async () =>
+            foreach (var documentLine in DocumentModel.DocumentLines)
             {
-                foreach (var documentLine in DocumentModel.DocumentLines)
-                {
-                    if (documentLine.Product is not null)
-                        documentLine.Product = await _productService.FindByIdAsync(documentLine.Product.Id!.Value);
-                }
-            });
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, nameof(DocumentMSDetailVM) + "." + nameof(RefreshLines));
-            _messageDialogManager.Show($"Erro ao atualizar as linhas: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
-        }
+                if (documentLine.Product is not null)
+                    documentLine.Product = await _productService.FindByIdAsync(documentLine.Product.Id!.Value);
+            }
+        });
     }
 
     protected async Task RefreshSeries()
@@ -345,44 +337,36 @@ public partial class DocumentMSDetailVM : ObservableObject
 
     protected async Task RefreshDestinationLocations()
     {
-        try
+        await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         {
-            await _uiThreadHelper.RunOnUIThreadAsync(async () =>
+            DestinationLocations.Clear();
+
+            if (DocumentModel!.OriginLocation is null)
+                return;
+
+            var destinationLocations = (await _locationService.GetAllAsync(new LocationFilter { HasStock = true, ParentId = (DocumentModel.OriginLocation.ParentId is not null) ? DocumentModel.OriginLocation.ParentId.Value : DocumentModel.OriginLocation.Id!.Value }, null, false))
+                                        .Where(l => l.Id != DocumentModel.OriginLocation.Id)
+                                        .ToList();
+
+            Guid? selectedDestinationLocationId = null;
+            if (DocumentModel.DestinationLocation is not null)
+                selectedDestinationLocationId = DocumentModel.DestinationLocation.Id;
+
+            DocumentModel.DestinationLocation = null;
+            DestinationLocations.Clear();
+            foreach (var l in destinationLocations)
+                DestinationLocations.Add(l);
+
+            if (selectedDestinationLocationId != null)
             {
-                DestinationLocations.Clear();
+                DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(p => p.Id == selectedDestinationLocationId);
+            }
 
-                if (DocumentModel!.OriginLocation is null)
-                    return;
-
-                var destinationLocations = (await _locationService.GetAllAsync(new LocationFilter { HasStock = true, ParentId = (DocumentModel.OriginLocation.ParentId is not null) ? DocumentModel.OriginLocation.ParentId.Value : DocumentModel.OriginLocation.Id!.Value }, null, false))
-                                            .Where(l => l.Id != DocumentModel.OriginLocation.Id)
-                                            .ToList();
-
-                Guid? selectedDestinationLocationId = null;
-                if (DocumentModel.DestinationLocation is not null)
-                    selectedDestinationLocationId = DocumentModel.DestinationLocation.Id;
-
-                DocumentModel.DestinationLocation = null;
-                DestinationLocations.Clear();
-                foreach (var l in destinationLocations)
-                    DestinationLocations.Add(l);
-
-                if (selectedDestinationLocationId != null)
-                {
-                    DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(p => p.Id == selectedDestinationLocationId);
-                }
-
-                if (DocumentModel.DestinationLocation == null && DestinationLocations.Count() > 0)
-                {
-                    DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault();
-                }
-            });
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, nameof(DocumentMSDetailVM) + "." + nameof(RefreshDestinationLocations));
-            _messageDialogManager.Show($"Erro ao carregar as localizações de destino: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
-        }
+            if (DocumentModel.DestinationLocation == null && DestinationLocations.Count() > 0)
+            {
+                DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault();
+            }
+        });
     }
 
     private DocumentStatus GetInitialDocumentStatus()
@@ -531,11 +515,19 @@ public partial class DocumentMSDetailVM : ObservableObject
         RefreshVisibilities();
     }
 
-    private void DocumentModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private async void DocumentModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(DocumentModel.OriginLocation))
         {
-            RefreshDestinationLocations();
+            try
+            {
+                await RefreshDestinationLocations();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, nameof(DocumentMSDetailVM) + "." + nameof(RefreshDestinationLocations));
+                _messageDialogManager.Show($"Erro ao carregar as localizações de destino: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+            }
         }
     }
 

@@ -53,9 +53,16 @@ public partial class ReportIndexVM : ObservableObject
     _reportManager        = ServiceLocator.GetRequiredService<IReportManager>();
     _uiThreadHelper       = ServiceLocator.GetRequiredService<IUIThreadHelper>();
 
-    _reportFileChangedHandler = _ =>
+    _reportFileChangedHandler = async _ =>
     {
-      RefreshReportFiles();
+      try
+      {
+        await RefreshReportFiles();
+      }
+      catch (Exception ex)
+      {
+        _messageDialogManager.Show($"Erro ao carregar relatórios: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+      }
       return;
     };
     _entityEventStore.RegisterHandler(_reportFileChangedHandler);
@@ -104,39 +111,32 @@ public partial class ReportIndexVM : ObservableObject
 
   public async Task RefreshReportFiles()
   {
-    try
+    if (SelectedReportType == null)
+      return;
+
+    var all = await _reportFileService.GetAllAsync(false);
+
+    var reportFiles = all;
+
+    _uiThreadHelper.RunOnUIThread(() =>
     {
+      var selectedReporFileId = SelectedReportFile?.Id;
+
+      ReportFiles.Clear();
+
       if (SelectedReportType == null)
         return;
 
-      var all = await _reportFileService.GetAllAsync(false);
+      foreach (var file in reportFiles
+        .Where(r => r.ReportTypeId == SelectedReportType.Id)
+        .OrderBy(r => !r.IsInternal ? 1 : 0)
+        .ThenBy(r => r.Name).ToList())
+        ReportFiles.Add(file);
 
-      var reportFiles = all;
-
-      _uiThreadHelper.RunOnUIThread(() =>
-      {
-        var selectedReporFileId = SelectedReportFile?.Id;
-
-        ReportFiles.Clear();
-
-        if (SelectedReportType == null)
-          return;
-
-        foreach (var file in reportFiles
-          .Where(r => r.ReportTypeId == SelectedReportType.Id)
-          .OrderBy(r => !r.IsInternal ? 1 : 0)
-          .ThenBy(r => r.Name).ToList())
-          ReportFiles.Add(file);
-
-        SelectedReportFile = selectedReporFileId != null ?
-          ReportFiles.FirstOrDefault(r => r.Id == selectedReporFileId) ?? ReportFiles.FirstOrDefault() :
-          ReportFiles.FirstOrDefault();
-      });
-    }
-    catch (Exception ex)
-    {
-      _messageDialogManager.Show($"Erro ao carregar relatórios: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
-    }
+      SelectedReportFile = selectedReporFileId != null ?
+        ReportFiles.FirstOrDefault(r => r.Id == selectedReporFileId) ?? ReportFiles.FirstOrDefault() :
+        ReportFiles.FirstOrDefault();
+    });
   }
 
   async partial void OnSelectedReportTypeChanged(ReportType? oldValue, ReportType? newValue)

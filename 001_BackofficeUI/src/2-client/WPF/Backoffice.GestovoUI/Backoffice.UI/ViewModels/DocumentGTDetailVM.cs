@@ -254,24 +254,17 @@ namespace Backoffice.UI.ViewModels
 
         protected async Task RefreshLines()
         {
-            try
+            await _uiThreadHelper.RunOnUIThreadAsync(async () =>
             {
-                await _uiThreadHelper.RunOnUIThreadAsync(async () =>
+                foreach (var line in DocumentModel.DocumentLines)
                 {
-                    foreach (var line in DocumentModel.DocumentLines)
+                    // Until methods are extended to recognized ProductReference and Product id, we must make this bridging method
+                    if (line.Product != null)
                     {
-                        // Until methods are extended to recognized ProductReference and Product id, we must make this bridging method
-                        if (line.Product != null)
-                        {
-                            line.Product = await _productService.FindByIdAsync(line.Product.Id!.Value);
-                        }
+                        line.Product = await _productService.FindByIdAsync(line.Product.Id!.Value);
                     }
-                });
-            }
-            catch (Exception ex)
-            {
-                _messageDialogManager.Show($"Erro ao atualizar as linhas: {ex.Message}", "Erro", MessageDialogButton.Ok, MessageDialogIcon.Error);
-            }
+                }
+            });
         }
 
         protected async Task RefreshSeries()
@@ -408,50 +401,43 @@ namespace Backoffice.UI.ViewModels
 
         protected async Task RefreshDestinationLocations()
         {
-            try
+            await _uiThreadHelper.RunOnUIThreadAsync(async () =>
             {
-                await _uiThreadHelper.RunOnUIThreadAsync(async () =>
+                DestinationLocations.Clear();
+
+                if (DocumentModel.OriginLocation == null)
+                    return;
+
+                var buildingId = DocumentModel.OriginLocation.ParentId ?? DocumentModel.OriginLocation.Id;
+
+                // Fetch all Locations
+                var allLocations = (await _locationService.GetAllAsync(new LocationFilter { HasStock = true })).Where(l => l.ParentId != buildingId).ToList();
+
+                // Get the current selected warehouse ID (if any) before modifying the list
+                Guid? selectedWarehouseId = null;
+                if (DocumentModel.DestinationLocation is { })
                 {
-                    DestinationLocations.Clear();
+                    selectedWarehouseId = DocumentModel.DestinationLocation.Id;
+                }
 
-                    if (DocumentModel.OriginLocation == null)
-                        return;
+                DocumentModel.DestinationLocation = null;
+                DestinationLocations.Clear();
+                foreach (var warehouse in allLocations)
+                {
+                    DestinationLocations.Add(warehouse);
+                }
 
-                    var buildingId = DocumentModel.OriginLocation.ParentId ?? DocumentModel.OriginLocation.Id;
+                // Restore the selection if there was one
+                if (selectedWarehouseId.HasValue)
+                {
+                    DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(w => w.Id == selectedWarehouseId);
+                }
 
-                    // Fetch all Locations
-                    var allLocations = (await _locationService.GetAllAsync(new LocationFilter { HasStock = true })).Where(l => l.ParentId != buildingId).ToList();
-
-                    // Get the current selected warehouse ID (if any) before modifying the list
-                    Guid? selectedWarehouseId = null;
-                    if (DocumentModel.DestinationLocation is { })
-                    {
-                        selectedWarehouseId = DocumentModel.DestinationLocation.Id;
-                    }
-
-                    DocumentModel.DestinationLocation = null;
-                    DestinationLocations.Clear();
-                    foreach (var warehouse in allLocations)
-                    {
-                        DestinationLocations.Add(warehouse);
-                    }
-
-                    // Restore the selection if there was one
-                    if (selectedWarehouseId.HasValue)
-                    {
-                        DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(w => w.Id == selectedWarehouseId);
-                    }
-
-                    if (DocumentModel.DestinationLocation is null && DestinationLocations.Count() > 0)
-                    {
-                        DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(); 
-                    }
-                });
-            }
-            catch (Exception ex)
-            {
-                _messageDialogManager.Show($"Erro ao carregar as localizações de destino: {ex.Message}", "Erro", MessageDialogButton.Ok, MessageDialogIcon.Error);
-            }
+                if (DocumentModel.DestinationLocation is null && DestinationLocations.Count() > 0)
+                {
+                    DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(); 
+                }
+            });
         }
 
         #endregion
@@ -571,13 +557,20 @@ namespace Backoffice.UI.ViewModels
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
         }
 
-        private void DocumentModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        private async void DocumentModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             HasChanges = true;
 
             if (e.PropertyName == nameof(DocumentModel.OriginLocation))
             {
-                RefreshDestinationLocations();
+                try
+                {
+                    await RefreshDestinationLocations();
+                }
+                catch (Exception ex)
+                {
+                    _messageDialogManager.Show($"Erro ao carregar as localizações de destino: {ex.Message}", "Erro", MessageDialogButton.Ok, MessageDialogIcon.Error);
+                }
             }
         }
         #endregion
