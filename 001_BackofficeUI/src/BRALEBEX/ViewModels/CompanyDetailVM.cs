@@ -9,6 +9,7 @@ using Shared.Data.Entities;
 using Shared.DI.Infrastructure;
 using Shared.Interfaces;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -26,7 +27,7 @@ namespace Backoffice.UI.ViewModels
         private readonly CompanyValidator _companyValidator = new CompanyValidator();
 
         [ObservableProperty]
-        public List<Country> countries = new List<Country>();
+        public ObservableCollection<Country> countries = new ObservableCollection<Country>();
 
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(SaveCommand))]

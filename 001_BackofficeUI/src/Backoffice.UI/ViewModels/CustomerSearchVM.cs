@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Shared.Client.Enums;
 using Shared.Client.Interfaces;
 using Shared.Data.Entities;
 using Shared.Data.Filters;
@@ -18,6 +19,8 @@ namespace Backoffice.UI.ViewModels
 
         private readonly ICustomerService _customerService = ServiceLocator.GetRequiredService<ICustomerService>();
         private readonly IEntityEventStore _entityEventStore = ServiceLocator.GetRequiredService<IEntityEventStore>();
+        private readonly IMessageDialogManager _messageDialogManager = ServiceLocator.GetRequiredService<IMessageDialogManager>();
+        private readonly Action<EntityChangedEvent<Customer>> _customerChangedHandler;
         private readonly CustomerFilter _filter;
         private readonly string[] _includes = Array.Empty<string>();
 
@@ -40,13 +43,14 @@ namespace Backoffice.UI.ViewModels
             _includes = includes ?? Array.Empty<string>();
 
             // Register the event handler
-            _entityEventStore.RegisterHandler<EntityChangedEvent<Customer>>(evt =>
+            _customerChangedHandler = evt =>
             {
                 Application.Current.Dispatcher.BeginInvoke(async () =>
                 {
                     await LoadDataAsync();
                 });
-            });
+            };
+            _entityEventStore.RegisterHandler(_customerChangedHandler);
 
             _ = LoadDataAsync();
         }
@@ -54,17 +58,29 @@ namespace Backoffice.UI.ViewModels
 
         private async Task LoadDataAsync()
         {
-            var combinedIncludes = Array.Empty<string>().Union(_includes).ToArray();
+            try
+            {
+                var combinedIncludes = Array.Empty<string>().Union(_includes).ToArray();
 
-            var paginatedData = await _customerService.GetPaginatedAsync(CurrentPage, PageSize, SearchQuery, _filter, combinedIncludes);
+                var paginatedData = await _customerService.GetPaginatedAsync(CurrentPage, PageSize, SearchQuery, _filter, combinedIncludes);
 
-            Items.Clear();
+                Items.Clear();
 
-            CurrentPage = paginatedData.CurrentPage;
-            TotalPages = paginatedData.TotalPages;
+                CurrentPage = paginatedData.CurrentPage;
+                TotalPages = paginatedData.TotalPages;
 
-            foreach (var item in paginatedData.Items)
-                Items.Add(item);
+                foreach (var item in paginatedData.Items)
+                    Items.Add(item);
+            }
+            catch (Exception ex)
+            {
+                _messageDialogManager.Show($"Erro ao carregar clientes: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+            }
+        }
+
+        public void UnregisterHandlers()
+        {
+            _entityEventStore.UnregisterHandler(_customerChangedHandler);
         }
 
 

@@ -300,6 +300,7 @@ public partial class ProductDetailVM : ObservableObject
         };
 
 
+        this.SelectedEggSizes.Clear();
         this.ProductModel = model;
         SetLotType();
         this.ProductModel.IsChanged = false;
@@ -991,14 +992,14 @@ public partial class ProductDetailVM : ObservableObject
         {
             return;
         }
-        if (!await this.ValidateDatabase(product))
-        {
-            return;
-        }
         var message = product.Id == null ? "Registo Criado!" : "Registo Atualizado!";
 
         try
         {
+            if (!await this.ValidateDatabase(product))
+            {
+                return;
+            }
             product = await this._productService.SaveAsync(product);
             await this.LoadProductAsync(product.Id.Value);
             this._toastManager.Show(message, "Successo", "WindowArea");

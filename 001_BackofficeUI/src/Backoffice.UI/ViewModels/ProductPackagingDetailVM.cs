@@ -62,7 +62,7 @@ public partial class ProductPackagingDetailVM: ObservableObject
         catch (Exception ex)
         {
             _messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro Inicialização", MessageDialogButton.OK, MessageDialogIcon.Error);
-            RequestClose?.Invoke(false, null!);
+            _ = _uiThreadHelper.RunOnUIThreadAsync(() => RequestClose?.Invoke(false, null!));
         }
     }
 

@@ -13,6 +13,7 @@ using Shared.Data.Entities;
 using Shared.Data.Filters;
 using Shared.DI.Infrastructure;
 using Shared.Interfaces;
+using System.Windows;
 
 namespace Backoffice.UI.ViewModels
 {
@@ -52,20 +53,28 @@ namespace Backoffice.UI.ViewModels
 
         private async Task InitializeAsync(ProductPackagingLine productPackagingLine)
         {
-            await RefreshDataAsync();
-            if (productPackagingLine == null)
+            try
             {
-                ProductPackagingLineModel = new ProductPackagingLineModel();
-            }
-            else
-            {
-                ProductPackagingLineModel = new ProductPackagingLineModel(productPackagingLine);
-                RefreshUOMOptions();
-                ProductPackagingLineModel.UOM = UomOptions.FirstOrDefault(u => u.Id == productPackagingLine.UOMId);
-            }
+                await RefreshDataAsync();
+                if (productPackagingLine == null)
+                {
+                    ProductPackagingLineModel = new ProductPackagingLineModel();
+                }
+                else
+                {
+                    ProductPackagingLineModel = new ProductPackagingLineModel(productPackagingLine);
+                    RefreshUOMOptions();
+                    ProductPackagingLineModel.UOM = UomOptions.FirstOrDefault(u => u.Id == productPackagingLine.UOMId);
+                }
 
-            ProductPackagingLineModel.PropertyChanged += ProductPackagingLineModel_PropertyChanged;
-            OnPropertyChanged(nameof(IsUOMEnabled));
+                ProductPackagingLineModel.PropertyChanged += ProductPackagingLineModel_PropertyChanged;
+                OnPropertyChanged(nameof(IsUOMEnabled));
+            }
+            catch (Exception ex)
+            {
+                _messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+                Application.Current.Dispatcher.InvokeAsync(() => RequestClose?.Invoke(false, null));
+            }
         }
 
         private void ProductPackagingLineModel_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

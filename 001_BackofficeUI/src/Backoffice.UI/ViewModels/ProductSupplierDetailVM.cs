@@ -11,6 +11,7 @@ using Shared.Common.Validators;
 using Shared.Data.Entities;
 using Shared.DI.Infrastructure;
 using Shared.Interfaces;
+using System.Windows;
 
 namespace Backoffice.UI.ViewModels
 {
@@ -44,14 +45,22 @@ namespace Backoffice.UI.ViewModels
 
         private async Task InitializeAsync(ProductSupplier productUom)
         {
-            await RefreshDataAsync();
-            if (productUom == null)
+            try
             {
-                PrepareNewProductUom();
+                await RefreshDataAsync();
+                if (productUom == null)
+                {
+                    PrepareNewProductUom();
+                }
+                else
+                {
+                    LoadProductSupplier(productUom);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                LoadProductSupplier(productUom);
+                _messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+                Application.Current.Dispatcher.InvokeAsync(() => RequestClose?.Invoke(false, null));
             }
         }
 

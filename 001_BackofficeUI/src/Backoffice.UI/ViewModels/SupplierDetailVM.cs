@@ -175,6 +175,7 @@ namespace Backoffice.UI.ViewModels
             {
                 selectableProductType.IsSelected = selectedProductTypeIds.Contains(selectableProductType.Item.Id!.Value);
             }
+            SupplierModel.IsChanged = false;
         }
 
         partial void OnSupplierModelChanged(SupplierModel? oldValue, SupplierModel newValue)
@@ -317,11 +318,11 @@ namespace Backoffice.UI.ViewModels
                 .ToList();
 
             if (!Validate(supplier)) return;
-            if (!await ValidateDatabase(supplier)) return;
 
             string message = (supplier.Id is null) ? "Registo Criado!" : "Registo Atualizado!";
             try
             {
+                if (!await ValidateDatabase(supplier)) return;
                 supplier = await _supplierService.SaveAsync(supplier);
 
                 await LoadSupplierAsync(supplier.Id.Value);

@@ -23,6 +23,8 @@ namespace Backoffice.UI.ViewModels
         private readonly IProductService _productService;
         private readonly IProductTypeService _productTypeService;
         private readonly IUIThreadHelper _uiThreadHelper;
+        private readonly Action<EntityChangedEvent<ProductType>> _productTypeChangedHandler;
+        private readonly Action<EntityChangedEvent<Product>> _productChangedHandler;
 
         public Action<bool, List<Guid>?>? RequestClose;
 
@@ -35,14 +37,16 @@ namespace Backoffice.UI.ViewModels
             _productTypeService = ServiceLocator.GetRequiredService<IProductTypeService>();
             _uiThreadHelper = ServiceLocator.GetRequiredService<IUIThreadHelper>();
 
-            _entityEventStore.RegisterHandler<EntityChangedEvent<ProductType>>(evt =>
+            _productTypeChangedHandler = evt =>
             {
                 _ = RefreshProductTypesAsync();
-            });
-            _entityEventStore.RegisterHandler<EntityChangedEvent<Product>>(evt =>
+            };
+            _productChangedHandler = evt =>
             {
                 _ = RefreshItemsAsync();
-            });
+            };
+            _entityEventStore.RegisterHandler(_productTypeChangedHandler);
+            _entityEventStore.RegisterHandler(_productChangedHandler);
 
             PropertyChanged += ProductMultiSelectVM_PropertyChanged;
             Items.CollectionChanged += Items_CollectionChanged;
@@ -187,23 +191,31 @@ namespace Backoffice.UI.ViewModels
 
         private async Task RefreshProductTypesAsync()
         {
-            var productTypes = await _productTypeService.GetAllAsync();
-
-            _uiThreadHelper.RunOnUIThread(() =>
+            try
             {
-                // capture the selected product type *id* (stable across refresh)
-                var selectedId = SelectedProductTypeOption?.Item?.Id;
+                var productTypes = await _productTypeService.GetAllAsync();
 
-                ProductTypeOptions.Clear();
+                _uiThreadHelper.RunOnUIThread(() =>
+                {
+                    // capture the selected product type *id* (stable across refresh)
+                    var selectedId = SelectedProductTypeOption?.Item?.Id;
 
-                // "All" option
-                ProductTypeOptions.Add(new Option<ProductType>(null, "Todos"));
+                    ProductTypeOptions.Clear();
 
-                foreach (var pt in productTypes)
-                    ProductTypeOptions.Add(new Option<ProductType>(pt, pt.Name));
+                    // "All" option
+                    ProductTypeOptions.Add(new Option<ProductType>(null, "Todos"));
 
-                SelectedProductTypeOption = ProductTypeOptions.FirstOrDefault(pt => pt.Item?.Id == selectedId);
-            });
+                    foreach (var pt in productTypes)
+                        ProductTypeOptions.Add(new Option<ProductType>(pt, pt.Name));
+
+                    SelectedProductTypeOption = ProductTypeOptions.FirstOrDefault(pt => pt.Item?.Id == selectedId);
+                });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error loading product types");
+                _messageDialogManager.ShowError($"Erro ao carregar tipos de produto: {ex.Message}", "Erro interno");
+            }
         }
 
         private async Task RefreshItemsAsync(List<Guid>? selectedProductIds = null)
@@ -314,6 +326,12 @@ namespace Backoffice.UI.ViewModels
         public bool CanConfirm()
         {
             return HasAnySelectedItems;
+        }
+
+        public void UnregisterHandlers()
+        {
+            _entityEventStore.UnregisterHandler(_productTypeChangedHandler);
+            _entityEventStore.UnregisterHandler(_productChangedHandler);
         }
 
         public bool HasAnySelectedItems => Items.Any(i => i.IsSelected);

@@ -9,6 +9,8 @@ public partial class CarrierIndexWindow : BackofficeWindow
     public CarrierIndexWindow()
     {
         InitializeComponent();
-        DataContext = ServiceLocator.GetRequiredService<CarrierIndexVM>();
+        var vm = ServiceLocator.GetRequiredService<CarrierIndexVM>();
+        DataContext = vm;
+        Closed += (_, _) => vm.UnregisterHandlers();
     }
 }

@@ -20,6 +20,7 @@ public partial class CustomerSearchWindow : BackofficeWindow
 		DataContext = vm;
 
 		vm.RequestClose += ViewModel_RequestClose;
+		Closed += (_, _) => vm.UnregisterHandlers();
 
 		InitializeComponent();
 	}

@@ -17,5 +17,6 @@ public partial class ProductMultiSelectDialog : BackofficeWindow
             DialogResult = hasResult;
         };
         DataContext = viewModel;
+        Closed += (_, _) => viewModel.UnregisterHandlers();
     }
 }

@@ -8,6 +8,7 @@ using Shared.Client.Interfaces;
 using Shared.Data.Entities;
 using Shared.DI.Infrastructure;
 using Shared.Interfaces;
+using System.Windows;
 
 namespace Backoffice.UI.ViewModels
 {
@@ -36,15 +37,23 @@ namespace Backoffice.UI.ViewModels
 
         private async Task InitializeAsync(ProductUom? productUom)
         {
-            await RefreshDataAsync();
+            try
+            {
+                await RefreshDataAsync();
 
-            if (productUom == null)
-            {
-                PrepareNewProductUom();
+                if (productUom == null)
+                {
+                    PrepareNewProductUom();
+                }
+                else
+                {
+                    LoadProductUom(productUom);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                LoadProductUom(productUom);
+                _messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+                Application.Current.Dispatcher.InvokeAsync(() => RequestClose?.Invoke(false, null));
             }
         }
 

@@ -30,6 +30,7 @@ public partial class CarrierIndexVM : BaseEntityIndexVM<Carrier>, IEntityIndexVM
     private readonly ILogger<CarrierIndexVM> _logger;
     private readonly IMessageDialogManager _messageDialogManager;
     private readonly IUIThreadHelper _uiThreadHelper;
+    private readonly Action<EntitiesChangedEvent<Carrier>> _carriersChangedHandler;
     private List<OrderCriterion<Carrier>> _orderCriteria = [new OrderCriterion<Carrier>(c => c.Name, SortDirection.Ascending)];
 
     public ObservableCollection<Carrier> Items { get; } = [];
@@ -62,7 +63,8 @@ public partial class CarrierIndexVM : BaseEntityIndexVM<Carrier>, IEntityIndexVM
         _uiThreadHelper = uiThreadHelper;
 
         // Subscribe to events
-        _entityEventStore.RegisterHandler<EntitiesChangedEvent<Carrier>>((evt) => OnCarriersChanged(evt));
+        _carriersChangedHandler = (evt) => OnCarriersChanged(evt);
+        _entityEventStore.RegisterHandler(_carriersChangedHandler);
 
         // Load data
         _ = LoadDataAsync();
@@ -162,8 +164,17 @@ public partial class CarrierIndexVM : BaseEntityIndexVM<Carrier>, IEntityIndexVM
         {
             return;
         }
-        // Perform delete operation
-        await _carrierService.DeleteAsync(SelectedItem);
+        try
+        {
+            // Perform delete operation
+            await _carrierService.DeleteAsync(SelectedItem);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Erro ao apagar a transportadora.");
+            _messageDialogManager.Show(ex.Message, "Erro ao apagar", MessageDialogButton.OK, MessageDialogIcon.Error);
+            return;
+        }
 
         // Reload data
         await LoadDataAsync();
@@ -284,6 +295,11 @@ public partial class CarrierIndexVM : BaseEntityIndexVM<Carrier>, IEntityIndexVM
     private void OnCarriersChanged(EntitiesChangedEvent<Carrier> evt)
     {
         _ = LoadDataAsync();
+    }
+
+    public void UnregisterHandlers()
+    {
+        _entityEventStore.UnregisterHandler(_carriersChangedHandler);
     }
 
 }

@@ -11,6 +11,7 @@ using Shared.Data.Entities;
 using Shared.Data.Filters;
 using Shared.DI.Infrastructure;
 using Shared.Interfaces;
+using System.Windows;
 
 namespace Backoffice.UI.ViewModels;
 
@@ -44,13 +45,21 @@ public partial class BOMLineDetailVM : ObservableObject
 
     private async Task InitializeAsync(BOMLine? bomLine)
     {
-        await RefreshDataAsync();
+        try
+        {
+            await RefreshDataAsync();
 
-        if (bomLine == null) {
-            PrepareNewBomLine();
+            if (bomLine == null) {
+                PrepareNewBomLine();
+            }
+            else {
+                LoadBomLine(bomLine);
+            }
         }
-        else {
-            LoadBomLine(bomLine);
+        catch (Exception ex)
+        {
+            _messageDialogManager.Show($"Erro ao inicializar: {ex.Message}", "Erro", MessageDialogButton.OK, MessageDialogIcon.Error);
+            Application.Current.Dispatcher.InvokeAsync(() => RequestClose?.Invoke(false, null));
         }
     }
 
