@@ -250,15 +250,15 @@ namespace Backoffice.UI.ViewModels
                 return;
             }
 
-            if (!await ValidateDatabase(carrier))
-            {
-                return;
-            }
-
             var message = carrier.Id == null ? "Registo Criado!" : "Registo Atualizado!";
 
             try
             {
+                if (!await ValidateDatabase(carrier))
+                {
+                    return;
+                }
+
                 carrier = await _carrierService.SaveAsync(carrier);
                 await LoadCarrierAsync(carrier.Id!.Value);
                 _toastManager.Show(message, "Successo", "WindowArea");

@@ -232,14 +232,14 @@ namespace Backoffice.UI.ViewModels
                 return;
             }
 
-            if (!await ValidateDatabase(driver))
-            {
-                return;
-            }
-
             string message = driver.Id is null ? "Registo Criado!" : "Registo Atualizado!";
             try
             {
+                if (!await ValidateDatabase(driver))
+                {
+                    return;
+                }
+
                 driver = await _driverService.SaveAsync(driver);
                 await LoadDriverAsync(driver.Id!.Value);
 

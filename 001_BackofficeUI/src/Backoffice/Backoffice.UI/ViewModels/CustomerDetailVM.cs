@@ -312,13 +312,13 @@ namespace Backoffice.UI.ViewModels
             if (!ValidateInputs(entity))
                 return;
 
-            // Validate DB
-            if (!await ValidateDatabase(entity))
-                return;
-
             string message = entity.Id == null ? "Registo Criado!" : "Registo Atualizado!";
             try
             {
+                // Validate DB
+                if (!await ValidateDatabase(entity))
+                    return;
+
                 // Save Customer
                 entity = await _customerService.SaveAsync(entity);
 

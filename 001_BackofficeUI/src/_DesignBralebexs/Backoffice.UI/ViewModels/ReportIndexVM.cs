@@ -341,7 +341,15 @@ public partial class ReportIndexVM : ObservableObject
     if (result != MessageDialogResult.Yes) 
       return;
 
-    await _reportFileService.DeleteAsync(SelectedReportFile);
+    try
+    {
+      await _reportFileService.DeleteAsync(SelectedReportFile);
+    }
+    catch (Exception ex)
+    {
+      _messageDialogManager.Show($"Erro ao apagar relatório: {ex.Message}", "Apagar Relatório", MessageDialogButton.OK, MessageDialogIcon.Error);
+      return;
+    }
     await RefreshReportFiles();
   }
 

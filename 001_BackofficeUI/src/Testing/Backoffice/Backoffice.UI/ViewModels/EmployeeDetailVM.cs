@@ -281,17 +281,17 @@ namespace Backoffice.UI.ViewModels
                 return;
             }
 
-            // Validate database constraints
-            if (!await ValidateDatabase(employee))
-            {
-                return;
-            }
-
             // Define message to show
             string message = (employee.Id == null ? "Registo Criado!" : "Registo Atualizado!");
 
             try
             {
+                // Validate database constraints
+                if (!await ValidateDatabase(employee))
+                {
+                    return;
+                }
+
                 // Save Employee
                 employee = await _employeeService.SaveAsync(employee);
 
