@@ -12,7 +12,7 @@ public static class TabControlHelper
             "AutoSelectFirstVisible",
             typeof(bool),
             typeof(TabControlHelper),
-            new PropertyMetadata(false, OnEnableChanged));
+            new PropertyMetadata(false, OnAutoSelectFirstVisibleChanged));
 
     private static readonly ConditionalWeakTable<TabControl, EventHandler> StatusChangedHandlers = new();
 
@@ -22,7 +22,7 @@ public static class TabControlHelper
     public static void SetAutoSelectFirstVisible(DependencyObject obj, bool value) =>
         obj.SetValue(AutoSelectFirstVisibleProperty, value);
 
-    private static void OnEnableChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    private static void OnAutoSelectFirstVisibleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not TabControl tabControl)
         {
