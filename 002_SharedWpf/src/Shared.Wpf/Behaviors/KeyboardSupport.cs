@@ -54,15 +54,15 @@ public static class KeyboardSupport
         if ((bool)e.NewValue)
         {
             textBox.IsReadOnly = true;
-            textBox.PreviewMouseDown += TextBox_MouseDown;
+            textBox.PreviewMouseDown += TextBox_PreviewMouseDown;
         }
         else
         {
-            textBox.PreviewMouseDown -= TextBox_MouseDown;
+            textBox.PreviewMouseDown -= TextBox_PreviewMouseDown;
         }
     }
 
-    private static void TextBox_MouseDown(object sender, MouseButtonEventArgs e)
+    private static void TextBox_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         if (sender is not TextBox textBox)
         {
