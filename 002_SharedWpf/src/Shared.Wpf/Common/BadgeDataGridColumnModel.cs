@@ -33,7 +33,7 @@ public class BadgeDataGridColumnModel : DataGridColumnModel
             StringFormat = StringFormat
         };
 
-        var column = new DataGridTemplateColumn
+        return new DataGridTemplateColumn
         {
             Header = Header,
             Width = ConvertToDataGridLength(Width),
@@ -41,8 +41,6 @@ public class BadgeDataGridColumnModel : DataGridColumnModel
             SortMemberPath = SortMemberPath,
             CellTemplate = CreateCellTemplate(binding)
         };
-
-        return column;
     }
 
     private DataTemplate CreateCellTemplate(Binding binding)
@@ -86,11 +84,9 @@ public class BadgeDataGridColumnModel : DataGridColumnModel
 
         borderFactory.AppendChild(textFactory);
 
-        var dataTemplate = new DataTemplate
+        return new DataTemplate
         {
             VisualTree = borderFactory
         };
-
-        return dataTemplate;
     }
 }
