@@ -320,9 +320,9 @@ namespace Backoffice.UI.ViewModels
             OnPropertyChanged(nameof(IsCancelDocumentButtonVisible));
         }
 
-        private void RefreshProductPackaginColumnVisibility()
+        private void RefreshProductPackagingColumnVisibility()
         {
-            IsProductPackaginColumnVisible = DocumentModel.DocumentLines
+            IsProductPackagingColumnVisible = DocumentModel.DocumentLines
                 .Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
         }
 
@@ -356,7 +356,7 @@ namespace Backoffice.UI.ViewModels
             DocumentModel.DocumentStatus = GetInitialDocumentStatus();
             IsClosed = false;
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
             RefreshVisibilities();
         }
 
@@ -422,7 +422,7 @@ namespace Backoffice.UI.ViewModels
             IsClosed = documentStatusMapping?.IsFinal ?? true;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
             RefreshVisibilities();
         }
 
@@ -511,7 +511,7 @@ namespace Backoffice.UI.ViewModels
                 Quantity = documentLine.Quantity,
                 UOM = documentLine.UOM,
             });
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
         }
 
         [RelayCommand]
@@ -1072,7 +1072,7 @@ namespace Backoffice.UI.ViewModels
         private bool isClosed;
 
         [ObservableProperty]
-        public bool isProductPackaginColumnVisible;
+        public bool isProductPackagingColumnVisible;
     }
 
 }

@@ -111,7 +111,7 @@ namespace Backoffice.UI.ViewModels
         public string confirmButtonBackground;
 
         [ObservableProperty]
-        public bool isProductPackaginColumnVisible;
+        public bool isProductPackagingColumnVisible;
 
         [ObservableProperty]
         private string confirmButtonColor = string.Empty;
@@ -357,9 +357,9 @@ namespace Backoffice.UI.ViewModels
             IsFinishButtonVisible = DocumentModel.DocumentStatus?.Code != "closed" && DocumentModel.DocumentStatus?.Code != "canceled" && DocumentModel.DocumentStatus?.Code != "quality_control" && DocumentModel.DocumentStatus?.Code != "finished";
         }
 
-        private void RefreshProductPackaginColumnVisibility()
+        private void RefreshProductPackagingColumnVisibility()
         {
-            IsProductPackaginColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
+            IsProductPackagingColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
         }
 
         private void PrepareNewDocument()
@@ -399,7 +399,7 @@ namespace Backoffice.UI.ViewModels
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
 
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
 
             RefreshVisibilities();
         }
@@ -492,7 +492,7 @@ namespace Backoffice.UI.ViewModels
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
 
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
 
             RefreshVisibilities();
         }
@@ -578,7 +578,7 @@ namespace Backoffice.UI.ViewModels
             documentLine.Product = product;
             documentLine.Quantity = quantity;
 
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
         }
 
         public async Task<bool> OnEndOfLine()
