@@ -297,9 +297,9 @@ namespace Backoffice.UI.ViewModels
 
                 Series.Clear();
 
-                foreach (var document in dataSource)
+                foreach (var series in dataSource)
                 {
-                    Series.Add(document);
+                    Series.Add(series);
                 }
 
                 if (selectedSeriesId != null)
@@ -487,8 +487,8 @@ namespace Backoffice.UI.ViewModels
                 SourceDocuments.Add(sourceDocument);
             }
 
-            var closedState = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _siDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-            IsClosed = closedState?.IsFinal ?? true;
+            var documentStatusMapping = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _siDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+            IsClosed = documentStatusMapping?.IsFinal ?? true;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
 
@@ -669,9 +669,9 @@ namespace Backoffice.UI.ViewModels
 
             foreach (var documentLine in selectedDocumentLines)
             {
-                var packedLine = DocumentModel.DocumentLines.FirstOrDefault(l => l.OriginDocumentLineId == documentLine.Id);
+                var existingLine = DocumentModel.DocumentLines.FirstOrDefault(l => l.OriginDocumentLineId == documentLine.Id);
 
-                if (packedLine != null)
+                if (existingLine != null)
                     continue;
 
                 documentLine.OrderedQuantity = documentLine.Quantity;
