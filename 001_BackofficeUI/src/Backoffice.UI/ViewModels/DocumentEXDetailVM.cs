@@ -191,9 +191,9 @@ namespace Backoffice.UI.ViewModels
                     .Select(dsm => dsm.DocumentStatus!)
                     .ToList();
                 DocumentStatuses.Clear();
-                foreach (var docType in documentStatuses)
+                foreach (var documentStatus in documentStatuses)
                 {
-                    DocumentStatuses.Add(docType);
+                    DocumentStatuses.Add(documentStatus);
                 }
             });
         }
@@ -266,9 +266,9 @@ namespace Backoffice.UI.ViewModels
             {
                 var uoms = await _uomService.GetAllAsync();
                 Uoms.Clear();
-                foreach (var p in uoms)
+                foreach (var uom in uoms)
                 {
-                    Uoms.Add(p);
+                    Uoms.Add(uom);
                 }
             });
         }
@@ -521,10 +521,10 @@ namespace Backoffice.UI.ViewModels
                 return;
             if (SelectedLine.Quantity == 0 || SelectedLine.DocumentLineAllocations.Count() != 1)
             { return; }
-            var a = SelectedLine.DocumentLineAllocations[0];
-            if (a.Quantity > 0)
+            var allocation = SelectedLine.DocumentLineAllocations[0];
+            if (allocation.Quantity > 0)
                 return;
-            a.Quantity = SelectedLine.Quantity;
+            allocation.Quantity = SelectedLine.Quantity;
         }
 
         public async Task<bool> OnEndOfLine()
