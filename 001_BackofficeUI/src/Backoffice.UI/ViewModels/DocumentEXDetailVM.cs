@@ -277,7 +277,6 @@ namespace Backoffice.UI.ViewModels
         {
             await _uiThreadHelper.RunOnUIThreadAsync(async () =>
             {
-                var originLocations = new List<Location>();
                 var filter = new LocationFilter
                 {
                     HasStock = true,
