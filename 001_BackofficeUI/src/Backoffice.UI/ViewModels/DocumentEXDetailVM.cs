@@ -191,9 +191,9 @@ namespace Backoffice.UI.ViewModels
                     .Select(dsm => dsm.DocumentStatus!)
                     .ToList();
                 DocumentStatuses.Clear();
-                foreach (var docType in documentStatuses)
+                foreach (var documentStatus in documentStatuses)
                 {
-                    DocumentStatuses.Add(docType);
+                    DocumentStatuses.Add(documentStatus);
                 }
             });
         }
@@ -266,9 +266,9 @@ namespace Backoffice.UI.ViewModels
             {
                 var uoms = await _uomService.GetAllAsync();
                 Uoms.Clear();
-                foreach (var p in uoms)
+                foreach (var uom in uoms)
                 {
-                    Uoms.Add(p);
+                    Uoms.Add(uom);
                 }
             });
         }
@@ -277,7 +277,6 @@ namespace Backoffice.UI.ViewModels
         {
             await _uiThreadHelper.RunOnUIThreadAsync(async () =>
             {
-                var originLocations = new List<Location>();
                 var filter = new LocationFilter
                 {
                     HasStock = true,
@@ -320,9 +319,9 @@ namespace Backoffice.UI.ViewModels
             OnPropertyChanged(nameof(IsCancelDocumentButtonVisible));
         }
 
-        private void RefreshProductPackaginColumnVisibility()
+        private void RefreshProductPackagingColumnVisibility()
         {
-            IsProductPackaginColumnVisible = DocumentModel.DocumentLines
+            IsProductPackagingColumnVisible = DocumentModel.DocumentLines
                 .Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
         }
 
@@ -356,7 +355,7 @@ namespace Backoffice.UI.ViewModels
             DocumentModel.DocumentStatus = GetInitialDocumentStatus();
             IsClosed = false;
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
             RefreshVisibilities();
         }
 
@@ -422,7 +421,7 @@ namespace Backoffice.UI.ViewModels
             IsClosed = documentStatusMapping?.IsFinal ?? true;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
             RefreshVisibilities();
         }
 
@@ -511,7 +510,7 @@ namespace Backoffice.UI.ViewModels
                 Quantity = documentLine.Quantity,
                 UOM = documentLine.UOM,
             });
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
         }
 
         [RelayCommand]
@@ -521,10 +520,10 @@ namespace Backoffice.UI.ViewModels
                 return;
             if (SelectedLine.Quantity == 0 || SelectedLine.DocumentLineAllocations.Count() != 1)
             { return; }
-            var a = SelectedLine.DocumentLineAllocations[0];
-            if (a.Quantity > 0)
+            var allocation = SelectedLine.DocumentLineAllocations[0];
+            if (allocation.Quantity > 0)
                 return;
-            a.Quantity = SelectedLine.Quantity;
+            allocation.Quantity = SelectedLine.Quantity;
         }
 
         public async Task<bool> OnEndOfLine()
@@ -1072,7 +1071,7 @@ namespace Backoffice.UI.ViewModels
         private bool isClosed;
 
         [ObservableProperty]
-        public bool isProductPackaginColumnVisible;
+        public bool isProductPackagingColumnVisible;
     }
 
 }

@@ -111,7 +111,7 @@ namespace Backoffice.UI.ViewModels
         public string confirmButtonBackground;
 
         [ObservableProperty]
-        public bool isProductPackaginColumnVisible;
+        public bool isProductPackagingColumnVisible;
 
         [ObservableProperty]
         private string confirmButtonColor = string.Empty;
@@ -297,9 +297,9 @@ namespace Backoffice.UI.ViewModels
 
                 Series.Clear();
 
-                foreach (var document in dataSource)
+                foreach (var series in dataSource)
                 {
-                    Series.Add(document);
+                    Series.Add(series);
                 }
 
                 if (selectedSeriesId != null)
@@ -357,9 +357,9 @@ namespace Backoffice.UI.ViewModels
             IsFinishButtonVisible = DocumentModel.DocumentStatus?.Code != "closed" && DocumentModel.DocumentStatus?.Code != "canceled" && DocumentModel.DocumentStatus?.Code != "quality_control" && DocumentModel.DocumentStatus?.Code != "finished";
         }
 
-        private void RefreshProductPackaginColumnVisibility()
+        private void RefreshProductPackagingColumnVisibility()
         {
-            IsProductPackaginColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
+            IsProductPackagingColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
         }
 
         private void PrepareNewDocument()
@@ -399,7 +399,7 @@ namespace Backoffice.UI.ViewModels
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
 
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
 
             RefreshVisibilities();
         }
@@ -487,12 +487,12 @@ namespace Backoffice.UI.ViewModels
                 SourceDocuments.Add(sourceDocument);
             }
 
-            var closedState = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _siDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-            IsClosed = closedState?.IsFinal ?? true;
+            var documentStatusMapping = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _siDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+            IsClosed = documentStatusMapping?.IsFinal ?? true;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
 
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
 
             RefreshVisibilities();
         }
@@ -578,7 +578,7 @@ namespace Backoffice.UI.ViewModels
             documentLine.Product = product;
             documentLine.Quantity = quantity;
 
-            RefreshProductPackaginColumnVisibility();
+            RefreshProductPackagingColumnVisibility();
         }
 
         public async Task<bool> OnEndOfLine()
@@ -669,9 +669,9 @@ namespace Backoffice.UI.ViewModels
 
             foreach (var documentLine in selectedDocumentLines)
             {
-                var packedLine = DocumentModel.DocumentLines.FirstOrDefault(l => l.OriginDocumentLineId == documentLine.Id);
+                var existingLine = DocumentModel.DocumentLines.FirstOrDefault(l => l.OriginDocumentLineId == documentLine.Id);
 
-                if (packedLine != null)
+                if (existingLine != null)
                     continue;
 
                 documentLine.OrderedQuantity = documentLine.Quantity;
