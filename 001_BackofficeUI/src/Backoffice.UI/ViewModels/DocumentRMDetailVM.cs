@@ -83,7 +83,7 @@ public partial class DocumentRMDetailVM : ObservableObject
 
     [ObservableProperty] private bool isClosed;
     [ObservableProperty] public string confirmButtonBackground;
-    [ObservableProperty] public bool isProductPackaginColumnVisible;
+    [ObservableProperty] public bool isProductPackagingColumnVisible;
 
     private DocumentValidator _documentValidator = new DocumentValidator();
     private List<DocumentTypeDocumentStatusMapping> _documentTypeDocumentStatusMappings = new List<DocumentTypeDocumentStatusMapping>();
@@ -316,9 +316,9 @@ public partial class DocumentRMDetailVM : ObservableObject
 
         IsReturnButtonVisible = DocumentModel.DocumentStatus?.Code == "finished" && DocumentModel.DocumentType?.Code == "RM";
     }
-    private void RefreshProductPackaginColumnVisibility()
+    private void RefreshProductPackagingColumnVisibility()
     {
-        IsProductPackaginColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
+        IsProductPackagingColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
     }
     private void PrepareNewDocument()
     {
@@ -355,7 +355,7 @@ public partial class DocumentRMDetailVM : ObservableObject
         DocumentModel = newDocumentModel;
         DocumentModel.IsChanged = false;
         IsClosed = false;
-        RefreshProductPackaginColumnVisibility();
+        RefreshProductPackagingColumnVisibility();
         RefreshVisibilities();
     }
 
@@ -421,7 +421,7 @@ public partial class DocumentRMDetailVM : ObservableObject
                                         m.DocumentTypeId == _rmDocumentType?.Id &&
                                         m.DocumentStatusId == DocumentModel.DocumentStatusId);
         IsClosed = documentStatusMapping?.IsFinal ?? true;
-        RefreshProductPackaginColumnVisibility();
+        RefreshProductPackagingColumnVisibility();
         RefreshVisibilities();
     }
 
@@ -522,7 +522,7 @@ public partial class DocumentRMDetailVM : ObservableObject
         var product = await _productService.FindByIdAsync(productId, includes);
         documentLine.Product = product;
         documentLine.Quantity = quantity;
-        RefreshProductPackaginColumnVisibility();
+        RefreshProductPackagingColumnVisibility();
     }
     
     public async Task<bool> OnEndOfLine()
