@@ -388,15 +388,15 @@ public partial class DocumentRMDetailVM : ObservableObject
             }
         }
 
-        var handingUnitIds = document.DocumentLines
+        var handlingUnitIds = document.DocumentLines
                                     .SelectMany(dl => dl.DocumentLineAllocations ?? new List<DocumentLineAllocation>())
                                     .Where(dla => dla.DestinationHandlingUnitId != null)
                                     .Select(dla => dla.DestinationHandlingUnitId!.Value)
                                     .ToList();
 
-        var handingUnits = await _handlingUnitService.GetByIdsAsync(handingUnitIds);
+        var handlingUnits = await _handlingUnitService.GetByIdsAsync(handlingUnitIds);
         HandlingUnits.Clear();
-        foreach (var handlingUnit in handingUnits)
+        foreach (var handlingUnit in handlingUnits)
         {
             HandlingUnits.Add(handlingUnit);
         }
