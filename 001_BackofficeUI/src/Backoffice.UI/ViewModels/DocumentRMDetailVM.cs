@@ -268,11 +268,11 @@ public partial class DocumentRMDetailVM : ObservableObject
     {
         await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         {
-            var series = await _uomService.GetAllAsync();
+            var uoms = await _uomService.GetAllAsync();
             Uoms.Clear();
-            foreach (var s in series)
+            foreach (var uom in uoms)
             {
-                Uoms.Add(s);
+                Uoms.Add(uom);
             }
         });
 
