@@ -377,14 +377,14 @@ public partial class DocumentRMDetailVM : ObservableObject
 
         if (newDocumentModel.DocumentStatus != null)
         {
-            var aux = DocumentStatuses.FirstOrDefault(ds => ds.Id == newDocumentModel.DocumentStatusId);
-            if (aux == null)
+            var status = DocumentStatuses.FirstOrDefault(ds => ds.Id == newDocumentModel.DocumentStatusId);
+            if (status == null)
             {
                 DocumentStatuses.Add(newDocumentModel.DocumentStatus);
             }
             else
             {
-                newDocumentModel.DocumentStatus = aux;
+                newDocumentModel.DocumentStatus = status;
             }
         }
 
