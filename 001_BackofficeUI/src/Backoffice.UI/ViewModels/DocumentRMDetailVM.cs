@@ -221,11 +221,9 @@ public partial class DocumentRMDetailVM : ObservableObject
     {
         await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         { 
-            var terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId.Value);
-            _terminal = terminal;
+            _terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId.Value);
 
-            var series = await _seriesService.FindByIdAsync(_terminal.SeriesId.Value);
-            _terminalSeries = series;
+            _terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId.Value);
         });
     }
 
