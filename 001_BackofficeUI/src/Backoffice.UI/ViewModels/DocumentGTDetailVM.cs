@@ -551,8 +551,8 @@ namespace Backoffice.UI.ViewModels
             await RefreshDestinationLocations();
             DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(l => l.Id == DocumentModel.DestinationLocationId);
 
-            var m = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _gtDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-            IsClosed = m?.IsFinal ?? true;
+            var documentStatusMapping = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _gtDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+            IsClosed = documentStatusMapping?.IsFinal ?? true;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
         }
