@@ -447,8 +447,7 @@ namespace Backoffice.UI.ViewModels
         private DocumentStatus GetInitialDocumentStatus()
         {
             var initialDocumentStatusMapping = _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _gtDocumentType?.Id && m.IsInitial);
-            var initialDocumentStatus = DocumentStatuses.First(ds => ds.Id == initialDocumentStatusMapping.DocumentStatusId);
-            return initialDocumentStatus;
+            return DocumentStatuses.First(ds => ds.Id == initialDocumentStatusMapping.DocumentStatusId);
         }
 
         private void PrepareNewDocument()
