@@ -284,9 +284,9 @@ namespace Backoffice.UI.ViewModels
                     DocumentModel.Series = null;
                     Series.Clear();
 
-                    foreach (var docType in allSeries)
+                    foreach (var series in allSeries)
                     {
-                        Series.Add(docType);
+                        Series.Add(series);
                     }
 
                     // Restore the selection if there was one
@@ -324,9 +324,9 @@ namespace Backoffice.UI.ViewModels
                 DocumentModel.Driver = null;
                 Drivers.Clear();
 
-                foreach (var docType in allDrivers)
+                foreach (var driver in allDrivers)
                 {
-                    Drivers.Add(docType);
+                    Drivers.Add(driver);
                 }
 
                 // Restore the selection if there was one
@@ -351,9 +351,9 @@ namespace Backoffice.UI.ViewModels
                 DocumentModel.Vehicle = null;
                 Vehicles.Clear();
 
-                foreach (var docType in allVehicles)
+                foreach (var vehicle in allVehicles)
                 {
-                    Vehicles.Add(docType);
+                    Vehicles.Add(vehicle);
                 }
 
                 // Restore the selection if there was one
