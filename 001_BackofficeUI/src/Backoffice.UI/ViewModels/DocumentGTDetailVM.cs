@@ -284,9 +284,9 @@ namespace Backoffice.UI.ViewModels
                     DocumentModel.Series = null;
                     Series.Clear();
 
-                    foreach (var docType in allSeries)
+                    foreach (var series in allSeries)
                     {
-                        Series.Add(docType);
+                        Series.Add(series);
                     }
 
                     // Restore the selection if there was one
@@ -324,9 +324,9 @@ namespace Backoffice.UI.ViewModels
                 DocumentModel.Driver = null;
                 Drivers.Clear();
 
-                foreach (var docType in allDrivers)
+                foreach (var driver in allDrivers)
                 {
-                    Drivers.Add(docType);
+                    Drivers.Add(driver);
                 }
 
                 // Restore the selection if there was one
@@ -351,9 +351,9 @@ namespace Backoffice.UI.ViewModels
                 DocumentModel.Vehicle = null;
                 Vehicles.Clear();
 
-                foreach (var docType in allVehicles)
+                foreach (var vehicle in allVehicles)
                 {
-                    Vehicles.Add(docType);
+                    Vehicles.Add(vehicle);
                 }
 
                 // Restore the selection if there was one
@@ -447,8 +447,7 @@ namespace Backoffice.UI.ViewModels
         private DocumentStatus GetInitialDocumentStatus()
         {
             var initialDocumentStatusMapping = _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _gtDocumentType?.Id && m.IsInitial);
-            var initialDocumentStatus = DocumentStatuses.First(ds => ds.Id == initialDocumentStatusMapping.DocumentStatusId);
-            return initialDocumentStatus;
+            return DocumentStatuses.First(ds => ds.Id == initialDocumentStatusMapping.DocumentStatusId);
         }
 
         private void PrepareNewDocument()
@@ -551,8 +550,8 @@ namespace Backoffice.UI.ViewModels
             await RefreshDestinationLocations();
             DocumentModel.DestinationLocation = DestinationLocations.FirstOrDefault(l => l.Id == DocumentModel.DestinationLocationId);
 
-            var m = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _gtDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-            IsClosed = m?.IsFinal ?? true;
+            var documentStatusMapping = _documentTypeDocumentStatusMappings.FirstOrDefault(m => m.DocumentTypeId == _gtDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+            IsClosed = documentStatusMapping?.IsFinal ?? true;
 
             DocumentModel.PropertyChanged += DocumentModel_PropertyChanged;
         }

@@ -83,7 +83,7 @@ public partial class DocumentRMDetailVM : ObservableObject
 
     [ObservableProperty] private bool isClosed;
     [ObservableProperty] public string confirmButtonBackground;
-    [ObservableProperty] public bool isProductPackaginColumnVisible;
+    [ObservableProperty] public bool isProductPackagingColumnVisible;
 
     private DocumentValidator _documentValidator = new DocumentValidator();
     private List<DocumentTypeDocumentStatusMapping> _documentTypeDocumentStatusMappings = new List<DocumentTypeDocumentStatusMapping>();
@@ -221,11 +221,9 @@ public partial class DocumentRMDetailVM : ObservableObject
     {
         await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         { 
-            var terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId.Value);
-            _terminal = terminal;
+            _terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId.Value);
 
-            var series = await _seriesService.FindByIdAsync(_terminal.SeriesId.Value);
-            _terminalSeries = series;
+            _terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId.Value);
         });
     }
 
@@ -268,11 +266,11 @@ public partial class DocumentRMDetailVM : ObservableObject
     {
         await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         {
-            var series = await _uomService.GetAllAsync();
+            var uoms = await _uomService.GetAllAsync();
             Uoms.Clear();
-            foreach (var s in series)
+            foreach (var uom in uoms)
             {
-                Uoms.Add(s);
+                Uoms.Add(uom);
             }
         });
 
@@ -316,9 +314,9 @@ public partial class DocumentRMDetailVM : ObservableObject
 
         IsReturnButtonVisible = DocumentModel.DocumentStatus?.Code == "finished" && DocumentModel.DocumentType?.Code == "RM";
     }
-    private void RefreshProductPackaginColumnVisibility()
+    private void RefreshProductPackagingColumnVisibility()
     {
-        IsProductPackaginColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
+        IsProductPackagingColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
     }
     private void PrepareNewDocument()
     {
@@ -355,7 +353,7 @@ public partial class DocumentRMDetailVM : ObservableObject
         DocumentModel = newDocumentModel;
         DocumentModel.IsChanged = false;
         IsClosed = false;
-        RefreshProductPackaginColumnVisibility();
+        RefreshProductPackagingColumnVisibility();
         RefreshVisibilities();
     }
 
@@ -377,26 +375,26 @@ public partial class DocumentRMDetailVM : ObservableObject
 
         if (newDocumentModel.DocumentStatus != null)
         {
-            var aux = DocumentStatuses.FirstOrDefault(ds => ds.Id == newDocumentModel.DocumentStatusId);
-            if (aux == null)
+            var status = DocumentStatuses.FirstOrDefault(ds => ds.Id == newDocumentModel.DocumentStatusId);
+            if (status == null)
             {
                 DocumentStatuses.Add(newDocumentModel.DocumentStatus);
             }
             else
             {
-                newDocumentModel.DocumentStatus = aux;
+                newDocumentModel.DocumentStatus = status;
             }
         }
 
-        var handingUnitIds = document.DocumentLines
+        var handlingUnitIds = document.DocumentLines
                                     .SelectMany(dl => dl.DocumentLineAllocations ?? new List<DocumentLineAllocation>())
                                     .Where(dla => dla.DestinationHandlingUnitId != null)
                                     .Select(dla => dla.DestinationHandlingUnitId!.Value)
                                     .ToList();
 
-        var handingUnits = await _handlingUnitService.GetByIdsAsync(handingUnitIds);
+        var handlingUnits = await _handlingUnitService.GetByIdsAsync(handlingUnitIds);
         HandlingUnits.Clear();
-        foreach (var handlingUnit in handingUnits)
+        foreach (var handlingUnit in handlingUnits)
         {
             HandlingUnits.Add(handlingUnit);
         }
@@ -421,7 +419,7 @@ public partial class DocumentRMDetailVM : ObservableObject
                                         m.DocumentTypeId == _rmDocumentType?.Id &&
                                         m.DocumentStatusId == DocumentModel.DocumentStatusId);
         IsClosed = documentStatusMapping?.IsFinal ?? true;
-        RefreshProductPackaginColumnVisibility();
+        RefreshProductPackagingColumnVisibility();
         RefreshVisibilities();
     }
 
@@ -522,7 +520,7 @@ public partial class DocumentRMDetailVM : ObservableObject
         var product = await _productService.FindByIdAsync(productId, includes);
         documentLine.Product = product;
         documentLine.Quantity = quantity;
-        RefreshProductPackaginColumnVisibility();
+        RefreshProductPackagingColumnVisibility();
     }
     
     public async Task<bool> OnEndOfLine()
