@@ -713,9 +713,9 @@ public partial class ProductDetailVM : ObservableObject
         {
             return;
         }
-        var bOM = this.SelectedBOM.GetEntity();
-        var bOMClone = bOM.GetClone();
-        var dialog = new BOMDetailDialog(bOM: bOMClone);
+        var bom = this.SelectedBOM.GetEntity();
+        var bomClone = bom.GetClone();
+        var dialog = new BOMDetailDialog(bOM: bomClone);
         var result = dialog.ShowDialog();
 
         if (result != true || dialog.Result == null)
