@@ -411,7 +411,7 @@ public partial class ProductDetailVM : ObservableObject
         if (oldValue != null)
         {
             oldValue.PropertyChanged -= ProductModel_PropertyChanged;
-            ((IDisposable)oldValue).Dispose();
+            oldValue.Dispose();
         }
         if (newValue != null)
         {
