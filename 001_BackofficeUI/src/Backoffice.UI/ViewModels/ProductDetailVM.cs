@@ -1139,7 +1139,7 @@ public partial class ProductDetailVM : ObservableObject
         }
         catch (Exception e)
         {
-            _logger.LogError(e, "Erro ao inicializar ProductDetailVM", []);
+            _logger.LogError(e, "Erro ao inicializar ProductDetailVM");
             _messageDialogManager.Show(e.Message, "", MessageDialogButton.OK, MessageDialogIcon.Information);
             this.RequestClose?.Invoke();
         }
