@@ -247,19 +247,15 @@ public partial class DocumentMSDetailVM : ObservableObject
     {
         await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         {
-            var terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
-            _terminal = terminal;
+            _terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
 
-            var series = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
-            _terminalSeries = series;
+            _terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
 
-            var pavillion = await _locationService.FindByIdAsync(_terminal.LocationId!.Value);
-            _terminalBuilding = pavillion;
+            _terminalBuilding = await _locationService.FindByIdAsync(_terminal.LocationId!.Value);
 
             if (_terminalBuilding.ParentId.HasValue)
             {
-                var building = await _locationService.FindByIdAsync(_terminalBuilding.ParentId.Value);
-                _terminalBuilding = building;
+                _terminalBuilding = await _locationService.FindByIdAsync(_terminalBuilding.ParentId.Value);
             }
         });
     }
