@@ -411,7 +411,7 @@ public partial class ProductDetailVM : ObservableObject
         if (oldValue != null)
         {
             oldValue.PropertyChanged -= ProductModel_PropertyChanged;
-            ((IDisposable)oldValue).Dispose();
+            oldValue.Dispose();
         }
         if (newValue != null)
         {
@@ -713,9 +713,9 @@ public partial class ProductDetailVM : ObservableObject
         {
             return;
         }
-        var bOM = this.SelectedBOM.GetEntity();
-        var bOMClone = bOM.GetClone();
-        var dialog = new BOMDetailDialog(bOM: bOMClone);
+        var bom = this.SelectedBOM.GetEntity();
+        var bomClone = bom.GetClone();
+        var dialog = new BOMDetailDialog(bOM: bomClone);
         var result = dialog.ShowDialog();
 
         if (result != true || dialog.Result == null)
@@ -1139,7 +1139,7 @@ public partial class ProductDetailVM : ObservableObject
         }
         catch (Exception e)
         {
-            _logger.LogError(e, "Erro ao inicializar ProductDetailVM", []);
+            _logger.LogError(e, "Erro ao inicializar ProductDetailVM");
             _messageDialogManager.Show(e.Message, "", MessageDialogButton.OK, MessageDialogIcon.Information);
             this.RequestClose?.Invoke();
         }
