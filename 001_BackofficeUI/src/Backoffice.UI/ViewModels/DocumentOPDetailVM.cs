@@ -430,10 +430,10 @@ namespace Backoffice.UI.ViewModels
             this.ProductLine = productLine == null ? null : new DocumentLineModel(productLine);
             ProductionQuantity = ProductLine?.Quantity ?? 1;
             
-            DocumentTypeDocumentStatusMapping? m = _documentTypeDocumentStatusMappings.
+            DocumentTypeDocumentStatusMapping? documentTypeDocumentStatusMapping = _documentTypeDocumentStatusMappings.
                 FirstOrDefault(m => m.DocumentTypeId == _opDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
 
-            IsClosed = m?.IsFinal ?? true;
+            IsClosed = documentTypeDocumentStatusMapping?.IsFinal ?? true;
 
             await this.RefreshDestinationLocations();
 
@@ -491,13 +491,13 @@ namespace Backoffice.UI.ViewModels
             }
 
             string[] includes = ["UOM"];
-            Product? productCode = await _productService.FindByReferenceAsync(SelectedComponentLine.ProductReference, includes);
-            if (productCode == null)
+            Product? component = await _productService.FindByReferenceAsync(SelectedComponentLine.ProductReference, includes);
+            if (component == null)
             {
                 return false;
             }
 
-            await LoadProduct(SelectedComponentLine, productCode.Id!.Value);
+            await LoadProduct(SelectedComponentLine, component.Id!.Value);
             return true;
         }
 
@@ -757,9 +757,9 @@ namespace Backoffice.UI.ViewModels
         public async Task Save(DocumentStatus? newDocumentStatus = null)
         {
             //Every allocation of the document lines goes to the document's DestinationLocation
-            foreach (DocumentLineModel componentLine in ComponentLines.Concat(ByproductLines).Append(ProductLine).OfType<DocumentLineModel>())
+            foreach (DocumentLineModel documentLine in ComponentLines.Concat(ByproductLines).Append(ProductLine).OfType<DocumentLineModel>())
             {
-                foreach (DocumentLineAllocationModel documentLineAllocation in componentLine.DocumentLineAllocations)
+                foreach (DocumentLineAllocationModel documentLineAllocation in documentLine.DocumentLineAllocations)
                 {
                     documentLineAllocation.DestinationLocation = DocumentModel.DestinationLocation;
                 }
