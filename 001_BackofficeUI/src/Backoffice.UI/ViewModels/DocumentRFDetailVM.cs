@@ -177,11 +177,9 @@ public partial class DocumentRFDetailVM : ObservableValidator
 
     protected async Task RefreshTerminal()
     {
-        var terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
-        _terminal = terminal;
+        _terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
 
-        var terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
-        _terminalSeries = terminalSeries;
+        _terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
     }
 
     protected async Task RefreshUOMs()
@@ -302,7 +300,7 @@ public partial class DocumentRFDetailVM : ObservableValidator
         {
             oldValue.PropertyChanged -= DocumentModel_PropertyChanged;
             oldValue.DocumentLinePropertyChanged -= DocumentModel_DocumentLinePropertyChanged;
-            (oldValue as IDisposable)?.Dispose();
+            oldValue.Dispose();
         }
 
         if (newValue != null)
