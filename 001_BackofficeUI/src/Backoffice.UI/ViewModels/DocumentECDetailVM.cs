@@ -143,18 +143,14 @@ namespace Backoffice.UI.ViewModels
 
         protected async Task RefreshTerminal()
         {
-            var terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
-            _terminal = terminal;
+            _terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
 
-            var series = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
-            _terminalSeries = series;
+            _terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
         }
 
         protected async Task RefreshUOMs()
         {
-            var data = await _uomService.GetAllAsync();
-
-            var uoms = data;
+            var uoms = await _uomService.GetAllAsync();
 
             _uiThreadHelper.RunOnUIThread(() =>
             {
@@ -168,9 +164,7 @@ namespace Backoffice.UI.ViewModels
 
         protected async Task RefreshSeries()
         {
-            var data = await _seriesService.GetAllAsync();
-
-            var series = data;
+            var series = await _seriesService.GetAllAsync();
 
             _uiThreadHelper.RunOnUIThread(() =>
             {
