@@ -10,14 +10,14 @@ public partial class DocumentECSearchWindow : BackofficeWindow
 {
 	public Document? Result;
 
-	public DocumentECSearchWindow(Guid seriesId, Guid customerId,Dictionary<Guid, List<Guid>> preSelectedIds)
+	public DocumentECSearchWindow(Guid seriesId, Guid customerId,Dictionary<Guid, List<Guid>> excludedLineIds)
 	{
 		InitializeComponent();
 
 		var vm = ActivatorUtilities.CreateInstance<DocumentECSearchVM>(
 		ServiceLocator.ServiceProvider,
 		seriesId,customerId,
-		preSelectedIds ?? new Dictionary<Guid, List<Guid>>()
+		excludedLineIds ?? new Dictionary<Guid, List<Guid>>()
 		);
 
 		DataContext = vm;

@@ -10,10 +10,10 @@ public partial class DocumentRFSearchWindow : BackofficeWindow
 {
     public Document? Result;
 
-    public DocumentRFSearchWindow(Guid seriesId, Guid supplierId, Dictionary<Guid, List<Guid>> assignedData)
+    public DocumentRFSearchWindow(Guid seriesId, Guid supplierId, Dictionary<Guid, List<Guid>> excludedLineIds)
     {
         InitializeComponent();
-        var vm = ActivatorUtilities.CreateInstance<DocumentRFSearchVM>(ServiceLocator.ServiceProvider, seriesId, supplierId, assignedData);
+        var vm = ActivatorUtilities.CreateInstance<DocumentRFSearchVM>(ServiceLocator.ServiceProvider, seriesId, supplierId, excludedLineIds);
         vm.RequestClose += (hasResult, result) =>
         {
             Result = result;
