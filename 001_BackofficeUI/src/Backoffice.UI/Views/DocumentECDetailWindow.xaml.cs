@@ -35,7 +35,7 @@ public partial class DocumentECDetailWindow : BackofficeWindow
 
 		if (sender is not TextBox textBox) return;
 
-		if (e.Key.ToString() == "Tab" || e.Key == Key.Enter)
+		if (e.Key == Key.Tab || e.Key == Key.Enter)
 		{
 			e.Handled = true;
 
