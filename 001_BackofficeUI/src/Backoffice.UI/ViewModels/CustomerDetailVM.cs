@@ -148,7 +148,7 @@ namespace Backoffice.UI.ViewModels
             if (oldValue != null)
             {
                 oldValue.PropertyChanged -= CustomerModel_PropertyChanged;
-                ((IDisposable)oldValue).Dispose();
+                oldValue.Dispose();
             }
 
             if (newValue != null)

@@ -143,7 +143,7 @@ namespace Backoffice.UI.ViewModels
             if (oldValue != null)
             {
                 oldValue.PropertyChanged -= EmployeeModel_PropertyChanged;
-                (oldValue as IDisposable)?.Dispose();
+                oldValue.Dispose();
             }
 
             // Attach to the new model

@@ -183,7 +183,7 @@ namespace Backoffice.UI.ViewModels
             if (oldValue != null)
             {
                 oldValue.PropertyChanged -= SupplierModel_PropertyChanged;
-                ((IDisposable)oldValue).Dispose();
+                oldValue.Dispose();
             }
 
             if (newValue != null)
