@@ -390,17 +390,17 @@ namespace Backoffice.UI.ViewModels
         private async Task First()
         {
             // Get first employee
-            Employee? user = await _employeeService.GetFirstAsync();
+            Employee? employee = await _employeeService.GetFirstAsync();
 
             // Check if nothing was found or we are currently in the first record
-            if (user == null || user.Id == EmployeeModel.Id)
+            if (employee == null || employee.Id == EmployeeModel.Id)
             {
                 // Cancel load
                 return;
             }
 
             // Load employee
-            await LoadEmployeeAsync(user.Id!.Value);
+            await LoadEmployeeAsync(employee.Id!.Value);
         }
 
         /// <summary>
@@ -416,17 +416,17 @@ namespace Backoffice.UI.ViewModels
             }
 
             // Get next employee
-            Employee? user = await _employeeService.GetNextAsync(EmployeeModel.Id!.Value);
+            Employee? employee = await _employeeService.GetNextAsync(EmployeeModel.Id!.Value);
 
             // Check if nothing was found or we are currently in the last record
-            if (user == null || user.Id == EmployeeModel.Id)
+            if (employee == null || employee.Id == EmployeeModel.Id)
             {
                 // Cancel load next
                 return;
             }
 
             // Load employee
-            await LoadEmployeeAsync(user.Id!.Value);
+            await LoadEmployeeAsync(employee.Id!.Value);
         }
 
         /// <summary>
@@ -442,17 +442,17 @@ namespace Backoffice.UI.ViewModels
             }
 
             // Get previous employee
-            Employee? user = await _employeeService.GetPreviousAsync(EmployeeModel.Id!.Value);
+            Employee? employee = await _employeeService.GetPreviousAsync(EmployeeModel.Id!.Value);
 
             // Check if nothing was found or we are currently in the first record
-            if (user == null || user.Id == EmployeeModel.Id)
+            if (employee == null || employee.Id == EmployeeModel.Id)
             {
                 // Cancel load previous
                 return;
             }
 
             // Load employee
-            await LoadEmployeeAsync(user.Id!.Value);
+            await LoadEmployeeAsync(employee.Id!.Value);
         }
 
         /// <summary>
@@ -462,17 +462,17 @@ namespace Backoffice.UI.ViewModels
         private async Task Last()
         {
             // Get Employee
-            Employee? user = await _employeeService.GetLastAsync();
+            Employee? employee = await _employeeService.GetLastAsync();
 
             // Check if nothing was found or we are currently in the last record
-            if (user == null || user.Id == EmployeeModel.Id)
+            if (employee == null || employee.Id == EmployeeModel.Id)
             {
                 // Cancel load
                 return;
             }
 
             // Load employee
-            await LoadEmployeeAsync(user.Id!.Value);
+            await LoadEmployeeAsync(employee.Id!.Value);
         }
 
         /// <summary>
