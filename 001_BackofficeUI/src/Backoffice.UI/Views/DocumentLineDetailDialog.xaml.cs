@@ -13,7 +13,7 @@ public partial class DocumentLineDetailDialog : BackofficeWindow
 	private readonly DocumentLineDetailVM _viewModel;
 
 	public DocumentLineDetailDialog(
-		OperationType stockMovementDirection,
+		OperationType operationType,
 		bool isViewMode,
 		Series series,
 		DocumentLine? documentLine,
@@ -27,7 +27,7 @@ public partial class DocumentLineDetailDialog : BackofficeWindow
 		InitializeComponent();
 
 		_viewModel = new DocumentLineDetailVM(
-		 stockMovementDirection,
+		 operationType,
 		isViewMode,
 		series,
 		 documentLine,
@@ -55,7 +55,7 @@ public partial class DocumentLineDetailDialog : BackofficeWindow
 
 		if (sender is not TextBox textBox) return;
 
-		if (e.Key.ToString() == "Tab" || e.Key == Key.Enter)
+		if (e.Key == Key.Tab || e.Key == Key.Enter)
 		{
 			e.Handled = true;
 
