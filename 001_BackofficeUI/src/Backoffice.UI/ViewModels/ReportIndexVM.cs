@@ -67,12 +67,12 @@ public partial class ReportIndexVM : ObservableObject
     };
     _entityEventStore.RegisterHandler(_reportFileChangedHandler);
 
-    InititalizeAsync();
+    InitializeAsync();
   }
 
   public void UnregisterHandlers() => _entityEventStore.UnregisterHandler(_reportFileChangedHandler);
 
-  private async Task InititalizeAsync()
+  private async Task InitializeAsync()
   {
     try
     {
