@@ -120,7 +120,7 @@ public partial class ReportIndexVM : ObservableObject
 
     _uiThreadHelper.RunOnUIThread(() =>
     {
-      var selectedReporFileId = SelectedReportFile?.Id;
+      var selectedReportFileId = SelectedReportFile?.Id;
 
       ReportFiles.Clear();
 
@@ -133,8 +133,8 @@ public partial class ReportIndexVM : ObservableObject
         .ThenBy(r => r.Name).ToList())
         ReportFiles.Add(file);
 
-      SelectedReportFile = selectedReporFileId != null ?
-        ReportFiles.FirstOrDefault(r => r.Id == selectedReporFileId) ?? ReportFiles.FirstOrDefault() :
+      SelectedReportFile = selectedReportFileId != null ?
+        ReportFiles.FirstOrDefault(r => r.Id == selectedReportFileId) ?? ReportFiles.FirstOrDefault() :
         ReportFiles.FirstOrDefault();
     });
   }
