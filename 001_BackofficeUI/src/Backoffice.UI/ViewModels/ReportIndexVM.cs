@@ -114,9 +114,7 @@ public partial class ReportIndexVM : ObservableObject
     if (SelectedReportType == null)
       return;
 
-    var all = await _reportFileService.GetAllAsync(false);
-
-    var reportFiles = all;
+    var reportFiles = await _reportFileService.GetAllAsync(false);
 
     _uiThreadHelper.RunOnUIThread(() =>
     {
