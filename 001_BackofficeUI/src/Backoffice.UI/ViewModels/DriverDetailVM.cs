@@ -121,7 +121,7 @@ namespace Backoffice.UI.ViewModels
             if (oldValue is not null)
             {
                 oldValue.PropertyChanged -= DriverModel_PropertyChanged;
-                ((IDisposable)oldValue).Dispose();
+                oldValue.Dispose();
             }
 
             if (newValue is not null)
