@@ -197,8 +197,8 @@ namespace Backoffice.UI.ViewModels
                 return;
             }
 
-            var viesconfirmationDialog = new ViesConfirmationDialog(result.VatNumber, result.Name, result.Address + Environment.NewLine + result.City + Environment.NewLine + result.PostalCode);
-            if (viesconfirmationDialog.ShowDialog() != true)
+            var viesConfirmationDialog = new ViesConfirmationDialog(result.VatNumber, result.Name, result.Address + Environment.NewLine + result.City + Environment.NewLine + result.PostalCode);
+            if (viesConfirmationDialog.ShowDialog() != true)
             {
                 return;
             }
