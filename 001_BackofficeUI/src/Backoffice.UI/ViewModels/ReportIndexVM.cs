@@ -67,12 +67,12 @@ public partial class ReportIndexVM : ObservableObject
     };
     _entityEventStore.RegisterHandler(_reportFileChangedHandler);
 
-    InititalizeAsync();
+    InitializeAsync();
   }
 
   public void UnregisterHandlers() => _entityEventStore.UnregisterHandler(_reportFileChangedHandler);
 
-  private async Task InititalizeAsync()
+  private async Task InitializeAsync()
   {
     try
     {
@@ -114,13 +114,11 @@ public partial class ReportIndexVM : ObservableObject
     if (SelectedReportType == null)
       return;
 
-    var all = await _reportFileService.GetAllAsync(false);
-
-    var reportFiles = all;
+    var reportFiles = await _reportFileService.GetAllAsync(false);
 
     _uiThreadHelper.RunOnUIThread(() =>
     {
-      var selectedReporFileId = SelectedReportFile?.Id;
+      var selectedReportFileId = SelectedReportFile?.Id;
 
       ReportFiles.Clear();
 
@@ -133,8 +131,8 @@ public partial class ReportIndexVM : ObservableObject
         .ThenBy(r => r.Name).ToList())
         ReportFiles.Add(file);
 
-      SelectedReportFile = selectedReporFileId != null ?
-        ReportFiles.FirstOrDefault(r => r.Id == selectedReporFileId) ?? ReportFiles.FirstOrDefault() :
+      SelectedReportFile = selectedReportFileId != null ?
+        ReportFiles.FirstOrDefault(r => r.Id == selectedReportFileId) ?? ReportFiles.FirstOrDefault() :
         ReportFiles.FirstOrDefault();
     });
   }
