@@ -76,7 +76,7 @@ public partial class TraceabilityVM : ObservableObject
 		}
 	}
 
-	private async Task<TraceabilityLot> SomethingRecursive(StockMovement movement)
+	private async Task<TraceabilityLot> BuildTraceabilityLotAsync(StockMovement movement)
 	{
 		TraceabilityLot fptl = new()
 		{
@@ -112,7 +112,7 @@ public partial class TraceabilityVM : ObservableObject
 			var consumptions = history.Where(cm => cm.Direction == Data.Entities.Enums.StockMovementDirection.Outbound && (cm.ToLocation?.IsVirtual ?? false)).ToList();
 			foreach (var c in consumptions)
 			{
-				var ftl = await SomethingRecursive(c);
+				var ftl = await BuildTraceabilityLotAsync(c);
 				fptl.Children.Add(ftl);
 			}
 		}
@@ -190,7 +190,7 @@ public partial class TraceabilityVM : ObservableObject
 				{
 					if (ct.IsCancellationRequested) return;
 
-					var fptl = await SomethingRecursive(history);
+					var fptl = await BuildTraceabilityLotAsync(history);
 					rtl.Children.Add(fptl);
 				}
 
