@@ -99,7 +99,7 @@ namespace Backoffice.UI.ViewModels
             ProductUomModel = ProductUomModel.New(productUom);
         }
 
-        private void BomLineModel_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void ProductUomModel_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(ProductUomModel.IsChanged))
             {
@@ -148,13 +148,13 @@ namespace Backoffice.UI.ViewModels
         {
             if (oldValue != null)
             {
-                oldValue.PropertyChanged -= BomLineModel_PropertyChanged;
+                oldValue.PropertyChanged -= ProductUomModel_PropertyChanged;
                 oldValue?.Dispose();
             }
 
             if (newValue != null)
             {
-                newValue.PropertyChanged += BomLineModel_PropertyChanged;
+                newValue.PropertyChanged += ProductUomModel_PropertyChanged;
             }
 
             RefreshUOMOptions();
