@@ -76,7 +76,7 @@ namespace Backoffice.UI.ViewModels
                 return;
             }
 
-            bool finalChangedState = ProductUomModel.IsChanged;
+            bool wasChanged = ProductUomModel.IsChanged;
             var selectedUomId = ProductUomModel.UOM?.Id;
 
             UomOptions = _allUoms
@@ -86,7 +86,7 @@ namespace Backoffice.UI.ViewModels
             ProductUomModel.UOM = selectedUomId == null ? null : UomOptions
                 .FirstOrDefault(u => u.Id == selectedUomId);
 
-            ProductUomModel.IsChanged = finalChangedState;
+            ProductUomModel.IsChanged = wasChanged;
         }
 
         private void PrepareNewProductUom()
