@@ -65,7 +65,7 @@ namespace Backoffice.UI.ViewModels
 
         private async Task RefreshAllUOMs()
         {
-            _allUoms = await _uomService.GetAllAsync((string[])null, false);
+            _allUoms = await _uomService.GetAllAsync(null, false);
         }
 
         private void RefreshUOMOptions()
