@@ -43,18 +43,18 @@ namespace Backoffice.UI.ViewModels
             InitializeAsync(productSupplier);
         }
 
-        private async Task InitializeAsync(ProductSupplier productUom)
+        private async Task InitializeAsync(ProductSupplier productSupplier)
         {
             try
             {
                 await RefreshDataAsync();
-                if (productUom == null)
+                if (productSupplier == null)
                 {
-                    PrepareNewProductUom();
+                    PrepareNewProductSupplier();
                 }
                 else
                 {
-                    LoadProductSupplier(productUom);
+                    LoadProductSupplier(productSupplier);
                 }
             }
             catch (Exception ex)
@@ -74,7 +74,7 @@ namespace Backoffice.UI.ViewModels
             _allUoms = await _uomService.GetAllAsync();
         }
 
-        private void PrepareNewProductUom()
+        private void PrepareNewProductSupplier()
         {
             ProductSupplierModel = new ProductSupplierModel();
         }
