@@ -109,7 +109,7 @@ public partial class BOMLineDetailVM : ObservableObject
     {
         if (oldValue != null) {
             oldValue.PropertyChanged -= BomLineModel_PropertyChanged;
-            (oldValue as IDisposable)?.Dispose();
+            oldValue.Dispose();
         }
 
         if (newValue != null) {

@@ -86,7 +86,7 @@ public partial class ProductPackagingDetailVM: ObservableObject
         if (oldValue is not null)
         {
             oldValue.PropertyChanged -= ProductPackagingModel_PropertyChanged;
-            ((IDisposable)oldValue).Dispose();
+            oldValue.Dispose();
         }
 
         if (newValue is not null)

@@ -89,7 +89,7 @@ namespace Backoffice.UI.ViewModels
             if (oldValue != null)
             {
                 oldValue.PropertyChanged -= ProductSupplierModel_PropertyChanged;
-                ((IDisposable)oldValue).Dispose();
+                oldValue.Dispose();
             }
             if (newValue != null)
             {
