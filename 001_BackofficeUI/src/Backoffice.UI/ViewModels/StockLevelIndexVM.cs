@@ -75,7 +75,7 @@ public partial class StockLevelIndexVM : ObservableObject
 
         var tcs = new TaskCompletionSource<bool>();
 
-        Action ins = () =>
+        Action updateLocations = () =>
         {
             try
             {
@@ -100,11 +100,11 @@ public partial class StockLevelIndexVM : ObservableObject
 
         if (Application.Current.Dispatcher.CheckAccess())
         {
-            ins();
+            updateLocations();
         }
         else
         {
-            Application.Current.Dispatcher.Invoke(ins);
+            Application.Current.Dispatcher.Invoke(updateLocations);
         }
 
         await tcs.Task;
