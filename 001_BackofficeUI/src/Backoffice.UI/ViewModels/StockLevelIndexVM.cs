@@ -69,9 +69,7 @@ public partial class StockLevelIndexVM : ObservableObject
 
     protected async Task RefreshLocations()
     {
-        var locations = new List<Location>();
-
-        locations = await _locationService.GetAllAsync(filter: new LocationFilter { HasStock = true });
+        var locations = await _locationService.GetAllAsync(filter: new LocationFilter { HasStock = true });
 
         var tcs = new TaskCompletionSource<bool>();
 
