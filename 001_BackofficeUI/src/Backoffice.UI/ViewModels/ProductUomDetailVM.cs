@@ -65,7 +65,7 @@ namespace Backoffice.UI.ViewModels
 
         private async Task RefreshAllUOMs()
         {
-            _allUoms = await _uomService.GetAllAsync((string[])null, false);
+            _allUoms = await _uomService.GetAllAsync(null, false);
         }
 
         private void RefreshUOMOptions()
@@ -76,7 +76,7 @@ namespace Backoffice.UI.ViewModels
                 return;
             }
 
-            bool finalChangedState = ProductUomModel.IsChanged;
+            bool wasChanged = ProductUomModel.IsChanged;
             var selectedUomId = ProductUomModel.UOM?.Id;
 
             UomOptions = _allUoms
@@ -86,7 +86,7 @@ namespace Backoffice.UI.ViewModels
             ProductUomModel.UOM = selectedUomId == null ? null : UomOptions
                 .FirstOrDefault(u => u.Id == selectedUomId);
 
-            ProductUomModel.IsChanged = finalChangedState;
+            ProductUomModel.IsChanged = wasChanged;
         }
 
         private void PrepareNewProductUom()
@@ -99,7 +99,7 @@ namespace Backoffice.UI.ViewModels
             ProductUomModel = ProductUomModel.New(productUom);
         }
 
-        private void BomLineModel_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void ProductUomModel_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(ProductUomModel.IsChanged))
             {
@@ -148,13 +148,13 @@ namespace Backoffice.UI.ViewModels
         {
             if (oldValue != null)
             {
-                oldValue.PropertyChanged -= BomLineModel_PropertyChanged;
+                oldValue.PropertyChanged -= ProductUomModel_PropertyChanged;
                 oldValue?.Dispose();
             }
 
             if (newValue != null)
             {
-                newValue.PropertyChanged += BomLineModel_PropertyChanged;
+                newValue.PropertyChanged += ProductUomModel_PropertyChanged;
             }
 
             RefreshUOMOptions();

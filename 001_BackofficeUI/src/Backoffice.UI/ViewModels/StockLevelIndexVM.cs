@@ -69,13 +69,11 @@ public partial class StockLevelIndexVM : ObservableObject
 
     protected async Task RefreshLocations()
     {
-        var locations = new List<Location>();
-
-        locations = await _locationService.GetAllAsync(filter: new LocationFilter { HasStock = true });
+        var locations = await _locationService.GetAllAsync(filter: new LocationFilter { HasStock = true });
 
         var tcs = new TaskCompletionSource<bool>();
 
-        Action ins = () =>
+        Action updateLocations = () =>
         {
             try
             {
@@ -100,11 +98,11 @@ public partial class StockLevelIndexVM : ObservableObject
 
         if (Application.Current.Dispatcher.CheckAccess())
         {
-            ins();
+            updateLocations();
         }
         else
         {
-            Application.Current.Dispatcher.Invoke(ins);
+            Application.Current.Dispatcher.Invoke(updateLocations);
         }
 
         await tcs.Task;
