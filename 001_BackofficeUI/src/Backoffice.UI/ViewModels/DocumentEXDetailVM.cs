@@ -202,16 +202,12 @@ namespace Backoffice.UI.ViewModels
         {
             await _uiThreadHelper.RunOnUIThreadAsync(async () =>
             {
-                var terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
-                _terminal = terminal;
-                var series = await _seriesService.FindByIdAsync(_terminal!.SeriesId!.Value);
-                _terminalSeries = series;
-                var building = await _locationService.FindByIdAsync(_terminal!.LocationId!.Value);
-                _terminalBuilding = building;
+                _terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
+                _terminalSeries = await _seriesService.FindByIdAsync(_terminal!.SeriesId!.Value);
+                _terminalBuilding = await _locationService.FindByIdAsync(_terminal!.LocationId!.Value);
                 if (_terminalBuilding!.ParentId != null)
                 {
-                    var pavilion = await _locationService.FindByIdAsync(_terminalBuilding!.ParentId!.Value);
-                    _terminalBuilding = pavilion;
+                    _terminalBuilding = await _locationService.FindByIdAsync(_terminalBuilding!.ParentId!.Value);
                 }
             });
         }
@@ -906,8 +902,8 @@ namespace Backoffice.UI.ViewModels
         {
             if (DocumentModel.DocumentStatus == null)
                 return false;
-            var allowedDocumentsStatuses = new List<string> { "draft", "open" };
-            if (!allowedDocumentsStatuses.Contains(DocumentModel.DocumentStatus.Code))
+            var allowedDocumentStatuses = new List<string> { "draft", "open" };
+            if (!allowedDocumentStatuses.Contains(DocumentModel.DocumentStatus.Code))
                 return false;
             return true;
         }
@@ -931,8 +927,8 @@ namespace Backoffice.UI.ViewModels
         {
             if (DocumentModel.DocumentStatus == null)
                 return false;
-            var allowedDocumentsStatuses = new List<string> { "draft", "open" };
-            if (!allowedDocumentsStatuses.Contains(DocumentModel.DocumentStatus.Code))
+            var allowedDocumentStatuses = new List<string> { "draft", "open" };
+            if (!allowedDocumentStatuses.Contains(DocumentModel.DocumentStatus.Code))
                 return false;
             return true;
         }

@@ -261,10 +261,8 @@ namespace Backoffice.UI.ViewModels
         {
             await _uiThreadHelper.RunOnUIThreadAsync(async () =>
             {
-                var terminal = await _terminalService.FindByIdAsync((Guid)_sessionManager.TerminalId!);
-                _terminal = terminal;
-                var series = await _seriesService.FindByIdAsync((Guid)_terminal.SeriesId!);
-                _terminalSeries = series;
+                _terminal = await _terminalService.FindByIdAsync((Guid)_sessionManager.TerminalId!);
+                _terminalSeries = await _seriesService.FindByIdAsync((Guid)_terminal.SeriesId!);
 
             });
         }
