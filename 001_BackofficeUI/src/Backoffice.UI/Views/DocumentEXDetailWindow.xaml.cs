@@ -37,7 +37,7 @@ public partial class DocumentEXDetailWindow : BackofficeWindow
 
 		if (sender is not TextBox textBox) return;
 
-		if (e.Key.ToString() == "Tab" || e.Key == Key.Enter)
+		if (e.Key == Key.Tab || e.Key == Key.Enter)
 		{
 			e.Handled = true;
 

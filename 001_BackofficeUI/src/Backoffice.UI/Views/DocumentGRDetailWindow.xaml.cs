@@ -36,7 +36,7 @@ public partial class DocumentGRDetailWindow : BackofficeWindow
 
 		if (sender is not TextBox textBox) return;
 
-		if (e.Key.ToString() == "Tab" || e.Key == Key.Enter)
+		if (e.Key == Key.Tab || e.Key == Key.Enter)
 		{
 			e.Handled = true;
 
