@@ -109,7 +109,7 @@ namespace Backoffice.UI.ViewModels
 
         public bool IsEditMode => DocumentModel.Id is { };
 
-        public bool CanChangePavillion => !DocumentModel.DocumentLines.Any(dl => dl is { Quantity: > 0, ProductReference.Length: > 0 });
+        public bool CanChangePavilion => !DocumentModel.DocumentLines.Any(dl => dl is { Quantity: > 0, ProductReference.Length: > 0 });
 
 
         public string DocumentTitle
@@ -646,7 +646,7 @@ namespace Backoffice.UI.ViewModels
             documentLine.Product = product;
             documentLine.DocumentLineAllocations.Clear();
 
-            OnPropertyChanged(nameof(CanChangePavillion));
+            OnPropertyChanged(nameof(CanChangePavilion));
         }
 
         [RelayCommand]
@@ -943,7 +943,7 @@ namespace Backoffice.UI.ViewModels
                 return;
 
             DocumentModel.DocumentLines.Remove(SelectedLine);
-            OnPropertyChanged(nameof(CanChangePavillion));
+            OnPropertyChanged(nameof(CanChangePavilion));
         }
 
         private bool CanRemoveLine()

@@ -97,7 +97,7 @@ public partial class DocumentMSDetailVM : ObservableObject
     public Window? Window { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsEditMode), nameof(DocumentTitle), nameof(CanChangePavillion))]
+    [NotifyPropertyChangedFor(nameof(IsEditMode), nameof(DocumentTitle), nameof(CanChangePavilion))]
     [NotifyCanExecuteChangedFor(nameof(DuplicateCommand), nameof(DeleteCommand))]
     private DocumentModel documentModel = new DocumentModel();
 
@@ -133,7 +133,7 @@ public partial class DocumentMSDetailVM : ObservableObject
     [ObservableProperty]
     private bool isFinishButtonVisible;
 
-    public bool CanChangePavillion { get { return !DocumentModel.DocumentLines.Any(dl => dl.Product != default); } }
+    public bool CanChangePavilion { get { return !DocumentModel.DocumentLines.Any(dl => dl.Product != default); } }
 
     public string DocumentTitle { get { return (DocumentModel.Id.HasValue ? _msDocumentType?.Description + " " + DocumentModel.Barcode : "Criar " + _msDocumentType?.Description); } }
 
@@ -617,7 +617,7 @@ public partial class DocumentMSDetailVM : ObservableObject
             UOM = documentLine.UOM
         });
 
-        OnPropertyChanged(nameof(CanChangePavillion));
+        OnPropertyChanged(nameof(CanChangePavilion));
     }
 
     public async Task<bool> OnEndOfLine()
@@ -731,7 +731,7 @@ public partial class DocumentMSDetailVM : ObservableObject
 
         DocumentModel.DocumentLines.Remove(SelectedLine);
 
-        OnPropertyChanged(nameof(CanChangePavillion));
+        OnPropertyChanged(nameof(CanChangePavilion));
     }
 
     private bool CanRemoveLine()
