@@ -561,20 +561,20 @@ public partial class DocumentRMDetailVM : ObservableObject
     public async Task AttachDocument()
     {
         // dictionary of OriginDocument id and OriginDocumentLine id[]
-        Dictionary<Guid, List<Guid>> assignedData = new();
+        Dictionary<Guid, List<Guid>> excludedLineIds = new();
         foreach(var line in DocumentModel.DocumentLines)
         {
             if (line.OriginDocumentId != null && line.OriginDocumentLineId != null)
             {
-                if (!assignedData.ContainsKey(line.OriginDocumentId.Value))
+                if (!excludedLineIds.ContainsKey(line.OriginDocumentId.Value))
                 {
-                    assignedData.Add(line.OriginDocumentId.Value, new List<Guid>());
+                    excludedLineIds.Add(line.OriginDocumentId.Value, new List<Guid>());
                 }
-                assignedData[line.OriginDocumentId.Value].Add(line.OriginDocumentLineId.Value);
+                excludedLineIds[line.OriginDocumentId.Value].Add(line.OriginDocumentLineId.Value);
             }
         }
 
-        var win = new Views.DocumentRFSearchWindow(DocumentModel.Series!.Id!.Value, DocumentModel.Supplier!.Id!.Value, assignedData);
+        var win = new Views.DocumentRFSearchWindow(DocumentModel.Series!.Id!.Value, DocumentModel.Supplier!.Id!.Value, excludedLineIds);
         var dlgResult = win.ShowDialog();
         if (dlgResult == null || dlgResult == false)
         {

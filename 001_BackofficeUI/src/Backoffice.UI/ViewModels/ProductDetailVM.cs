@@ -688,7 +688,7 @@ public partial class ProductDetailVM : ObservableObject
     [RelayCommand]
     protected async Task AddBOM()
     {
-        var dialog = new BOMDetailDialog(bOM: null);
+        var dialog = new BOMDetailDialog(bom: null);
         var result = dialog.ShowDialog();
 
         if (result != true || dialog.Result == null)
@@ -715,7 +715,7 @@ public partial class ProductDetailVM : ObservableObject
         }
         var bom = this.SelectedBOM.GetEntity();
         var bomClone = bom.GetClone();
-        var dialog = new BOMDetailDialog(bOM: bomClone);
+        var dialog = new BOMDetailDialog(bom: bomClone);
         var result = dialog.ShowDialog();
 
         if (result != true || dialog.Result == null)

@@ -115,7 +115,7 @@ namespace Backoffice.UI.ViewModels
         protected void SupplierSearch()
         {
             string[] includes = ["SupplierProductTypes"];
-            var window = new SupplierSearchWindow(supplierSearchCommand: null, includes: includes, isTradeItem: false);
+            var window = new SupplierSearchWindow(supplierFilter: null, includes: includes, isTradeItem: false);
             var dialogResult = window.ShowDialog();
             if (dialogResult.HasValue && dialogResult.Value)
             {

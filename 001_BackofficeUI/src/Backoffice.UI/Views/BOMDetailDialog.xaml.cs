@@ -13,10 +13,10 @@ public partial class BOMDetailDialog : BackofficeWindow
 
     private readonly BOMModel _bom;
 
-    public BOMDetailDialog(BOM? bOM = null)
+    public BOMDetailDialog(BOM? bom = null)
     {
         InitializeComponent();
-        DataContext = _bom = new BOMModel(bOM ?? new BOM());
+        DataContext = _bom = new BOMModel(bom ?? new BOM());
     }
 
     private BOMLine? ShowLineDialog(BOMLineModel? line)

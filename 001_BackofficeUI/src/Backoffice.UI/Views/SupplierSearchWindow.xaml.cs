@@ -11,11 +11,11 @@ public partial class SupplierSearchWindow : BackofficeWindow
 {
     public Supplier? Result;
 
-    public SupplierSearchWindow(SupplierFilter? supplierSearchCommand = null, string[]? includes = null, bool isTradeItem = false)
+    public SupplierSearchWindow(SupplierFilter? supplierFilter = null, string[]? includes = null, bool isTradeItem = false)
     {
         InitializeComponent();
         var supplierService = ServiceLocator.GetRequiredService<ISupplierService>();
-        var viewModel = new SearchVM<Supplier>(text => supplierService.SearchAsync(text, supplierSearchCommand, includes));
+        var viewModel = new SearchVM<Supplier>(text => supplierService.SearchAsync(text, supplierFilter, includes));
         viewModel.RequestClose += (hasResult, result) =>
         {
             Result = result;
