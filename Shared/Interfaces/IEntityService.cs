@@ -18,7 +18,7 @@ public interface IEntityService<T> where T : class, IEntity
 
     Task<T?> GetPreviousAsync(Guid currentId);
 
-    Task<PaginatedResult<T>> GetPaginated2Async(int page, int pageSize, string? searchQuery, List<OrderCriterion<T>> orderCriteria, string[]? includes = null);
+    Task<PaginatedResult<T>> GetPaginatedAsync(int page, int pageSize, string? searchQuery, List<OrderCriterion<T>> orderCriteria, string[]? includes = null);
 
     Task<T> SaveAsync(T entity);
 

@@ -71,7 +71,7 @@ public class EntityService<T>(IDbContextFactory<BackofficeDbContext> contextFact
             .OrderByDescending(e => EF.Property<string>(e, OrderKey)).FirstOrDefaultAsync();
     }
 
-    public virtual async Task<PaginatedResult<T>> GetPaginated2Async(int page, int pageSize, string? searchQuery, List<OrderCriterion<T>> orderCriteria, string[]? includes = null)
+    public virtual async Task<PaginatedResult<T>> GetPaginatedAsync(int page, int pageSize, string? searchQuery, List<OrderCriterion<T>> orderCriteria, string[]? includes = null)
     {
         await using var context = await ContextFactory.CreateDbContextAsync();
         return await PaginateAsync(Order(Search(Include(context.Set<T>(), includes), searchQuery), orderCriteria), page, pageSize);

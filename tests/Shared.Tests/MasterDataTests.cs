@@ -101,14 +101,14 @@ public class MasterDataTests : IDisposable
             await service.SaveAsync(new Carrier { Code = code, Name = name, Country = pt });
         List<OrderCriterion<Carrier>> byName = [new(c => c.Name, SortDirection.Ascending)];
 
-        var first = await service.GetPaginated2Async(1, 3, "", byName, [nameof(Carrier.Country)]);
+        var first = await service.GetPaginatedAsync(1, 3, "", byName, [nameof(Carrier.Country)]);
         Assert.Equal(["Alfa", "Beta", "Delta"], first.Items.Select(c => c.Name));
         Assert.Equal((1, 2, "Portugal"), (first.CurrentPage, first.TotalPages, first.Items[0].Country!.Name));
 
-        var last = await service.GetPaginated2Async(-1, 3, "", byName);
+        var last = await service.GetPaginatedAsync(-1, 3, "", byName);
         Assert.Equal((2, "Gama"), (last.CurrentPage, Assert.Single(last.Items).Name));
 
-        var searched = await service.GetPaginated2Async(1, 3, "c", [new(c => c.Code, SortDirection.Descending)]);
+        var searched = await service.GetPaginatedAsync(1, 3, "c", [new(c => c.Code, SortDirection.Descending)]);
         Assert.Equal(["C3", "C2", "C1"], searched.Items.Select(c => c.Code));
     }
 

@@ -78,7 +78,7 @@ public partial class CarrierIndexVM : BaseEntityIndexVM<Carrier>, IEntityIndexVM
         try
         {
             string[] includeProperties = [nameof(Carrier.Country)];
-            paginatedResults = await _carrierService.GetPaginated2Async(page ?? CurrentPage, PageSize, SearchQuery, _orderCriteria, includeProperties);
+            paginatedResults = await _carrierService.GetPaginatedAsync(page ?? CurrentPage, PageSize, SearchQuery, _orderCriteria, includeProperties);
             _uiThreadHelper.RunOnUIThread(() =>
             {
                 Items.Clear();

@@ -23,7 +23,7 @@ public class EntitySearchWindow<T> : EntitySearchWindow where T : class, IEntity
     protected EntitySearchWindow(string title, IEntityService<T> service, Expression<Func<T, object>> orderKey)
     {
         Title = title;
-        var viewModel = new SearchVM<T>(async text => (await service.GetPaginated2Async(1, 1000, text, [new(orderKey, SortDirection.Ascending)])).Items);
+        var viewModel = new SearchVM<T>(async text => (await service.GetPaginatedAsync(1, 1000, text, [new(orderKey, SortDirection.Ascending)])).Items);
         viewModel.RequestClose += (hasResult, result) =>
         {
             Result = result;
