@@ -79,12 +79,12 @@ namespace Backoffice.UI.ViewModels
 
                 private void PrepareNewCustomerAddress()
         {
-            var model = new CustomerAddress 
+            var customerAddress = new CustomerAddress 
             { 
                 CustomerAddressTypeCode = Shared.Data.Enums.CustomerAddressTypeCode.Shipping 
             };
         
-            LoadCustomerAddress(model);
+            LoadCustomerAddress(customerAddress);
         }
         
         private void LoadCustomerAddress(CustomerAddress customerShippingAddress)
